@@ -104,7 +104,7 @@ namespace Prisalin.Core.Data
             catch (Exception ex) { Console.WriteLine($"[AuthService] unregister device revoke failed: {ex}"); }
             // If this throws, the session and tokens stay as they were, so the user is still
             // signed in.
-            await ApiClient.Shared.DeleteAsync<EmptyValue>("unregister", authorized: true);
+            await ApiClient.Shared.DeleteAsync<EmptyValue>("unregister", requiresAuth: true);
             SessionStorage.Deactivate();
             TokenStore.Shared.Clear();
         }

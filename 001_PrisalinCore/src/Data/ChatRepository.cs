@@ -421,7 +421,7 @@ public sealed class ChatRepository
                  ORDER BY sendTime DESC, id DESC LIMIT $lim
                 """;
             cmd.Parameters.AddWithValue("$self", selfId);
-            cmd.Parameters.AddWithValue("$text", (int)MsgType.TEXT);
+            cmd.Parameters.AddWithValue("$text", (int)MessageType.Text);
             cmd.Parameters.AddWithValue("$q", "%" + SqlLike.Escape(q) + "%");
             cmd.Parameters.AddWithValue("$lim", limit);
             using var r = cmd.ExecuteReader();
@@ -448,7 +448,7 @@ public sealed class ChatRepository
                  ORDER BY sendTime DESC, id DESC LIMIT $lim
                 """;
             cmd.Parameters.AddWithValue("$self", selfId);
-            cmd.Parameters.AddWithValue("$text", (int)MsgType.TEXT);
+            cmd.Parameters.AddWithValue("$text", (int)MessageType.Text);
             cmd.Parameters.AddWithValue("$q", "%" + SqlLike.Escape(q) + "%");
             cmd.Parameters.AddWithValue("$lim", limit);
             using var r = cmd.ExecuteReader();
@@ -651,22 +651,22 @@ public sealed class ChatRepository
     // ============================================================
 
     public Task<PrivateMessageVo?> SendTextAsync(long peerId, string content, long? quoteMessageId = null, string? quotePreview = null)
-        => SendPrivateInternalAsync(peerId, (int)MsgType.TEXT, content, quoteMessageId, quotePreview);
+        => SendPrivateInternalAsync(peerId, (int)MessageType.Text, content, quoteMessageId, quotePreview);
 
     public Task<PrivateMessageVo?> SendRawPrivateAsync(long peerId, int type, string content)
         => SendPrivateInternalAsync(peerId, type, content, null, null);
 
     public Task<PrivateMessageVo?> SendStickerAsync(long peerId, StickerContent sticker)
-        => SendRawPrivateAsync(peerId, (int)MsgType.STICKER, ContentJson.ToJsonString(sticker));
+        => SendRawPrivateAsync(peerId, (int)MessageType.Sticker, ContentJson.ToJsonString(sticker));
 
     public Task<PrivateMessageVo?> SendUserCardAsync(long peerId, UserCardContent card)
-        => SendRawPrivateAsync(peerId, (int)MsgType.CARD_USER, ContentJson.ToJsonString(card));
+        => SendRawPrivateAsync(peerId, (int)MessageType.UserCard, ContentJson.ToJsonString(card));
 
     public Task<PrivateMessageVo?> SendAppCardAsync(long peerId, AppVo app)
-        => SendRawPrivateAsync(peerId, (int)MsgType.CARD_APP, ContentJson.ToJsonString(app));
+        => SendRawPrivateAsync(peerId, (int)MessageType.UserAppCard, ContentJson.ToJsonString(app));
 
     public Task<PrivateMessageVo?> SendTransferCardAsync(long peerId, TransferCardContent card)
-        => SendRawPrivateAsync(peerId, (int)MsgType.TRANSFER_CARD, ContentJson.ToJsonString(card));
+        => SendRawPrivateAsync(peerId, (int)MessageType.UserTransferCard, ContentJson.ToJsonString(card));
 
     public Task<PrivateMessageVo?> ForwardPrivateAsync(long peerId, int type, string content)
         => SendRawPrivateAsync(peerId, type, content);
@@ -703,7 +703,7 @@ public sealed class ChatRepository
             recvId = peerId,
             content = content,
             type = type,
-            status = (int)MsgStatus.SENDING,
+            status = (int)MessageStatus.Sending,
             sendTime = nowMs,
             quoteId = quoteMessageId,
             quoteContent = quotePreview,
@@ -764,7 +764,7 @@ public sealed class ChatRepository
         };
 
         var placeholder = NewPrivatePlaceholder(selfId, peerId, tmpId, placeholderId, nowMs,
-            (int)MsgType.IMAGE, ContentJson.ToJsonString(placeholderContent));
+            (int)MessageType.Image, ContentJson.ToJsonString(placeholderContent));
         await WriteAsync(conn =>
         {
             SavePrivate(conn, placeholder, replace: true);
@@ -793,7 +793,7 @@ public sealed class ChatRepository
         var serverJson = ContentJson.ToJsonString(finalContent);
 
         return await FinishPrivateUploadAsync(selfId, peerId, tmpId, placeholderId,
-            (int)MsgType.IMAGE, serverJson);
+            (int)MessageType.Image, serverJson);
     }
 
     public async Task<PrivateMessageVo?> SendVoiceAsync(long peerId, string localFilePath, int durationSec)
@@ -807,7 +807,7 @@ public sealed class ChatRepository
         var display = $"file://{localFilePath}";
         var placeholderContent = new VoiceContent { duration = durationSec, url = display };
         var placeholder = NewPrivatePlaceholder(selfId, peerId, tmpId, placeholderId, nowMs,
-            (int)MsgType.VOICE, ContentJson.ToJsonString(placeholderContent));
+            (int)MessageType.Voice, ContentJson.ToJsonString(placeholderContent));
         await WriteAsync(conn =>
         {
             SavePrivate(conn, placeholder, replace: true);
@@ -840,7 +840,7 @@ public sealed class ChatRepository
         var serverJson = ContentJson.ToJsonString(
             new VoiceContent { duration = durationSec, url = remoteUrl });
         return await FinishPrivateUploadAsync(selfId, peerId, tmpId, placeholderId,
-            (int)MsgType.VOICE, serverJson);
+            (int)MessageType.Voice, serverJson);
     }
 
     public async Task<PrivateMessageVo?> SendFileAsync(
@@ -855,7 +855,7 @@ public sealed class ChatRepository
         var display = $"file://{localFilePath}";
         var placeholderContent = new FileContent { name = displayName, size = fileSize, url = display };
         var placeholder = NewPrivatePlaceholder(selfId, peerId, tmpId, placeholderId, nowMs,
-            (int)MsgType.FILE, ContentJson.ToJsonString(placeholderContent));
+            (int)MessageType.File, ContentJson.ToJsonString(placeholderContent));
 
         await WriteAsync(conn =>
         {
@@ -888,7 +888,7 @@ public sealed class ChatRepository
         var serverJson = ContentJson.ToJsonString(
             new FileContent { name = displayName, size = fileSize, url = remoteUrl });
         return await FinishPrivateUploadAsync(selfId, peerId, tmpId, placeholderId,
-            (int)MsgType.FILE, serverJson);
+            (int)MessageType.File, serverJson);
     }
 
     public async Task<PrivateMessageVo?> SendVideoAsync(
@@ -913,7 +913,7 @@ public sealed class ChatRepository
             originSize = originSize,
         };
         var placeholder = NewPrivatePlaceholder(selfId, peerId, tmpId, placeholderId, nowMs,
-            (int)MsgType.VIDEO, ContentJson.ToJsonString(placeholderContent));
+            (int)MessageType.Video, ContentJson.ToJsonString(placeholderContent));
 
         await WriteAsync(conn =>
         {
@@ -954,7 +954,7 @@ public sealed class ChatRepository
         }
         var serverJson = ContentJson.ToJsonString(finalContent);
         return await FinishPrivateUploadAsync(selfId, peerId, tmpId, placeholderId,
-            (int)MsgType.VIDEO, serverJson);
+            (int)MessageType.Video, serverJson);
     }
 
     private PrivateMessageRecord NewPrivatePlaceholder(
@@ -970,7 +970,7 @@ public sealed class ChatRepository
             recvId = peerId,
             content = content,
             type = type,
-            status = (int)MsgStatus.SENDING,
+            status = (int)MessageStatus.Sending,
             sendTime = nowMs,
             encrypted = false,
         };
@@ -1007,13 +1007,13 @@ public sealed class ChatRepository
             {
                 Exec(conn,
                     "UPDATE private_message SET status = $st, content = $c WHERE id = $id",
-                    ("$st", (int)MsgStatus.FAIL), ("$c", newContent), ("$id", placeholderId));
+                    ("$st", (int)MessageStatus.Failed), ("$c", newContent), ("$id", placeholderId));
             }
             else
             {
                 Exec(conn,
                     "UPDATE private_message SET status = $st WHERE id = $id",
-                    ("$st", (int)MsgStatus.FAIL), ("$id", placeholderId));
+                    ("$st", (int)MessageStatus.Failed), ("$id", placeholderId));
             }
         });
         NotifyChanged();
@@ -1026,19 +1026,19 @@ public sealed class ChatRepository
     public Task<GroupMessageVo?> SendGroupTextAsync(
         long groupId, string content, List<long>? atUserIds = null,
         long? quoteMessageId = null, string? quotePreview = null)
-        => SendGroupInternalAsync(groupId, (int)MsgType.TEXT, content, atUserIds, quoteMessageId, quotePreview);
+        => SendGroupInternalAsync(groupId, (int)MessageType.Text, content, atUserIds, quoteMessageId, quotePreview);
 
     public Task<GroupMessageVo?> SendRawGroupAsync(long groupId, int type, string content)
         => SendGroupInternalAsync(groupId, type, content, null, null, null);
 
     public Task<GroupMessageVo?> SendGroupStickerAsync(long groupId, StickerContent sticker)
-        => SendRawGroupAsync(groupId, (int)MsgType.STICKER, ContentJson.ToJsonString(sticker));
+        => SendRawGroupAsync(groupId, (int)MessageType.Sticker, ContentJson.ToJsonString(sticker));
 
     public Task<GroupMessageVo?> SendGroupUserCardAsync(long groupId, UserCardContent card)
-        => SendRawGroupAsync(groupId, (int)MsgType.CARD_USER, ContentJson.ToJsonString(card));
+        => SendRawGroupAsync(groupId, (int)MessageType.UserCard, ContentJson.ToJsonString(card));
 
     public Task<GroupMessageVo?> SendGroupAppCardAsync(long groupId, AppVo app)
-        => SendRawGroupAsync(groupId, (int)MsgType.CARD_APP, ContentJson.ToJsonString(app));
+        => SendRawGroupAsync(groupId, (int)MessageType.UserAppCard, ContentJson.ToJsonString(app));
 
     public Task<GroupMessageVo?> ForwardGroupAsync(long groupId, int type, string content)
         => SendRawGroupAsync(groupId, type, content);
@@ -1084,7 +1084,7 @@ public sealed class ChatRepository
             sendNickName = null,
             content = content,
             type = type,
-            status = (int)MsgStatus.SENDING,
+            status = (int)MessageStatus.Sending,
             sendTime = nowMs,
             quoteId = quoteMessageId,
             quoteContent = quotePreview,
@@ -1145,7 +1145,7 @@ public sealed class ChatRepository
             originSize = imageData.LongLength,
         };
         var placeholder = NewGroupPlaceholder(selfId, groupId, tmpId, placeholderId, nowMs,
-            (int)MsgType.IMAGE, ContentJson.ToJsonString(placeholderContent));
+            (int)MessageType.Image, ContentJson.ToJsonString(placeholderContent));
 
         await WriteAsync(conn =>
         {
@@ -1172,7 +1172,7 @@ public sealed class ChatRepository
         if (finalContent.height <= 0) finalContent.height = height;
         var serverJson = ContentJson.ToJsonString(finalContent);
         return await FinishGroupUploadAsync(selfId, groupId, tmpId, placeholderId,
-            (int)MsgType.IMAGE, serverJson);
+            (int)MessageType.Image, serverJson);
     }
 
     public async Task<GroupMessageVo?> SendGroupVoiceAsync(
@@ -1187,7 +1187,7 @@ public sealed class ChatRepository
         var display = $"file://{localFilePath}";
         var placeholderContent = new VoiceContent { duration = durationSec, url = display };
         var placeholder = NewGroupPlaceholder(selfId, groupId, tmpId, placeholderId, nowMs,
-            (int)MsgType.VOICE, ContentJson.ToJsonString(placeholderContent));
+            (int)MessageType.Voice, ContentJson.ToJsonString(placeholderContent));
 
         await WriteAsync(conn =>
         {
@@ -1221,7 +1221,7 @@ public sealed class ChatRepository
         var serverJson = ContentJson.ToJsonString(
             new VoiceContent { duration = durationSec, url = remoteUrl });
         return await FinishGroupUploadAsync(selfId, groupId, tmpId, placeholderId,
-            (int)MsgType.VOICE, serverJson);
+            (int)MessageType.Voice, serverJson);
     }
 
     public async Task<GroupMessageVo?> SendGroupFileAsync(
@@ -1236,7 +1236,7 @@ public sealed class ChatRepository
         var display = $"file://{localFilePath}";
         var placeholderContent = new FileContent { name = displayName, size = fileSize, url = display };
         var placeholder = NewGroupPlaceholder(selfId, groupId, tmpId, placeholderId, nowMs,
-            (int)MsgType.FILE, ContentJson.ToJsonString(placeholderContent));
+            (int)MessageType.File, ContentJson.ToJsonString(placeholderContent));
 
         await WriteAsync(conn =>
         {
@@ -1269,7 +1269,7 @@ public sealed class ChatRepository
         var serverJson = ContentJson.ToJsonString(
             new FileContent { name = displayName, size = fileSize, url = remoteUrl });
         return await FinishGroupUploadAsync(selfId, groupId, tmpId, placeholderId,
-            (int)MsgType.FILE, serverJson);
+            (int)MessageType.File, serverJson);
     }
 
     public async Task<GroupMessageVo?> SendGroupVideoAsync(
@@ -1294,7 +1294,7 @@ public sealed class ChatRepository
             originSize = originSize,
         };
         var placeholder = NewGroupPlaceholder(selfId, groupId, tmpId, placeholderId, nowMs,
-            (int)MsgType.VIDEO, ContentJson.ToJsonString(placeholderContent));
+            (int)MessageType.Video, ContentJson.ToJsonString(placeholderContent));
 
         await WriteAsync(conn =>
         {
@@ -1333,7 +1333,7 @@ public sealed class ChatRepository
         }
         var serverJson = ContentJson.ToJsonString(finalContent);
         return await FinishGroupUploadAsync(selfId, groupId, tmpId, placeholderId,
-            (int)MsgType.VIDEO, serverJson);
+            (int)MessageType.Video, serverJson);
     }
 
     private GroupMessageRecord NewGroupPlaceholder(
@@ -1349,7 +1349,7 @@ public sealed class ChatRepository
             sendNickName = null,
             content = content,
             type = type,
-            status = (int)MsgStatus.SENDING,
+            status = (int)MessageStatus.Sending,
             sendTime = nowMs,
             atUserIdsJson = null,
             readedCount = 0,
@@ -1387,13 +1387,13 @@ public sealed class ChatRepository
             {
                 Exec(conn,
                     "UPDATE group_message SET status = $st, content = $c WHERE id = $id",
-                    ("$st", (int)MsgStatus.FAIL), ("$c", newContent), ("$id", placeholderId));
+                    ("$st", (int)MessageStatus.Failed), ("$c", newContent), ("$id", placeholderId));
             }
             else
             {
                 Exec(conn,
                     "UPDATE group_message SET status = $st WHERE id = $id",
-                    ("$st", (int)MsgStatus.FAIL), ("$id", placeholderId));
+                    ("$st", (int)MessageStatus.Failed), ("$id", placeholderId));
             }
         });
         NotifyChanged();
@@ -1899,12 +1899,12 @@ public sealed class ChatRepository
             if (orig is null) return;
             // A message already turned into a recall notice is left alone, so a repeated recall
             // frame (the user's own recall echoed back, for instance) does not rewrite it.
-            if (orig.status == (int)MsgStatus.RECAIL && orig.type == (int)MsgType.NOTICE) return;
+            if (orig.status == (int)MessageStatus.Recalled && orig.type == (int)MessageType.TipText) return;
             var hint = recallSenderId == selfId ? "你撤回了一条消息" : "对方撤回了一条消息";
             Exec(conn,
                 "UPDATE private_message SET content = $c, type = $t, status = $s WHERE id = $id",
-                ("$c", hint), ("$t", (int)MsgType.NOTICE),
-                ("$s", (int)MsgStatus.RECAIL), ("$id", originalId));
+                ("$c", hint), ("$t", (int)MessageType.TipText),
+                ("$s", (int)MessageStatus.Recalled), ("$id", originalId));
 
             var session = FetchSession(conn, selfId, orig.peerId, 0);
             // The session preview changes only when the recalled message is the latest one. Older
@@ -1913,7 +1913,7 @@ public sealed class ChatRepository
             {
                 Exec(conn,
                     "UPDATE chat_session SET lastContent = $c, lastMessageType = $t WHERE selfId = $self AND peerId = $peer AND type = 0",
-                    ("$c", hint), ("$t", (int)MsgType.NOTICE),
+                    ("$c", hint), ("$t", (int)MessageType.TipText),
                     ("$self", selfId), ("$peer", orig.peerId));
             }
         });
@@ -1926,21 +1926,21 @@ public sealed class ChatRepository
         {
             var orig = FetchGroupMessage(conn, originalId);
             if (orig is null) return;
-            if (orig.status == (int)MsgStatus.RECAIL && orig.type == (int)MsgType.NOTICE) return;
+            if (orig.status == (int)MessageStatus.Recalled && orig.type == (int)MessageType.TipText) return;
             // A recall by someone else shows their nickname when it is known, and "对方" otherwise.
             var hint = (recallSenderId == selfId ? "你" : string.IsNullOrEmpty(orig.sendNickName) ? "对方" : orig.sendNickName)
                 + "撤回了一条消息";
             Exec(conn,
                 "UPDATE group_message SET content = $c, type = $t, status = $s WHERE id = $id",
-                ("$c", hint), ("$t", (int)MsgType.NOTICE),
-                ("$s", (int)MsgStatus.RECAIL), ("$id", originalId));
+                ("$c", hint), ("$t", (int)MessageType.TipText),
+                ("$s", (int)MessageStatus.Recalled), ("$id", originalId));
 
             var session = FetchSession(conn, selfId, groupId, 1);
             if (session?.lastMessageId == originalId)
             {
                 Exec(conn,
                     "UPDATE chat_session SET lastContent = $c, lastMessageType = $t WHERE selfId = $self AND peerId = $peer AND type = 1",
-                    ("$c", hint), ("$t", (int)MsgType.NOTICE),
+                    ("$c", hint), ("$t", (int)MessageType.TipText),
                     ("$self", selfId), ("$peer", groupId));
             }
         });
@@ -1968,7 +1968,7 @@ public sealed class ChatRepository
                AND sendId = $self AND recvId = $peer
                AND status >= 0 AND status < $read
             """,
-            ("$read", (int)MsgStatus.READ), ("$self", selfId), ("$peer", peerId)));
+            ("$read", (int)MessageStatus.Read), ("$self", selfId), ("$peer", peerId)));
         NotifyChanged();
     }
 
@@ -2012,7 +2012,7 @@ public sealed class ChatRepository
 
         switch (frame.cmd)
         {
-            case WsCommands.SERVER_TEXT:
+            case WsCmd.PrivateMessage:
             {
                 var vo = frame.DecodeData<PrivateMessageVo>();
                 if (vo is null) return;
@@ -2033,7 +2033,7 @@ public sealed class ChatRepository
                     }, Json);
                     await Ws.SendAsync(new WsFrame
                     {
-                        cmd = WsCommands.SERVER_TEXT_RECEIVE,
+                        cmd = WsCmd.MessageAck,
                         data = receiptData
                     });
                     NotifyMessageReceived(new IncomingMessageNotice
@@ -2048,7 +2048,7 @@ public sealed class ChatRepository
                 break;
             }
 
-            case WsCommands.GROUP_SERVER_TEXT:
+            case WsCmd.GroupMessage:
             {
                 var vo = frame.DecodeData<GroupMessageVo>();
                 if (vo is null) return;
@@ -2068,7 +2068,7 @@ public sealed class ChatRepository
                 break;
             }
 
-            case WsCommands.SERVER_MESSAGE_STATUS_CHANGE:
+            case WsCmd.MessageStatusChange:
             {
                 if (frame.data is not { } el) return;
                 var messageId = ReadJsonLong(el, "messageId");
@@ -2080,7 +2080,7 @@ public sealed class ChatRepository
                 break;
             }
 
-            case WsCommands.SERVER_MESSAGE_SENT:
+            case WsCmd.MessageSent:
             {
                 var vo = frame.DecodeData<PrivateMessageVo>();
                 if (vo is null) return;
@@ -2089,8 +2089,8 @@ public sealed class ChatRepository
             }
 
             // ALREADY_READ / CONFIRM:保留，本 Core 无业务处理。
-            case WsCommands.ALREADY_READ:
-            case WsCommands.CONFIRM:
+            case WsCmd.AlreadyRead:
+            case WsCmd.Confirm:
             default:
                 break;
         }
@@ -2102,19 +2102,17 @@ public sealed class ChatRepository
     /// </summary>
     private static bool IsControlType(int type)
     {
-        return type is (int)MsgType.RECALL
-            or (int)MsgType.READED
-            or (int)MsgType.ALREADY_READ
-            or (int)MsgType.GROUP_TOP;
+        return type is (int)MessageType.Recall
+            or (int)MessageType.Readed
+            or (int)MessageType.Receipt
+            or (int)MessageType.GroupTopMessage;
     }
 
     /// <summary>
     /// Ranges 100–109 and 200–212 are treated as call signalling. These frames are dropped before
     /// storage, receipts and notifications.
     /// </summary>
-    private static bool IsRtcSignal(int type) =>
-        (type >= 100 && type <= 109)
-        || (type >= 200 && type <= 212);
+    private static bool IsRtcSignal(int type) => RtcSignalType.IsRtcSignal(type);
 
     /// <summary>
     /// updateWatermark is false during offline paging, which then raises the watermark once per
@@ -2131,7 +2129,7 @@ public sealed class ChatRepository
             return;
         }
 
-        if (vo.type == (int)MsgType.RECALL)
+        if (vo.type == (int)MessageType.Recall)
         {
             // The recall content holds the original message id as text. If it does not parse, only
             // the watermark moves.
@@ -2143,14 +2141,14 @@ public sealed class ChatRepository
 
         // READED and ALREADY_READ return before the watermark update, so these control ids never
         // raise privateMaxId.
-        if (vo.type == (int)MsgType.READED)
+        if (vo.type == (int)MessageType.Readed)
         {
-            await ClearSessionUnreadAsync(selfId, vo.recvId, (int)SessionType.PRIVATE);
+            await ClearSessionUnreadAsync(selfId, vo.recvId, 0);
             return;
         }
 
         // 收到对端已读回执 → 批量把我的所有已发消息推进到 READ
-        if (vo.type == (int)MsgType.ALREADY_READ)
+        if (vo.type == (int)MessageType.Receipt)
         {
             await MarkOutboundAsReadAsync(selfId, vo.sendId);
             return;
@@ -2199,18 +2197,18 @@ public sealed class ChatRepository
     }
 
     private static bool IsFriendControlType(int type) =>
-        type == (int)MsgType.FRIEND_REQUEST_AGREE
-        || type == (int)MsgType.FRIEND_REQUEST_REJECT
-        || type == (int)MsgType.FRIEND_ADD
-        || type == (int)MsgType.FRIEND_DELETE
-        || type == (int)MsgType.SERVER_FRIEND_REQUEST_MSG
-        || type == (int)MsgType.SERVER_FRIEND_REQUEST_REJECT_MSG
-        || type == (int)MsgType.SERVER_FRIEND_REQUEST_ADD_MSG
-        || type == (int)MsgType.SERVER_FRIEND_REQUEST_DELETE_FOR_RECV_MSG;
+        type == (int)MessageType.FriendReqApprove
+        || type == (int)MessageType.FriendReqReject
+        || type == (int)MessageType.FriendNew
+        || type == (int)MessageType.FriendDel
+        || type == (int)MessageType.FriendReqApply
+        || type == (int)MessageType.FriendReqRejected
+        || type == (int)MessageType.FriendReqAdded
+        || type == (int)MessageType.FriendReqRecall;
 
     private static void UpsertSession(SqliteConnection conn, PrivateMessageRecord msg)
     {
-        var existing = FetchSession(conn, msg.selfId, msg.peerId, (int)SessionType.PRIVATE);
+        var existing = FetchSession(conn, msg.selfId, msg.peerId, 0);
         var fr = FetchFriend(conn, msg.selfId, msg.peerId);
         var peerName = fr?.displayName
             ?? existing?.peerName
@@ -2218,7 +2216,7 @@ public sealed class ChatRepository
 
         // Unread goes up only for a message from the peer that has a server id and is not already
         // READ. The user's own sends and placeholders never count.
-        var incUnread = msg.sendId != msg.selfId && msg.id > 0 && msg.status != (int)MsgStatus.READ;
+        var incUnread = msg.sendId != msg.selfId && msg.id > 0 && msg.status != (int)MessageStatus.Read;
 
         // A message older than the session's latest one does not change the preview. It can only
         // add to unread and refresh the name, so an offline backlog applied out of order cannot
@@ -2241,7 +2239,7 @@ public sealed class ChatRepository
         {
             selfId = msg.selfId,
             peerId = msg.peerId,
-            type = (int)SessionType.PRIVATE,
+            type = 0,
             lastMessageId = msg.id > 0 ? msg.id : existing?.lastMessageId,
             lastContent = msg.content,
             lastMessageType = msg.type,
@@ -2294,7 +2292,7 @@ public sealed class ChatRepository
         var nowMs = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
         await WriteAsync(conn =>
         {
-            if (FetchSession(conn, selfId, peerId, (int)SessionType.PRIVATE) is not null) return;
+            if (FetchSession(conn, selfId, peerId, 0) is not null) return;
             var fr = FetchFriend(conn, selfId, peerId);
             // Name order: the friend's display name, then the trimmed name passed in, then the
             // cached user name.
@@ -2306,7 +2304,7 @@ public sealed class ChatRepository
             {
                 selfId = selfId,
                 peerId = peerId,
-                type = (int)SessionType.PRIVATE,
+                type = 0,
                 lastMessageId = null,
                 lastContent = "",
                 lastMessageType = 0,
@@ -2325,7 +2323,7 @@ public sealed class ChatRepository
         if (trimmed.Length == 0) return;
         await WriteAsync(conn =>
         {
-            var session = FetchSession(conn, selfId, peerId, (int)SessionType.PRIVATE);
+            var session = FetchSession(conn, selfId, peerId, 0);
             if (session is null) return;
             // An existing name is never overwritten, only a null or empty one.
             if (string.IsNullOrEmpty(session.peerName))
@@ -2380,17 +2378,17 @@ public sealed class ChatRepository
         switch (vo.type)
         {
             // These group event types are dropped before storage and before any watermark update.
-            case (int)MsgType.GROUP_System:
-            case (int)MsgType.GROUP_MEMBER_ADD:
-            case (int)MsgType.GROUP_MEMBER_QUIT:
-            case (int)MsgType.GROUP_MEMBER_KICKED:
-            case (int)MsgType.GROUP_DISSOLVE:
-            case (int)MsgType.GROUP_HANDOVER:
+            case (int)MessageType.GroupSystem:
+            case (int)MessageType.GroupMemberAdd:
+            case (int)MessageType.GroupMemberQuit:
+            case (int)MessageType.GroupMemberKicked:
+            case (int)MessageType.GroupDissolve:
+            case (int)MessageType.GroupHandover:
                 return;
         }
 
         // — 已读回执：B157 带 readedCount 则直接落库并推 —
-        if (vo.type == (int)MsgType.ALREADY_READ && vo.id > 0)
+        if (vo.type == (int)MessageType.Receipt && vo.id > 0)
         {
             // A read-receipt frame updates only readedCount, and only when the count is above 0.
             // It creates no message row and does not move the watermark.
@@ -2404,7 +2402,7 @@ public sealed class ChatRepository
             return;
         }
 
-        if (vo.type == (int)MsgType.RECALL)
+        if (vo.type == (int)MessageType.Recall)
         {
             if (long.TryParse(vo.content, out var origId))
                 await ApplyGroupRecallAsync(selfId, vo.groupId, origId, vo.sendId);
@@ -2412,7 +2410,7 @@ public sealed class ChatRepository
             return;
         }
 
-        if (vo.type == (int)MsgType.GROUP_TOP)
+        if (vo.type == (int)MessageType.GroupTopMessage)
         {
             // An empty GROUP_TOP content clears the pinned message.
             var json = string.IsNullOrEmpty(vo.content) ? null : vo.content;
@@ -2460,7 +2458,7 @@ public sealed class ChatRepository
 
     private static void UpsertSessionFromGroupMessage(SqliteConnection conn, GroupMessageRecord msg)
     {
-        var existing = FetchSession(conn, msg.selfId, msg.groupId, (int)SessionType.GROUP);
+        var existing = FetchSession(conn, msg.selfId, msg.groupId, 1);
         var group = FetchGroup(conn, msg.selfId, msg.groupId);
         // Name precedence: the stored group name, then an existing session name unless it is the
         // generic "群 #" form, then a name built from member nicknames, which may be null.
@@ -2472,7 +2470,7 @@ public sealed class ChatRepository
 
         // Mentions are counted like unread, only for others' confirmed, unread messages, so the
         // user's own @ never flags their own session.
-        var isOthersNormal = msg.sendId != msg.selfId && msg.id > 0 && msg.status != (int)MsgStatus.READ;
+        var isOthersNormal = msg.sendId != msg.selfId && msg.id > 0 && msg.status != (int)MessageStatus.Read;
         var atIds = isOthersNormal ? ParseAtUserIds(msg.atUserIdsJson) : new List<long>();
         var mentionsMe = isOthersNormal && atIds.Contains(msg.selfId);
         var mentionsAll = isOthersNormal && atIds.Contains(AT_ALL_ID);
@@ -2518,7 +2516,7 @@ public sealed class ChatRepository
         {
             selfId = msg.selfId,
             peerId = msg.groupId,
-            type = (int)SessionType.GROUP,
+            type = 1,
             lastMessageId = msg.id > 0 ? msg.id : existing?.lastMessageId,
             lastContent = msg.content,
             lastMessageType = msg.type,

@@ -99,7 +99,7 @@ public sealed class FriendRequestRepository
     }
 
     /// <summary>Apply to add a friend: POST then sync.</summary>
-    public async Task<bool> ApplyAsync(long friendId, string remark, int source = 1)
+    public async Task<bool> ApplyAsync(long friendId, string? remark = null, int source = 1)
     {
         try
         {

@@ -1,5 +1,5 @@
 using System;
-using PrisalinServices;
+using static Prisalin.Core.PrisalinServices;
 using Prisalin.Core.Network.Models;
 
 namespace Prisalin.Core.Data

@@ -1,5 +1,5 @@
 using System.Data.Common;
-using PrisalinServices;
+using static Prisalin.Core.PrisalinServices;
 using Prisalin.Core.Database;
 using Prisalin.Core.Network.Models;
 

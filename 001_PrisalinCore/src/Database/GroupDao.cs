@@ -1,4 +1,4 @@
-using PrisalinServices;
+using static Prisalin.Core.PrisalinServices;
 using Prisalin.Core.Database;
 using Prisalin.Core.Network;
 using Prisalin.Core.Network.Models;

@@ -1,5 +1,5 @@
 using System.Text.Json;
-using PrisalinServices;
+using static Prisalin.Core.PrisalinServices;
 using Prisalin.Core.Database;
 using Prisalin.Core.Network.Models;
 

@@ -18,7 +18,7 @@ public static class AiAssistantApi
 
     public static Task<EmptyValue> EnableAIAssistantAsync(this ApiClient api, string kind)
     {
-        return api.PostQueryAsync<EmptyValue>($"ai/assistants/{kind}/enable");
+        return api.PostQueryAsync<EmptyValue>($"ai/assistants/{kind}/enable", []);
     }
 
     /// <summary>
@@ -51,7 +51,7 @@ public static class AiAssistantApi
 
     public static Task<EmptyValue> CancelScheduleEventAsync(this ApiClient api, long id)
     {
-        return api.PostQueryAsync<EmptyValue>($"ai/schedule/{id}/cancel");
+        return api.PostQueryAsync<EmptyValue>($"ai/schedule/{id}/cancel", []);
     }
 
     /// <summary>

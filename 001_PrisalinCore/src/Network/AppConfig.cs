@@ -12,7 +12,7 @@ public static class AppConfig
 
     public const int Terminal = 4;
 
-    public static Uri ApiBaseURL { get; } = new Uri("https://api.chatservice.example/");
+    public static Uri ApiBaseURL { get; } = new Uri(Environment.GetEnvironmentVariable("PRISALIN_API_URL") ?? "https://api.chatservice.example/");
     public static Uri UploadBaseURL { get; set; } = new Uri("https://upload.chatservice.example/");
     public static Uri WhatsAppBaseURL { get; set; } = new Uri("http://203.0.113.10:8890/");
     public static Uri DebugDirectWSS { get; } = new Uri("wss://ws.chatservice.example/im");

@@ -71,6 +71,8 @@ public static class MessageType
     public const int FriendReqApprove = 71; // 同意 
     public const int FriendReqReject = 72;  // 拒绝
     public const int FriendReqRecall = 73;  // 撤销好友请求
+    public const int FriendReqRejected = 74;  // 好友请求被拒通知
+    public const int FriendReqAdded = 75;     // 好友请求已添加通知
     // 系统消息类型 - 单聊消息类型
     public const int FriendNew = 80;   // 双方成为好友
     public const int FriendDel = 81;  // 一方删除好友
@@ -84,6 +86,26 @@ public static class MessageType
     public const int GroupTop = 94;    // 群会话置顶变更
     public const int GroupAllMuted = 95;    // 全员禁言开关
     public const int GroupMemberMuted = 96;    // 个人被禁言/解除禁言
+    // 群事件通知（仅提示，客户端不入库）
+    public const int GroupSystem = 110;
+    public const int GroupMemberAdd = 111;
+    public const int GroupMemberQuit = 112;
+    public const int GroupMemberKicked = 113;
+    public const int GroupDissolve = 114;
+    public const int GroupHandover = 115;
+}
+
+/// <summary>
+/// 音视频信令类型范围。
+/// </summary>
+public static class RtcSignalType
+{
+    /// <summary>
+    /// Ranges 100–109 and 200–212 are call signalling.
+    /// </summary>
+    public static bool IsRtcSignal(int type) =>
+        (type >= 100 && type <= 109)
+        || (type >= 200 && type <= 212);
 }
 
 /// <summary>

@@ -5,7 +5,7 @@ using System.Text;
 using System.Text.Json;
 using System.Threading.Channels;
 using Prisalin.Core.Data;
-using PrisalinServices;
+using static Prisalin.Core.PrisalinServices;
 
 namespace Prisalin.Core.Network
 {

@@ -20,6 +20,9 @@ public static class WsCmd
 
     // 服务端 → 客户端
     public const int MessageStatusChange = 11; // 消息状态变更通知（已读/撤回）
+    public const int MessageSent = 12;     // 自己在其他端发出的消息
+    public const int AlreadyRead = 13;     // 已读
+    public const int Confirm = 14;         // 确认
 
     /// <summary>
     /// 99 is kept separate from the numbered client and server commands.

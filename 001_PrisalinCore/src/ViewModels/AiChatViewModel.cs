@@ -64,8 +64,7 @@ namespace Prisalin.Core.ViewModels
             {
                 await DeepSeekStreamClient.Shared.StreamChatAsync(
                     history,
-                    onDelta: token => PrisalinDispatcher.Post(() => reply.Content += token),
-                    onReasoning: null,
+                    onToken: token => PrisalinDispatcher.Post(() => reply.Content += token),
                     cancellationToken: cts.Token);
             }
             catch (OperationCanceledException) when (cts.IsCancellationRequested)

@@ -584,9 +584,9 @@ public sealed partial class CallManager : PrisalinViewModel
         _engine.EnterRoom(
             sdkAppId: (int)info.sdkAppId,
             userId: info.userId,
-            sig: info.userSig,
+            userSig: info.userSig,
             roomId: info.roomId,
-            isVideo: isVideo);
+            video: isVideo);
         // Local audio always starts, whether the call is voice or video.
         _engine.StartLocalAudio();
         // 美颜参数由 BeautyStore 驱动；视频通话进房后应用一次当前设置。

@@ -3,7 +3,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Prisalin.Core.Data;
 using Prisalin.Core.Database;
-using Prisalin.Core.Services;
 
 namespace Prisalin.Core.ViewModels;
 

@@ -15,7 +15,7 @@ namespace Prisalin.Core.ViewModels;
 /// 群资料（群成员与设置）页的 ViewModel。
 /// 与 <see cref="ChatViewModel"/> 共用 <see cref="ChatRepository"/>：改名/公告/退群/解散均以该群为上下文。
 /// </summary>
-public class GroupInfoViewModel : PrisalinViewModel
+public partial class GroupInfoViewModel : PrisalinViewModel
 {
     private ApiClient Api => ApiClient.Shared;
     private readonly ChatRepository _chat = ChatRepository.Shared;
@@ -129,7 +129,7 @@ public class GroupInfoViewModel : PrisalinViewModel
         {
             var g = await _chat.LoadGroupAsync(self.Value, GroupId);
             var members = await _chat.LoadGroupMembersAsync(self.Value, GroupId);
-            var session = await _chat.LoadSessionAsync(self.Value, GroupId, ChatSessionType.Group);
+            var session = await _chat.LoadSessionAsync(self.Value, GroupId, 1);
             // The collection and bound properties are changed only on the dispatcher thread, after
             // the loads have finished off it.
             PrisalinDispatcher.Post(() =>
@@ -304,7 +304,7 @@ public class GroupInfoViewModel : PrisalinViewModel
     {
         try
         {
-            await _chat.ToggleSessionTopAsync(GroupId, ChatSessionType.Group, enabled);
+            await _chat.ToggleSessionTopAsync(GroupId, 1, enabled);
             // IsTop is only updated after the repository call succeeds.
             IsTop = enabled;
         }

@@ -144,7 +144,7 @@ public partial class PlazaFriendsViewModel : PrisalinViewModel
         PrisalinDispatcher.Post(() => { Loading = true; NoMore = false; });
         try
         {
-            var fetched = await _moments.SyncFriendsFeedAsync(force: true);
+            var fetched = await _moments.SyncFriendsFeedAsync(refresh: true);
             // A negative count marks NoMore false after a failed sync; a short page, e.g. 7 of 20,
             // ends paging.
             if (fetched >= 0 && fetched < PageSize)
@@ -167,7 +167,7 @@ public partial class PlazaFriendsViewModel : PrisalinViewModel
         {
             // force false asks the repository for the next page; it is reached only after a
             // refresh has cleared NoMore.
-            var fetched = await _moments.SyncFriendsFeedAsync(force: false);
+            var fetched = await _moments.SyncFriendsFeedAsync(refresh: false);
             if (fetched >= 0 && fetched < PageSize) PrisalinDispatcher.Post(() => NoMore = true);
         }
         catch (System.Exception e) { System.Console.WriteLine($"[PlazaFriendsViewModel] loadMore error: {e}"); }

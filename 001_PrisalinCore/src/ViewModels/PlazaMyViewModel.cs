@@ -89,7 +89,7 @@ public partial class PlazaMyViewModel : PrisalinViewModel
         PrisalinDispatcher.Post(() => { Loading = true; NoMore = false; });
         try
         {
-            var fetched = await _moments.SyncMyAsync(force: true);
+            var fetched = await _moments.SyncMyAsync(refresh: true);
             // A negative count means the sync failed and leaves NoMore false so LoadMore can
             // retry; 0 to 19 rows means the last page.
             if (fetched >= 0 && fetched < PageSize)
@@ -108,7 +108,7 @@ public partial class PlazaMyViewModel : PrisalinViewModel
         PrisalinDispatcher.Post(() => Loading = true);
         try
         {
-            var fetched = await _moments.SyncMyAsync(force: false);
+            var fetched = await _moments.SyncMyAsync(refresh: false);
             if (fetched >= 0 && fetched < PageSize) PrisalinDispatcher.Post(() => NoMore = true);
         }
         catch (System.Exception e) { System.Console.WriteLine($"[PlazaMyViewModel] loadMore error: {e}"); }
