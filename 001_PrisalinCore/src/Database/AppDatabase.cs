@@ -15,9 +15,10 @@ namespace Prisalin.Core.Database
         public static readonly AppDatabase Shared = new AppDatabase();
 
         /// <summary>
-        /// volatile so the unlocked fast-path check sees a true written by another thread.
+        /// The database file whose schema is in place; volatile so the unlocked fast-path check sees
+        /// a value written by another thread.
         /// </summary>
-        private volatile bool _schemaReady;
+        private volatile string? _schemaReadyFor;
         private readonly SemaphoreSlim _initGate = new SemaphoreSlim(1, 1);
 
         private AppDatabase() { }
@@ -244,21 +245,21 @@ CREATE INDEX IF NOT EXISTS idx_call_self_time ON call_record (selfId, startTime)
 
         private void EnsureSchema(SqliteConnection conn)
         {
-            // _schemaReady is process-wide while the file path depends on CurrentUserDir; once
-            // set, a database opened later in another user directory does not run SchemaSql.
-            if (_schemaReady) return;
+            // The file path depends on CurrentUserDir, so a database opened in another user
+            // directory runs SchemaSql again.
+            if (_schemaReadyFor == conn.DataSource) return;
             _initGate.Wait();
             try
             {
                 // Checked again inside the gate so only one thread executes SchemaSql.
-                if (_schemaReady) return;
+                if (_schemaReadyFor == conn.DataSource) return;
                 using (var cmd = conn.CreateCommand())
                 {
                     cmd.CommandText = SchemaSql;
                     cmd.ExecuteNonQuery();
-                    // Set only after success; on an exception the flag stays false and the next
+                    // Set only after success; on an exception it stays unchanged and the next
                     // open retries.
-                    _schemaReady = true;
+                    _schemaReadyFor = conn.DataSource;
                 }
             }
             catch (System.Exception ex)
