@@ -162,6 +162,52 @@ public sealed partial class PrisalinAvatarOrb : SKXamlCanvas
         canvas.DrawRoundRect(rect, radius, radius, paint);
     }
 
+    private void DrawMouth(SKCanvas canvas, float cx, float cy, float size)
+    {
+        var engine = _engine;
+        var smile = Math.Clamp(engine.MouthSmile + EmotionSmileBias(engine.Emotion), -1f, 1f);
+        // A full pucker narrows the mouth to 55% of its 0.22·size width.
+        var w = size * 0.22f * (1f - engine.MouthPucker * 0.45f);
+        var open = size * 0.16f * engine.MouthOpen;
+        var y = cy + size * 0.16f;
+        // A smile lifts the corners by up to 4.5% of size and bows both lips down; a frown the
+        // reverse.
+        var lift = smile * size * 0.045f;
+        var cornerY = y - lift;
+        var upperMid = y + lift * 0.5f - open * 0.3f;
+        var lowerMid = y + lift * 0.5f + open;
+
+        using var mouth = new SKPath();
+        mouth.MoveTo(cx - w / 2f, cornerY);
+        // A quadratic's midpoint is halfway between the chord and the control point, so the
+        // control sits at twice the wanted midpoint offset.
+        mouth.QuadTo(cx, 2f * upperMid - cornerY, cx + w / 2f, cornerY);
+        mouth.QuadTo(cx, 2f * lowerMid - cornerY, cx - w / 2f, cornerY);
+        mouth.Close();
+
+        using var fill = new SKPaint { Color = Ink, IsAntialias = true };
+        canvas.DrawPath(mouth, fill);
+        if (open > size * 0.03f)
+        {
+            canvas.Save();
+            canvas.ClipPath(mouth, antialias: true);
+            using var tongue = new SKPaint { Color = Tongue, IsAntialias = true };
+            canvas.DrawOval(cx, lowerMid - open * 0.15f, w * 0.28f, open * 0.35f, tongue);
+            canvas.Restore();
+        }
+        // The outline keeps a closed mouth visible as a curved line.
+        using var stroke = new SKPaint
+        {
+            Color = Ink,
+            IsAntialias = true,
+            Style = SKPaintStyle.Stroke,
+            StrokeWidth = size * 0.025f,
+            StrokeCap = SKStrokeCap.Round,
+            StrokeJoin = SKStrokeJoin.Round,
+        };
+        canvas.DrawPath(mouth, stroke);
+    }
+
     private static float EmotionSmileBias(AvatarEmotion emotion)
     {
         switch (emotion)
