@@ -72,8 +72,8 @@ public partial class App : Application
         // Core code asks this pair whether it is on the UI thread and posts work to it. The queue
         // exists only once the window is created.
         Prisalin.Core.PrisalinDispatcher.Configure(
-            onMainThread: () => window.DispatcherQueue.HasThreadAccess,
-            enqueue: a => window.DispatcherQueue.TryEnqueue(() => a()));
+            isOnUi: () => window.DispatcherQueue.HasThreadAccess,
+            post: a => window.DispatcherQueue.TryEnqueue(() => a()));
 
         CallManager.Shared.SetEngine(new TrtcEngine());
 
@@ -94,11 +94,11 @@ public partial class App : Application
             return Task.CompletedTask;
         });
 
-        // StateChanged may fire off the UI thread, so navigation is queued. Only GaveUp signs the
+        // StateChanged may fire off the UI thread, so navigation is queued. Only ForceLogout signs the
         // user out; other states leave the session in place.
         WsClient.Shared.StateChanged += state =>
         {
-            if (state == WsClient.State.GaveUp)
+            if (state == WsClient.State.ForceLogout)
                 window.DispatcherQueue.TryEnqueue(async () =>
                 {
                     await AuthService.Shared.LogoutAsync();

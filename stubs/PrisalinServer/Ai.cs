@@ -24,6 +24,8 @@ public sealed class AiState
     public readonly Dictionary<(long userId, string kind), JsonElement> Settings = new();
     public readonly List<ScheduleItem> Schedule = new();
     public readonly Dictionary<long, long> Conversations = new();           // conversationId -> owner
+    /// <summary>When set, ai/chat/stream answers 404, as a service without the streaming route does.</summary>
+    public volatile bool StreamUnavailable;
 }
 
 public static class AiEndpoints
@@ -111,6 +113,11 @@ public static class AiEndpoints
 
         g.MapPost("/ai/chat/stream", async (StreamReq r, HttpContext ctx) =>
         {
+            if (ai.StreamUnavailable)
+            {
+                ctx.Response.StatusCode = 404;
+                return;
+            }
             var me = ctx.Me();
             var text = Reply(r.messages, r.scene, r.tutorLevel);
             var res = ctx.Response;

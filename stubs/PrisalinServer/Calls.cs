@@ -51,11 +51,10 @@ public static class CallEndpoints
                 if (!s.Users.TryGetValue(uid, out var peer) || peer.deleted || uid == me.id) return Api.Fail(404, "用户不存在");
                 if (!s.AreFriends(me.id, uid)) return Api.Fail(400, "对方不是你的好友");
                 if (s.IsBlocked(uid, me.id)) return Api.Fail(400, "对方拒绝了你的通话");
-                // A new call by me replaces whatever call of mine is left over; the peer must be free.
+                // A new call by me replaces whatever call of mine is left over; a busy peer still rings
+                // and rejects it itself.
                 s.DropStaleCalls();
                 s.Calls.RemoveAll(c => c.callerId == me.id || c.calleeId == me.id);
-                if (s.Calls.Any(c => c.callerId == uid || c.calleeId == uid))
-                    return Api.Fail(400, "对方正在通话中");
                 s.Calls.Add(new Call { callerId = me.id, calleeId = uid, mode = video ? "video" : "voice", roomId = s.NextId(), lastBeatMs = s.NowMs() });
             }
             await s.SignalAsync(me.id, uid, video ? ServerState.RtcVideoCall : ServerState.RtcVoiceCall, video ? "video" : "voice");

@@ -6,7 +6,7 @@ namespace PrisalinServer;
 public sealed class AppEntry
 {
     public long id;
-    public int type;   // 0 app, 1 official app, 2 wallet-type (not listed; its presence turns the wallet on)
+    public int type;   // 0 app, 1 official app, 2 wallet-type (not listed; its presence turns the wallet on, appUrl "User Level" the membership row)
     public string appName = "";
     public string? appDesc, appUrl, images;
 }

@@ -93,6 +93,16 @@ public static class UserEndpoints
             return Api.Ok();
         });
 
+        // The language the app shows (reported at every start); kept per account, nothing here reads it back.
+        var appLanguages = (System.Collections.Concurrent.ConcurrentDictionary<long, string>)s.Items.GetOrAdd("appLanguage",
+            _ => new System.Collections.Concurrent.ConcurrentDictionary<long, string>());
+        g.MapPut("/user/appLanguage", (string? language, HttpContext ctx) =>
+        {
+            if (string.IsNullOrWhiteSpace(language)) return Api.Fail(400, "语言不能为空");
+            appLanguages[ctx.Me().id] = language.Trim();
+            return Api.Ok();
+        });
+
         g.MapPost("/image/upload", async (HttpContext ctx) =>
         {
             var file = await UploadedAsync(ctx);

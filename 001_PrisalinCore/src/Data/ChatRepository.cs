@@ -565,6 +565,15 @@ public sealed class ChatRepository
         NotifyChanged();
     }
 
+    public async Task SetGroupDndLocalAsync(long groupId, bool isDnd)
+    {
+        if (Tokens.UserId() is not { } selfId) return;
+        await WriteAsync(conn => Exec(conn,
+            "UPDATE im_group SET isDnd = $dnd WHERE selfId = $self AND groupId = $gid",
+            ("$dnd", isDnd ? 1 : 0), ("$self", selfId), ("$gid", groupId)));
+        NotifyChanged();
+    }
+
     /// <summary>私聊会话标已读。</summary>
     public async Task MarkReadAsync(long peerId)
     {

@@ -115,4 +115,5 @@ public enum ReportTargetType
 {
     User = 1,
     Group = 2,
+    Moment = 3,
 }

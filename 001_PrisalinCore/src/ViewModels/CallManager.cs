@@ -50,6 +50,7 @@ public sealed partial class CallManager : PrisalinViewModel
     CancellationTokenSource? _heartbeatCts;   // 30s 心跳
     CancellationTokenSource? _ringPollCts;    // 2s 响铃状态轮询（对端接听检测）
     DateTime? _callStartTime;
+    string _direction = "outgoing";
     readonly object _gate = new();
     bool _started;
 
@@ -265,6 +266,7 @@ public sealed partial class CallManager : PrisalinViewModel
         // Only Idle can start a call, so a second call while busy is silently ignored.
         if (Phase != CallPhase.Idle) return;  // 占线
         SetContext(peerId, peerName, peerAvatar, mode);
+        _direction = "outgoing";
         Phase = CallPhase.Outgoing;
 
         // The network runs off the caller's thread. Heartbeat and ring polling start only after
@@ -333,6 +335,7 @@ public sealed partial class CallManager : PrisalinViewModel
         // Context is set before Phase, so the UI sees the caller's details when the incoming state
         // appears.
         SetContext(callerId, callerName, callerAvatar, mode);
+        _direction = "incoming";
         Phase = CallPhase.Incoming;
     }
 
@@ -398,6 +401,7 @@ public sealed partial class CallManager : PrisalinViewModel
             case CallPhase.Connecting:  // 接通前取消
             {
                 var (peerId, peerName, peerAvatar, mode) = Snapshot();
+                var direction = _direction;
                 TeardownMedia();
                 Phase = CallPhase.Idle;
                 _ = Task.Run(async () =>
@@ -405,7 +409,7 @@ public sealed partial class CallManager : PrisalinViewModel
                     try { await CallApi.HangUpPrivateCallAsync(_api, peerId); }
                     catch (Exception e) { Console.WriteLine($"{Tag} hangUpPrivateCall failed: {e}"); }
                     await SaveCallRecordAsync(peerId, peerName, peerAvatar, mode,
-                        direction: "outgoing", status: "cancelled", duration: 0);
+                        direction, status: "cancelled", duration: 0);
                 });
                 break;
             }
@@ -417,6 +421,7 @@ public sealed partial class CallManager : PrisalinViewModel
                 int dur = (_callStartTime is { } st)
                     ? (int)(DateTime.UtcNow - st).TotalSeconds
                     : 0;
+                var direction = _direction;
                 TeardownMedia();
                 Phase = CallPhase.Idle;
                 _ = Task.Run(async () =>
@@ -424,7 +429,7 @@ public sealed partial class CallManager : PrisalinViewModel
                     try { await CallApi.HangUpPrivateCallAsync(_api, peerId); }
                     catch (Exception e) { Console.WriteLine($"{Tag} hangUpPrivateCall failed: {e}"); }
                     await SaveCallRecordAsync(peerId, peerName, peerAvatar, mode,
-                        direction: "outgoing", status: "completed", duration: dur);
+                        direction, status: "completed", duration: dur);
                 });
                 break;
             }
@@ -541,11 +546,12 @@ public sealed partial class CallManager : PrisalinViewModel
                     ? (int)(DateTime.UtcNow - st).TotalSeconds
                     : 0;
                 var avatar = PeerAvatar;
+                var direction = _direction;
                 // Media is torn down before the record task starts, and Phase is set to Idle only
                 // after the switch.
                 TeardownMedia();
                 _ = Task.Run(() => SaveCallRecordAsync(peerId, peerName, avatar, mode,
-                    direction: "incoming", status: "completed", duration: dur));
+                    direction, status: "completed", duration: dur));
                 break;
             }
             case CallPhase.Connecting:
@@ -555,9 +561,10 @@ public sealed partial class CallManager : PrisalinViewModel
                     ? (int)(DateTime.UtcNow - st).TotalSeconds
                     : 0;
                 var avatar = PeerAvatar;
+                var direction = _direction;
                 TeardownMedia();
                 _ = Task.Run(() => SaveCallRecordAsync(peerId, peerName, avatar, mode,
-                    direction: "incoming", status: "completed", duration: dur));
+                    direction, status: "completed", duration: dur));
                 break;
             }
             default:

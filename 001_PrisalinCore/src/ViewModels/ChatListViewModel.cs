@@ -25,6 +25,7 @@ public sealed partial class ChatListViewModel : PrisalinViewModel
     private readonly ChatRepository _chat = ChatRepository.Shared;
     private readonly FriendRepository _friends = FriendRepository.Shared;
     private bool _started;
+    private int _reloadSeq;
 
     public ObservableCollection<ChatListItem> Items { get; } = new();
 
@@ -40,6 +41,7 @@ public sealed partial class ChatListViewModel : PrisalinViewModel
         {
             _started = true;
             _chat.Changed += OnChanged;
+            _friends.Changed += OnChanged;
             _chat.Start();
         }
         IsLoading = true;
@@ -52,12 +54,15 @@ public sealed partial class ChatListViewModel : PrisalinViewModel
         if (!_started) return;
         _started = false;
         _chat.Changed -= OnChanged;
+        _friends.Changed -= OnChanged;
     }
 
     private void OnChanged() => _ = ReloadAsync();
 
     private async Task ReloadAsync()
     {
+        // Only the latest reload is shown, so a slower earlier one cannot put back an older list.
+        var seq = Interlocked.Increment(ref _reloadSeq);
         try
         {
             if (TokenStore.Shared.UserId() is not { } selfId) return;
@@ -79,6 +84,7 @@ public sealed partial class ChatListViewModel : PrisalinViewModel
                 .ToList();
             PrisalinDispatcher.Post(() =>
             {
+                if (seq != Volatile.Read(ref _reloadSeq)) return;
                 Items.Clear();
                 foreach (var i in items) Items.Add(i);
                 ErrorMessage = null;

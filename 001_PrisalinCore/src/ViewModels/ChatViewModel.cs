@@ -261,10 +261,13 @@ public partial class ChatViewModel : PrisalinViewModel
         try
         {
             if (IsGroup)
+            {
                 await GroupApi.SetGroupDndAsync(ApiClient.Shared, new GroupDndRequest
                 {
                     groupId = RouteKey.PeerId, isDnd = target,
                 });
+                await ChatRepository.Shared.SetGroupDndLocalAsync(RouteKey.PeerId, target);
+            }
             else
                 await FriendRepository.Shared.SetDndAsync(RouteKey.PeerId, target);
         }
@@ -631,7 +634,7 @@ public partial class ChatViewModel : PrisalinViewModel
         }
     }
 
-    public async Task SendVideoAsync(string videoFilePath, string coverFilePath, int width, int height)
+    public async Task SendVideoAsync(string videoFilePath, string? coverFilePath = null, int width = 0, int height = 0)
     {
         try
         {

@@ -42,6 +42,7 @@ public partial class ContactsViewModel : PrisalinViewModel
         _started = true;
         _friends.Changed += OnFriendsChanged;
         _requests.Changed += OnRequestsChanged;
+        _requests.FriendsShouldRefresh += OnFriendsShouldRefresh;
         // Fire-and-forget: StartAsync catches its own exceptions, so nothing is lost by discarding
         // the task.
         _ = StartAsync();
@@ -78,6 +79,7 @@ public partial class ContactsViewModel : PrisalinViewModel
         _started = false;
         _friends.Changed -= OnFriendsChanged;
         _requests.Changed -= OnRequestsChanged;
+        _requests.FriendsShouldRefresh -= OnFriendsShouldRefresh;
     }
 
     [RelayCommand]
@@ -92,6 +94,8 @@ public partial class ContactsViewModel : PrisalinViewModel
     private void OnFriendsChanged() => _ = ReloadFriendsAsync();
 
     private void OnRequestsChanged() => ReloadRequestCount();
+
+    private void OnFriendsShouldRefresh() => _ = _friends.ForceSyncAsync();
 
     // ---------- 数据加载 ----------
 

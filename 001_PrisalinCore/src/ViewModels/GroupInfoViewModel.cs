@@ -275,6 +275,7 @@ public partial class GroupInfoViewModel : PrisalinViewModel
                 groupId = GroupId,
                 isDnd = enabled
             });
+            await _chat.SetGroupDndLocalAsync(GroupId, enabled);
             // 本地同步：替换 group 触发 Group.isDnd 变更
             var g = Group;
             // A new record is assigned rather than mutating isDnd, so the Group setter raises

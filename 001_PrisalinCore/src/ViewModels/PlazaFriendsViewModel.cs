@@ -165,7 +165,7 @@ public partial class PlazaFriendsViewModel : PrisalinViewModel
         PrisalinDispatcher.Post(() => Loading = true);
         try
         {
-            // force false asks the repository for the next page; it is reached only after a
+            // refresh: false asks the repository for the next page; it is reached only after a
             // refresh has cleared NoMore.
             var fetched = await _moments.SyncFriendsFeedAsync(refresh: false);
             if (fetched >= 0 && fetched < PageSize) PrisalinDispatcher.Post(() => NoMore = true);

@@ -31,7 +31,7 @@ public sealed partial class BeautyPanel : Microsoft.UI.Xaml.Controls.UserControl
 
     private static readonly string[] PresetLabels = { "关", "自然", "标准", "浓" };
     private static readonly BeautySettings.Preset[] Presets =
-    { BeautySettings.Preset.Off, BeautySettings.Preset.Natural, BeautySettings.Preset.Standard, BeautySettings.Preset.Intense };
+    { BeautySettings.Preset.Off, BeautySettings.Preset.Natural, BeautySettings.Preset.Standard, BeautySettings.Preset.Strong };
     private static readonly string[] StyleLabels = { "光滑", "自然" };
     private static readonly string[] EngineLabels = { "轻量", "专业" };
     private static readonly string[] ProLabels = { "大眼", "瘦脸", "V脸", "瘦鼻", "亮眼", "白牙" };

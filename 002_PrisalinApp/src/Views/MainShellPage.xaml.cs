@@ -237,6 +237,7 @@ public sealed partial class MainShellPage : Page
             // 「通过用户名搜索 → 发起聊天」→ 直接打开该会话。
             _chatListPage.SearchChatRequested += (_, key)
                 => OpenChatWith(key.PeerId, key.Type, key.InitialName ?? "", key.InitialAvatar);
+            _chatListPage.NewGroupRequested += (_, _) => OpenNewGroup();
         }
         return _chatListPage;
     }
@@ -357,6 +358,25 @@ public sealed partial class MainShellPage : Page
         }
     }
 
+    /// <summary>「+」发起群聊：在详情区打开 NewGroupPage 创建模式，建成后打开该群聊，取消则恢复原详情。</summary>
+    private void OpenNewGroup()
+    {
+        try
+        {
+            var (restore, wasOpen) = (DetailHost.Content, _detailOpen);
+            var page = new NewGroupPage(NewGroupMode.Create());
+            page.Created += (_, gid) => OpenChatWith(gid, 1, "", null);
+            page.Cancelled += (_, _) => { DetailHost.Content = restore; _detailOpen = wasOpen; UpdateLayout(); };
+            DetailHost.Content = page;
+            _detailOpen = true;
+            UpdateLayout();
+        }
+        catch (System.Exception ex)
+        {
+            System.Console.WriteLine($"[MainShell] open new group error: {ex}");
+        }
+    }
+
     /// <summary>quant ChatView.showAssistantSettingsPage(assistedSetting:)：<paramref name="kind"/>
     /// "schedule" → ScheduleSecretarySettingsPage，其余 → BizAssistantSettingsPage。
     /// 页面在聊天窗内（详情区替换，返回时恢复当前聊天）。</summary>
@@ -434,12 +454,18 @@ public sealed partial class MainShellPage : Page
             _contactsPage = new ContactsPage();
             _contactsPage.ContactSelected += (_, rec) => OpenContactDetailCore(rec.friendId, rec);
             _contactsPage.GroupsRequested += (_, _) => OpenGroupList();
-            _contactsPage.NewFriendsRequested += (_, _) => SetContactDetail(new NewFriendsPage());
+            _contactsPage.NewFriendsRequested += (_, _) =>
+            {
+                var page = new NewFriendsPage();
+                page.CloseRequested += (_, _) => CloseContactDetail(page);
+                SetContactDetail(page);
+            };
             _contactsPage.AddFriendRequested += (_, _) =>
             {
                 var page = new AddFriendPage();
                 // 搜索结果 → 发消息。
                 page.SendMessageRequested += (_, t) => OpenChatWith(t.PeerId, 0, t.DisplayName, t.AvatarUrl);
+                page.CloseRequested += (_, _) => CloseContactDetail(page);
                 SetContactDetail(page);
             };
         }
@@ -456,6 +482,16 @@ public sealed partial class MainShellPage : Page
         UpdateLayout();
     }
 
+    /// <summary>通讯录详情区子页关闭：通讯录标签下回到占位，其他标签（聊天头像进入）回到聊天。</summary>
+    private void CloseContactDetail(UIElement el)
+    {
+        if (_contactDetail == el) _contactDetail = null;
+        if (Rail.SelectedTab != SidebarTab.Contacts) { RestoreChatDetail(); return; }
+        DetailHost.Content = Placeholder("选择一个联系人");
+        _detailOpen = false;
+        UpdateLayout();
+    }
+
     private void OpenContactDetail(long friendId) => OpenContactDetailCore(friendId, null);
 
     /// <summary>好友详情页组装 + 「发消息 / 音视频」(quant UserDetailView 头部按钮)：
@@ -467,6 +503,8 @@ public sealed partial class MainShellPage : Page
         page.SendMessageRequested += (_, t) => OpenChatWith(t.PeerId, 0, t.DisplayName, t.AvatarUrl);
         page.VoiceCallRequested += (_, t) => StartCallWith(t, "voice");
         page.VideoCallRequested += (_, t) => StartCallWith(t, "video");
+        page.BackRequested += (_, _) => CloseContactDetail(page);
+        page.Dismissed += (_, _) => CloseContactDetail(page);
         SetContactDetail(page);
     }
 
@@ -485,6 +523,7 @@ public sealed partial class MainShellPage : Page
     {
         var page = new GroupListPage();
         page.GroupSelected += (_, rec) => OpenChatWith(rec.groupId, 1, rec.name, rec.avatarURL);
+        page.NewGroupRequested += (_, _) => OpenNewGroup();
         SetContactDetail(page);
     }
 

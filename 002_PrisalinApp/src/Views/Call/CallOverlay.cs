@@ -74,7 +74,7 @@ namespace Prisalin.App.Views.Call
         {
             // Remote user changes matter only while a video call is in progress. In other phases
             // no remote renderer is shown.
-            if (Call.Phase == CallPhase.InCall && Call.Mode == "video")
+            if (Call.Phase == CallPhase.Active && Call.Mode == "video")
             {
                 SyncRemoteVideo();
             }
@@ -134,7 +134,7 @@ namespace Prisalin.App.Views.Call
 
             Scrim.Visibility = Visibility.Visible;
 
-            var isVideoInCall = phase == CallPhase.InCall && isVideo;
+            var isVideoInCall = phase == CallPhase.Active && isVideo;
             // The card widens only for an in-call video call, for example from 420 to 720 wide, to
             // fit the remote view and the picture-in-picture. All other states keep the narrow
             // portrait card.
@@ -174,7 +174,7 @@ namespace Prisalin.App.Views.Call
                         ? Loc.T("win.shell.connecting")
                         : Loc.T("win.shell.calling");
                     break;
-                case CallPhase.InCall:
+                case CallPhase.Active:
                     ControlBar.Visibility = Visibility.Visible;
                     if (isVideo)
                     {
@@ -232,7 +232,7 @@ namespace Prisalin.App.Views.Call
                     // an incoming call is answered and goes straight to InCall.
                     case CallPhase.Idle:
                     case CallPhase.Connecting:
-                    case CallPhase.InCall:
+                    case CallPhase.Active:
                         _sound.Stop();
                         break;
                 }
@@ -416,7 +416,11 @@ namespace Prisalin.App.Views.Call
 
         private void OnAccept(object sender, RoutedEventArgs e) => Invoke(() => Call.AcceptCall(), "accept");
         private void OnReject(object sender, RoutedEventArgs e) => Invoke(() => Call.RejectCall(), "reject");
-        private void OnCancel(object sender, RoutedEventArgs e) => Invoke(() => Call.CancelCall(), "cancel");
+        // The cancel button also shows while connecting, where only HangUp ends the call.
+        private void OnCancel(object sender, RoutedEventArgs e) => Invoke(() =>
+        {
+            if (Call.Phase == CallPhase.Connecting) Call.HangUp(); else Call.CancelCall();
+        }, "cancel");
         private void OnHangUp(object sender, RoutedEventArgs e) => Invoke(() => Call.HangUp(), "hangup");
         private void OnToggleMute(object sender, RoutedEventArgs e) => Invoke(() => Call.ToggleMute(), "toggleMute");
         private void OnToggleVideo(object sender, RoutedEventArgs e) => Invoke(() => Call.ToggleVideo(), "toggleVideo");

@@ -924,8 +924,20 @@ public sealed partial class ChatPage : Page
         if (!await ConfirmAsync(title, body, okText)) return;
         try
         {
-            // 清空消息后关闭/返回列表
-            if (ViewModel.ClearMessagesCommand.CanExecute(null)) ViewModel.ClearMessagesCommand.Execute(null);
+            // 群聊：退群（与群信息页同一调用）；私聊：清空消息并删除会话。然后关闭/返回列表
+            if (isGroup)
+            {
+                if (!await ChatRepository.Shared.QuitGroupAsync(ViewModel.RouteKey.PeerId))
+                {
+                    await ShowInfoAsync(Loc.T("common.operation_failed"), okText);
+                    return;
+                }
+            }
+            else
+            {
+                await ViewModel.ClearMessagesCommand.ExecuteAsync(null);
+                await ChatRepository.Shared.DeleteSessionAsync(ViewModel.RouteKey.PeerId, 0);
+            }
             OnClose?.Invoke();
         }
         catch (Exception ex)
@@ -1197,7 +1209,7 @@ public sealed partial class ChatPage : Page
         var mimeType = string.IsNullOrEmpty(file.ContentType)
             ? "application/octet-stream"
             : file.ContentType;
-        await ViewModel.SendFileAsync(filePath: file.Path, fileName: file.Name, fileSize: (long)props.Size, mimeType: mimeType);
+        await ViewModel.SendFileAsync(localFilePath: file.Path, displayName: file.Name, fileSize: (long)props.Size, mime: mimeType);
     }
 
     /// <summary>选转发的目标会话。</summary>

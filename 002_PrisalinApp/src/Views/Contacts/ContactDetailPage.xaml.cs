@@ -504,7 +504,7 @@ namespace Prisalin.App.Views.Contacts
             try
             {
                 var dlg = new Views.Plaza.ReportDialog(
-                    ReportTargetType.Friend,
+                    ReportTargetType.User,
                     _contactId,
                     ViewModel.DisplayName,
                     $"好友详情 #{_contactId}");

@@ -402,13 +402,13 @@ public sealed partial class GroupInfoPage : Page
         {
             switch (action)
             {
-                case GroupInfoViewModel.PendingActionKind.EditName:
+                case GroupInfoViewModel.PendingActionKind.Rename:
                     await ShowTextDialogAsync(
                         Prisalin.App.Platform.Loc.T("win.group.edit_name"),
                         ViewModel.PendingActionText,
                         async text => await ViewModel.SubmitNewNameAsync(text));
                     break;
-                case GroupInfoViewModel.PendingActionKind.EditNotice:
+                case GroupInfoViewModel.PendingActionKind.Notice:
                     await ShowTextDialogAsync(
                         Prisalin.App.Platform.Loc.T("win.group.edit_notice"),
                         ViewModel.PendingActionText,

@@ -4,11 +4,6 @@ using Microsoft.UI.Xaml.Controls;
 
 namespace Prisalin.App.Views.Contacts;
 
-/// <summary>
-/// Order of members is not used by the selector; only Add and RemoveToggle are matched explicitly.
-/// </summary>
-public enum MemberGridKind { Member, Add, RemoveToggle }
-
 /// <summary>群成员网格的 UI 条目（真实成员 / “+ 添加”占位 / “- 删除”占位）。
 /// 用 DataTemplateSelector 在 Member/Add/RemoveToggle 三种模板间切换。</summary>
 public sealed class MemberGridItem

@@ -85,6 +85,11 @@ public sealed partial class PlazaPage : Page
     // DataTemplate 回收时:设置 Tapped 回调,并根据 post.userId 动态判断 Add Friend 按钮显示
     private void OnContainerChanging(ListViewBase sender, ContainerContentChangingEventArgs args)
     {
+        // Realizing the last card pages in the next 20; the view model ignores it while loading or
+        // after the last page.
+        if (!args.InRecycleQueue && args.ItemIndex == ((System.Collections.ICollection)sender.ItemsSource).Count - 1)
+            _ = (sender == FeedList ? FeedVM.LoadMoreCommand
+                : sender == FriendsList ? FriendsVM.LoadMoreCommand : MyVM.LoadMoreCommand).ExecuteAsync(null);
         if (args.ItemContainer is ListViewItem item && item.ContentTemplateRoot is PlazaPostCard card)
         {
             // Containers are recycled between posts, so handlers are removed before being added
@@ -176,7 +181,7 @@ public sealed partial class PlazaPage : Page
             {
                 var dialog = new ReportDialog(
                     Prisalin.Core.Network.ReportTargetType.Moment,
-                    post.userId,
+                    post.id,
                     post.nickName,
                     Loc.TF("win.plaza.report_context_fmt", (object)post.id))
                 {

@@ -45,7 +45,7 @@ public sealed partial class PlazaPostCard : UserControl
     /// <summary>合并卡右上角「+」按钮 → 请求添加好友。</summary>
     public event EventHandler<long>? AddFriendRequested; // 发动态人的 userId
 
-    /// <summary>作者自己对自己动态点 ⋯ → 请求弹「删除动态」菜单。</summary>
+    /// <summary>别人的动态点 ⋯ → 请求弹「举报 / 拉黑」菜单。</summary>
     public event EventHandler<MomentRecord>? MoreRequested;
 
     public MomentRecord? Post
@@ -151,11 +151,10 @@ public sealed partial class PlazaPostCard : UserControl
                 CommentCountText.Visibility = Visibility.Collapsed;
             }
 
-            // 作者自己的动态才显示 ⋯ 菜单
+            // 别人的动态才显示 ⋯ 菜单(举报 / 拉黑作者)
             var selfId = p.selfId;
-            // A selfId of 0 hides the menu, so a post with userId 0 never counts as the viewer's
-            // own.
-            MoreButton.Visibility = (selfId != 0 && p.userId == selfId) ? Visibility.Visible : Visibility.Collapsed;
+            // A selfId of 0 hides the menu.
+            MoreButton.Visibility = (selfId != 0 && p.userId != selfId) ? Visibility.Visible : Visibility.Collapsed;
 
             // 图片格子
             RenderImages(ParseImageUrls(p.mediaUrlsJson));
@@ -290,7 +289,7 @@ public sealed partial class PlazaPostCard : UserControl
 
     void OnMoreClick(object sender, RoutedEventArgs e)
     {
-        // 只有作者自己对自己帖子才会拿到 MoreRequested(其他场景按钮已 Collapsed)。
+        // 只有别人的帖子才会拿到 MoreRequested(自己的帖子按钮已 Collapsed)。
         if (Post != null) MoreRequested?.Invoke(this, Post);
     }
 }

@@ -36,7 +36,7 @@ public sealed partial class PlazaPublishDialog : ContentDialog
     private const string GlyphAdd = "\uE710";
     private const string GlyphCancel = "\uE711";
 
-    private int _visibility;                 // 0 公开 / 1 仅朋友 / 2 私有
+    private int _visibility;                 // 0 公开 / 1 仅朋友 / 3 私有
     private bool _publishing;
 
     public PlazaPublishDialog()
@@ -63,7 +63,7 @@ public sealed partial class PlazaPublishDialog : ContentDialog
 
     private void OnVisibilityChecked(object sender, RoutedEventArgs e)
     {
-        // The visibility value comes from the radio button Tag (0, 1 or 2). A tag that does not
+        // The visibility value comes from the radio button Tag (0, 1 or 3). A tag that does not
         // parse leaves the previous value unchanged.
         if (sender is RadioButton rb && int.TryParse(rb.Tag?.ToString(), out var v)) _visibility = v;
     }

@@ -102,7 +102,7 @@ public sealed partial class AccountSecurityPage : UserControl
         // The fallback has no provider list, so _googleLinked is not updated on this path.
         try
         {
-            FriendVo self = await FriendApi.FetchSelfAsync(ApiClient.Shared);
+            UserVo self = await FriendApi.FetchSelfAsync(ApiClient.Shared);
             _email = self.email;
         }
         catch (Exception ex)

@@ -73,7 +73,7 @@ public sealed partial class GeneralPage : UserControl
         _langValue = SettingsUi.ValueText(LanguagePreference.LabelFor(LanguagePreference.Current));
 
         Root.Children.Add(SettingsUi.GroupHeader(L("settings.display")));
-        Root.Children.Add(SettingsUi.GroupCard(new[]
+        Root.Children.Add(SettingsUi.GroupCard(new FrameworkElement[]
         {
             SettingsUi.IconRow(
                 TintIcon("M12,3c-4.97,0 -9,4.03 -9,9s4.03,9 9,9c0.46,0 0.91,-0.03 1.35,-0.1 "

@@ -279,6 +279,14 @@ public sealed partial class SettingsPage : Page
                 () => ShowWalletRequested?.Invoke(this, System.EventArgs.Empty));
         }
 
+        // The membership row is the way in for a non-member, whose VIP badge is hidden.
+        if (AppStore.Shared.HasLevel)
+        {
+            AddSectionRow(L("vip.nav"), L("vip.subscribe"), 0xE734,
+                Windows.UI.Color.FromArgb(255, 0xBF, 0x88, 0x30),
+                () => ShowVipRequested?.Invoke(this, System.EventArgs.Empty));
+        }
+
         AddSectionRow(L("realname.nav"), L("win.sub.realname"),
             Icon("M20,3H4C2.9,3 2,3.9 2,5v14c0,1.1 0.9,2 2,2h16c1.1,0 2,-0.9 2,-2V5C22,3.9 21.1,3 20,3zM9,8c1.1,0 2,0.9 2,2s-0.9,2 -2,2s-2,-0.9 -2,-2S7.9,8 9,8zM13,16H5v-0.57C5,14.1 7.01,13 9,13s4,1.1 4,2.43V16zM19,15h-4v-1h4V15zM19,12h-4v-1h4V12zM19,9h-4V8h4V9z"),
             Windows.UI.Color.FromArgb(255, 52, 124, 246),

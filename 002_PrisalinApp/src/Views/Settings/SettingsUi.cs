@@ -48,14 +48,14 @@ internal static class SettingsUi
         return el;
     }
 
-    public static TextBlock PageTitle(string title) => new()
+    public static TextBlock PageTitle(string title) => new TextBlock
     {
         Text = title,
         FontSize = FontSizePreference.Scaled(22),
         FontWeight = Microsoft.UI.Text.FontWeights.Bold,
     }.Themed(TextBlock.ForegroundProperty, "TextPrimaryBrush");
 
-    public static TextBlock GroupHeader(string title) => new()
+    public static TextBlock GroupHeader(string title) => new TextBlock
     {
         Text = title,
         FontSize = FontSizePreference.Scaled(12),
@@ -155,7 +155,7 @@ internal static class SettingsUi
     /// Stays on a single line and ellipsises, so long values truncate inside the star column
     /// instead of wrapping the row.
     /// </summary>
-    public static TextBlock ValueText(string text) => new()
+    public static TextBlock ValueText(string text) => new TextBlock
     {
         Text = text,
         FontSize = FontSizePreference.Scaled(14),

@@ -1,7 +1,5 @@
 using Prisalin.App.Platform;
-using Prisalin.Core.Models;
 using Prisalin.Core.Network;
-using Prisalin.Core.Network.Api;
 using Prisalin.Core.Network.Models;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;

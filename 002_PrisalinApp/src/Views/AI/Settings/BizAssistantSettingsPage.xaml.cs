@@ -98,8 +98,8 @@ public sealed partial class BizAssistantSettingsPage : Page
     private void SyncState()
     {
         var loading = ViewModel.State == AISettingsLoadState.Loading;
-        var error = ViewModel.State == AISettingsLoadState.Error;
-        var ready = ViewModel.State == AISettingsLoadState.Ready;
+        var error = ViewModel.State == AISettingsLoadState.Failed;
+        var ready = ViewModel.State == AISettingsLoadState.Loaded;
 
         LoadingRing.Visibility = loading ? Visibility.Visible : Visibility.Collapsed;
         ErrorHost.Visibility = error ? Visibility.Visible : Visibility.Collapsed;

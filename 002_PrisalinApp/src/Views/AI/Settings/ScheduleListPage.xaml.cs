@@ -82,7 +82,7 @@ public sealed partial class ScheduleListPage : Page
     private void SyncState()
     {
         var isLoading = ViewModel.State == AISettingsLoadState.Loading;
-        var isError = ViewModel.State == AISettingsLoadState.Error;
+        var isError = ViewModel.State == AISettingsLoadState.Failed;
         var isLoaded = ViewModel.State == AISettingsLoadState.Loaded;
 
         LoadingRing.Visibility = isLoading ? Visibility.Visible : Visibility.Collapsed;

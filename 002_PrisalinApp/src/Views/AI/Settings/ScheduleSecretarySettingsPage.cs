@@ -126,7 +126,7 @@ public sealed partial class ScheduleSecretarySettingsPage : Microsoft.UI.Xaml.Co
     private void SyncState()
     {
         bool isLoading = ViewModel.State == Prisalin.Core.ViewModels.AISettingsLoadState.Loading;
-        bool isError = ViewModel.State == Prisalin.Core.ViewModels.AISettingsLoadState.Error;
+        bool isError = ViewModel.State == Prisalin.Core.ViewModels.AISettingsLoadState.Failed;
         bool isLoaded = ViewModel.State == Prisalin.Core.ViewModels.AISettingsLoadState.Loaded;
 
         LoadingRing.Visibility = isLoading ? Microsoft.UI.Xaml.Visibility.Visible : Microsoft.UI.Xaml.Visibility.Collapsed;
