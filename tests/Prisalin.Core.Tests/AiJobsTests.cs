@@ -56,6 +56,7 @@ public class AiJobsTests
         // MainShell opens an ordinary private chat with the assistant's user id.
         var chat = new ChatViewModel(new ChatRouteKey(biz.userId, 0, "", null));
         await chat.StartAsync();
+        await TestEnv.WaitUntilAsync(() => Task.FromResult(WsClient.Shared.IsAuthenticatedNow));
         try
         {
             chat.InputText = "本周营业额怎么样";
@@ -130,6 +131,7 @@ public class AiJobsTests
         var me = await TestEnv.SignInNewUserAsync("ai");
         var schedule = await EnableAsync("schedule");
         ChatRepository.Shared.Start();
+        await TestEnv.WaitUntilAsync(() => Task.FromResult(WsClient.Shared.IsAuthenticatedNow));
         await ChatRepository.Shared.SendTextAsync(schedule.userId, "明天 9:30 开周会");
         await ChatRepository.Shared.SendTextAsync(schedule.userId, "后天 14:00 见客户");
         await TestEnv.WaitUntilAsync(async () =>
