@@ -69,8 +69,8 @@ public sealed partial class ChatListViewModel : PrisalinViewModel
             var sessions = await _chat.LoadSessionsAsync(selfId);
             var friends = (await _friends.LoadFriendsAsync(selfId)).ToDictionary(f => f.friendId);
             var groups = (await _chat.LoadGroupsAsync(selfId)).ToDictionary(g => g.groupId);
+            // LoadSessionsAsync already orders pinned first, then by last send time.
             var items = sessions
-                .OrderByDescending(s => s.isTop).ThenByDescending(s => s.lastSendTime)
                 .Select(s =>
                 {
                     if (s.type == 1)
