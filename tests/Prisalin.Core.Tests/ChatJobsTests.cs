@@ -24,7 +24,7 @@ public class ChatJobsTests : IDisposable
     }
 
     /// <summary>Signs the core in and makes each new peer its friend (the peer applies; manual approval is off).</summary>
-    private static async Task<(long me, Peer[] peers)> SignInWithFriendsAsync(int count = 1)
+    private static async Task<(long me, Peer[] peers)> SignInWithFriendsAsync(int count = 1, bool syncFriends = true)
     {
         var me = await TestEnv.SignInNewUserAsync("chat");
         var peers = new Peer[count];
@@ -33,7 +33,7 @@ public class ChatJobsTests : IDisposable
             peers[i] = await Peer.CreateAsync();
             await peers[i].SendAsync(HttpMethod.Post, "friend/request/apply", new { friendId = me });
         }
-        await FriendRepository.Shared.ForceSyncAsync();
+        if (syncFriends) await FriendRepository.Shared.ForceSyncAsync();
         return (me, peers);
     }
 
@@ -89,7 +89,8 @@ public class ChatJobsTests : IDisposable
     [Fact]
     public async Task See_my_conversations_with_unread_count_preview_and_time()
     {
-        var (me, p) = await SignInWithFriendsAsync(2);
+        // Contacts is never opened: the chat list brings the friend table up to date itself.
+        var (me, p) = await SignInWithFriendsAsync(2, syncFriends: false);
         var list = await OpenChatListAsync();
 
         // Messages that arrive before any chat is opened show in the list.
@@ -99,7 +100,7 @@ public class ChatJobsTests : IDisposable
         await PeerSendsAsync(p[1], me, "hello from B");
 
         await WaitForAsync(list.Items, items =>
-            items.Any(i => i.Session.peerId == p[0].Id && i.Session.unreadCount == 2 && i.Session.lastContent == "second from A")
+            items.Any(i => i.Session.peerId == p[0].Id && i.Session.unreadCount == 2 && i.Session.lastContent == "second from A" && i.DisplayName == p[0].Name)
             && items.Any(i => i.Session.peerId == p[1].Id && i.Session.unreadCount == 1));
         var rows = Snap(list.Items);
         var a = rows.First(i => i.Session.peerId == p[0].Id);
@@ -109,6 +110,14 @@ public class ChatJobsTests : IDisposable
         // The latest conversation comes first.
         Assert.True(Array.FindIndex(rows, i => i.Session.peerId == p[1].Id) < Array.FindIndex(rows, i => i.Session.peerId == p[0].Id));
         Assert.Equal(3, await Chat.GetTotalUnreadAsync());
+
+        // A group someone adds me to while I am online is fetched with its first message: named in
+        // the list and listed by the group list.
+        var later = await p[0].SendAsync(HttpMethod.Post, "group/create", new { name = "Later" });
+        var gid = later.GetProperty("id").GetInt64();
+        await p[0].SendAsync(HttpMethod.Post, "group/invite", new { groupId = gid, friendIds = new[] { me } });
+        await WaitForAsync(list.Items, items => items.Any(i => i.Session.peerId == gid && i.DisplayName == "Later"));
+        Assert.Contains(await Chat.LoadGroupsAsync(me), g => g.groupId == gid && g.name == "Later");
         list.Stop();
     }
 

@@ -79,10 +79,13 @@ public class ContactsJobsTests
         var vm = await OpenCardAsync(peer.Id);
         Assert.NotNull(vm.Friend);
 
+        await ChatRepository.Shared.SendTextAsync(peer.Id, "before clearing");
         await vm.SetRemarkCommand.ExecuteAsync(" Buddy ");
         await vm.SetDndCommand.ExecuteAsync(true);
         await vm.SetTopCommand.ExecuteAsync(true);
         await TestEnv.WaitUntilAsync(() => Task.FromResult(vm.DisplayName == "Buddy" && vm.IsDnd && vm.IsTop));
+        // The card's pin reaches the chat list, which orders by the session's pin.
+        Assert.True((await ChatRepository.Shared.LoadSessionsAsync(me)).Single(s => s.peerId == peer.Id).isTop);
         Assert.Equal(peer.Name, vm.OriginNickName);
         lock (TestEnv.Server.Gate)
         {
@@ -90,7 +93,6 @@ public class ContactsJobsTests
             Assert.Equal(("Buddy", true, true), (link.remarkNickName, link.isDnd, link.isTop));
         }
 
-        await ChatRepository.Shared.SendTextAsync(peer.Id, "before clearing");
         Assert.NotEmpty(await ChatRepository.Shared.LoadRecentMessagesAsync(me, peer.Id));
         await vm.ClearHistoryCommand.ExecuteAsync(null);
         Assert.Empty(await ChatRepository.Shared.LoadRecentMessagesAsync(me, peer.Id));
@@ -211,6 +213,10 @@ public class ContactsJobsTests
         await TestEnv.WaitUntilAsync(() => Task.FromResult(contacts.Sections.SelectMany(s => s.Friends).Any(f => f.friendId == keep.Id)));
         await TestEnv.WaitUntilAsync(() => Task.FromResult(vm.Items.Count == 2 && contacts.PendingReceivedCount == 0));
         vm.Stop();
+        // Someone who needs no approval is a friend at once and shows without a refresh.
+        var easy = await Peer.CreateAsync("easy");
+        Assert.True(await FriendRequestRepository.Shared.ApplyAsync(easy.Id));
+        await TestEnv.WaitUntilAsync(() => Task.FromResult(contacts.Sections.SelectMany(s => s.Friends).Any(f => f.friendId == easy.Id)));
         contacts.Stop();
 
         Assert.Null(vm.ErrorMessage);

@@ -144,11 +144,17 @@ public class PlazaJobsTests
     {
         var me = await TestEnv.SignInNewUserAsync("plz");
         var author = await Peer.CreateAsync();
+        var friend = await Peer.CreateAsync();
+        await friend.SendAsync(HttpMethod.Post, "friend/request/apply", new { source = 1, friendId = me });
         var id = await PublishAsync(author, MomentVisibility.Public);
         var mine = (await PublishAsMeAsync(MomentVisibility.Public)).id;
+        // A fresh start: the shell opens the chat list first, never Contacts.
+        var list = new ChatListViewModel();
+        await list.StartAsync();
         var feed = new PlazaFeedViewModel();
         var post = await OpenFeedAtAsync(feed, id);
-        await UntilAsync(() => Ids(feed.Feed).Contains(mine));
+        await UntilAsync(() => Ids(feed.Feed).Contains(mine) && !feed.CanAddFriend(friend.Id));
+        list.Stop();
 
         Assert.False(feed.CanAddFriend(feed.Feed.First(m => m.id == mine).userId));
         Assert.True(feed.CanAddFriend(post.userId));

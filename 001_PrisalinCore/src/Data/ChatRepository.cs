@@ -116,12 +116,13 @@ public sealed class ChatRepository
         Ws.StateChanged += OnWsStateChanged;
 
         // Fallback: initial sync counts as done after 6 seconds, even without authentication, so
-        // AwaitInitialSyncAsync callers are never blocked for good. Cancelling this wait still
-        // marks sync as done.
+        // AwaitInitialSyncAsync callers are never blocked for good. A wait cancelled by Stop marks
+        // nothing: Stop releases the waiters itself, and a late mark would count the next Start's
+        // sync as done.
         _ = Task.Run(async () =>
         {
             try { await Task.Delay(TimeSpan.FromSeconds(6), ct); }
-            catch (OperationCanceledException) { }
+            catch (OperationCanceledException) { return; }
             MarkInitialSyncDone();
         }, ct);
 
@@ -159,6 +160,8 @@ public sealed class ChatRepository
         // first, then the group list, then group messages, so group rows exist before their
         // messages are applied.
         if (state != WsClient.State.Authenticated) return;
+        // A catch-up that outlives its Stop must not mark the next Start's initial sync done.
+        var ct = _cts?.Token ?? new CancellationToken(true);
         // 追赶全程异步，绝不能把认证成功事件冻在初始化后面。
         _ = Task.Run(async () =>
         {
@@ -169,7 +172,7 @@ public sealed class ChatRepository
                 await SyncOfflineGroupMessagesAsync();
                 // Completion is marked only on success. After a failure, the 6-second timer in
                 // Start still releases the waiters.
-                MarkInitialSyncDone();
+                if (!ct.IsCancellationRequested) MarkInitialSyncDone();
             }
             catch (Exception ex) { Console.WriteLine($"[ChatRepository] offline sync error: {ex}"); }
         });
@@ -2062,7 +2065,14 @@ public sealed class ChatRepository
                 var vo = frame.DecodeData<GroupMessageVo>();
                 if (vo is null) return;
                 if (IsRtcSignal(vo.type)) break;     // 群呼过滤
+                // A group someone added us to while online has no local row until it is fetched.
+                var unknownGroup = await LoadGroupAsync(selfId, vo.groupId) is null;
                 await ApplyServerGroupMessageAsync(selfId, vo);
+                if (unknownGroup)
+                {
+                    try { await StoreServerGroupAsync(await GroupApi.FindGroupAsync(Api, vo.groupId)); }
+                    catch (Exception ex) { Console.WriteLine($"[ChatRepo] findGroup {vo.groupId} failed: {ex}"); }
+                }
                 if (vo.sendId != selfId && !IsControlType(vo.type))
                 {
                     NotifyMessageReceived(new IncomingMessageNotice
@@ -2616,64 +2626,74 @@ public sealed class ChatRepository
 
         await WriteAsync(conn =>
         {
-            foreach (var g in list)
-            {
-                // For a group the user has quit or that was dissolved, the group, its members and
-                // its session are removed locally. Its messages are left in group_message.
-                var isDissolvedOrQuit = (g.quit ?? false) || (g.dissolve ?? false);
-                if (isDissolvedOrQuit)
-                {
-                    Exec(conn,
-                        "DELETE FROM im_group WHERE selfId = $self AND groupId = $gid",
-                        ("$self", selfId), ("$gid", g.id));
-                    Exec(conn,
-                        "DELETE FROM group_member WHERE selfId = $self AND groupId = $gid",
-                        ("$self", selfId), ("$gid", g.id));
-                    Exec(conn,
-                        "DELETE FROM chat_session WHERE selfId = $self AND peerId = $gid AND type = 1",
-                        ("$self", selfId), ("$gid", g.id));
-                    continue;
-                }
-
-                string? topJson = null;
-                if (g.topMessage is not null)
-                {
-                    try { topJson = JsonSerializer.Serialize(g.topMessage, Json); }
-                    catch (Exception ex) { Console.WriteLine($"[ChatRepo] encode topMessage failed: {ex}"); }
-                }
-                // A group without a server name gets a client-built name from members already
-                // stored, or an empty string if none are stored yet.
-                var fixedName = g.name ?? "";
-                if (fixedName.Length == 0)
-                    fixedName = DerivedGroupName(conn, selfId, g.id) ?? "";
-                SaveGroup(conn, new GroupRecord
-                {
-                    selfId = selfId,
-                    groupId = g.id,
-                    name = fixedName,
-                    headImage = g.headImage,
-                    headImageThumb = g.headImageThumb,
-                    notice = g.notice,
-                    ownerId = g.ownerId ?? 0,
-                    dissolved = false,
-                    quit = false,
-                    allMuted = g.isAllMuted ?? false,
-                    topMessageJson = topJson,
-                    isDnd = g.isDnd ?? false,
-                });
-                if (fixedName.Length > 0)
-                {
-                    var sess = FetchSession(conn, selfId, g.id, 1);
-                    if (sess is not null && sess.peerName != fixedName)
-                    {
-                        Exec(conn,
-                            "UPDATE chat_session SET peerName = $name WHERE selfId = $self AND peerId = $peer AND type = 1",
-                            ("$name", fixedName), ("$self", selfId), ("$peer", g.id));
-                    }
-                }
-            }
+            foreach (var g in list) SaveServerGroup(conn, selfId, g);
         });
         NotifyChanged();
+    }
+
+    /// <summary>Stores a group fetched from the server (find or list) and tells listeners.</summary>
+    public async Task StoreServerGroupAsync(GroupVo g)
+    {
+        if (Tokens.UserId() is not { } selfId) return;
+        await WriteAsync(conn => SaveServerGroup(conn, selfId, g));
+        NotifyChanged();
+    }
+
+    private void SaveServerGroup(SqliteConnection conn, long selfId, GroupVo g)
+    {
+        // For a group the user has quit or that was dissolved, the group, its members and
+        // its session are removed locally. Its messages are left in group_message.
+        var isDissolvedOrQuit = (g.quit ?? false) || (g.dissolve ?? false);
+        if (isDissolvedOrQuit)
+        {
+            Exec(conn,
+                "DELETE FROM im_group WHERE selfId = $self AND groupId = $gid",
+                ("$self", selfId), ("$gid", g.id));
+            Exec(conn,
+                "DELETE FROM group_member WHERE selfId = $self AND groupId = $gid",
+                ("$self", selfId), ("$gid", g.id));
+            Exec(conn,
+                "DELETE FROM chat_session WHERE selfId = $self AND peerId = $gid AND type = 1",
+                ("$self", selfId), ("$gid", g.id));
+            return;
+        }
+
+        string? topJson = null;
+        if (g.topMessage is not null)
+        {
+            try { topJson = JsonSerializer.Serialize(g.topMessage, Json); }
+            catch (Exception ex) { Console.WriteLine($"[ChatRepo] encode topMessage failed: {ex}"); }
+        }
+        // A group without a server name gets a client-built name from members already
+        // stored, or an empty string if none are stored yet.
+        var fixedName = g.name ?? "";
+        if (fixedName.Length == 0)
+            fixedName = DerivedGroupName(conn, selfId, g.id) ?? "";
+        SaveGroup(conn, new GroupRecord
+        {
+            selfId = selfId,
+            groupId = g.id,
+            name = fixedName,
+            headImage = g.headImage,
+            headImageThumb = g.headImageThumb,
+            notice = g.notice,
+            ownerId = g.ownerId ?? 0,
+            dissolved = false,
+            quit = false,
+            allMuted = g.isAllMuted ?? false,
+            topMessageJson = topJson,
+            isDnd = g.isDnd ?? false,
+        });
+        if (fixedName.Length > 0)
+        {
+            var sess = FetchSession(conn, selfId, g.id, 1);
+            if (sess is not null && sess.peerName != fixedName)
+            {
+                Exec(conn,
+                    "UPDATE chat_session SET peerName = $name WHERE selfId = $self AND peerId = $peer AND type = 1",
+                    ("$name", fixedName), ("$self", selfId), ("$peer", g.id));
+            }
+        }
     }
 
     private async Task SyncOfflineGroupMessagesAsync()

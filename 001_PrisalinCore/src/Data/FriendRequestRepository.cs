@@ -109,6 +109,8 @@ public sealed class FriendRequestRepository
             // The result of the sync is ignored. If a sync is already running, this call returns
             // false without fetching, so the list may not yet reflect the request.
             await SyncAsync().ConfigureAwait(false);
+            // The other side may need no approval, so the friend list can already hold them.
+            FriendsShouldRefresh?.Invoke();
             return true;
         }
         catch (Exception ex)

@@ -43,6 +43,9 @@ public sealed partial class ChatListViewModel : PrisalinViewModel
             _chat.Changed += OnChanged;
             _friends.Changed += OnChanged;
             _chat.Start();
+            // Names, mute icons and notifications read the friend table, which Contacts alone would
+            // otherwise fill; forced, so it is current for this account from the first start.
+            _ = _friends.ForceSyncAsync();
         }
         IsLoading = true;
         await ReloadAsync();

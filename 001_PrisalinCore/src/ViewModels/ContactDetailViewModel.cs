@@ -309,7 +309,12 @@ public partial class ContactDetailViewModel : PrisalinViewModel
     [RelayCommand]
     private Task SetTopAsync(bool isTop) => RunAsync(
         toast: null,
-        block: () => _friends.SetTopAsync(FriendId, isTop));
+        block: async () =>
+        {
+            await _friends.SetTopAsync(FriendId, isTop);
+            // The chat list orders by the session's own pin, as the chat page's pin sets it.
+            await _chat.ToggleSessionTopAsync(FriendId, 0, isTop);
+        });
 
     [RelayCommand]
     private Task DeleteFriendAsync() => RunAsync(

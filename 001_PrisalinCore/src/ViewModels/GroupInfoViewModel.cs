@@ -158,7 +158,7 @@ public partial class GroupInfoViewModel : PrisalinViewModel
         try
         {
             // 拉群详情
-            try { await GroupApi.FindGroupAsync(Api, GroupId); }
+            try { await _chat.StoreServerGroupAsync(await GroupApi.FindGroupAsync(Api, GroupId)); }
             catch (Exception ex) { Console.WriteLine($"[GroupInfoViewModel] findGroup error: {ex}"); }
             // 同步成员列表
             await _chat.SyncGroupMembersAsync(GroupId);

@@ -91,7 +91,7 @@ public static class NotificationService
 
     private static string Preview(IncomingMessageNotice n) => n.MessageType switch
     {
-        MessageType.Text => n.Content.Length > 120 ? n.Content[..120] + "…" : n.Content,
+        MessageType.Text or MessageType.TipText => n.Content.Length > 120 ? n.Content[..120] + "…" : n.Content,
         MessageType.Image => Loc.T("chat.preview_image"),
         MessageType.File => Loc.T("chat.preview_file"),
         MessageType.Voice => Loc.T("chat.preview_voice"),

@@ -282,7 +282,7 @@ public sealed partial class MessageNotificationPage : UserControl
         string? avatarUrl = null;
         try
         {
-            var user = await FriendApi.FindFriendAsync(ApiClient.Shared, userId);
+            var user = await FriendApi.FindUserAsync(ApiClient.Shared, userId);
             if (user is not null)
             {
                 if (!string.IsNullOrEmpty(user.nickName)) name = user.nickName!;
