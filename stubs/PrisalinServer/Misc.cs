@@ -31,9 +31,11 @@ public static class MiscEndpoints
     record ComplaintReq(string? targetName, int? targetType, long? targetId, string? content, int? type, List<ComplaintImage>? images);
     record AuthorizeReq(long? myId, long? friendId, long? appId);
 
-    // The newest client build the stand-in knows of, and the oldest one it still lets in.
-    const int LatestVersionCode = 101, MinVersionCode = 100;
-    const string LatestVersionName = "1.0.1";
+    // The newest client build the stand-in knows of, the oldest one it still lets in, and where the newest is had.
+    static readonly int LatestVersionCode = int.Parse(Environment.GetEnvironmentVariable("PRISALIN_SERVER_LATEST_VERSION_CODE") ?? "101"),
+        MinVersionCode = int.Parse(Environment.GetEnvironmentVariable("PRISALIN_SERVER_MIN_VERSION_CODE") ?? "100");
+    static readonly string LatestVersionName = Environment.GetEnvironmentVariable("PRISALIN_SERVER_LATEST_VERSION_NAME") ?? "1.0.1";
+    static readonly string? DownloadUrl = Environment.GetEnvironmentVariable("PRISALIN_SERVER_DOWNLOAD_URL");
 
     public static void Map(WebApplication app, ServerState s)
     {
@@ -88,7 +90,7 @@ public static class MiscEndpoints
                 isLatestVersion = (bool?)(code >= LatestVersionCode), forceUpdate = (bool?)(code < MinVersionCode),
                 latestVersionName = LatestVersionName,
                 updateContent = code >= LatestVersionCode ? null : $"{LatestVersionName} 已发布",
-                downloadUrl = (string?)null,
+                downloadUrl = DownloadUrl,
             });
         });
     }

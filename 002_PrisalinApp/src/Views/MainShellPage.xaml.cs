@@ -596,10 +596,15 @@ public sealed partial class MainShellPage : Page
             editor.SaveCompleted += (_, _) => { dialog.Hide(); _settingsPage?.RefreshProfile(); };
             // 注销账号成功 → 关编辑器并走退出登录流程。
             editor.AccountDeleted += (_, _) => { dialog.Hide(); OnSettingsLoggedOut(this, System.EventArgs.Empty); };
+            // 注销账号 → 先关编辑器（同一时间只能开一个内容对话框），关闭后再弹二次确认。
+            bool deleteAsked = false;
+            editor.DeleteAccountRequested += (_, _) => { deleteAsked = true; dialog.Hide(); };
             // 对话框显示后再拉取资料。
             dialog.Opened += (_, _) => editor.BeginLoad();
-            // Awaits until Hide is called from one of the editor events.
-            await dialog.ShowAsync();
+            // Awaits until Hide is called from one of the editor events. A cancelled confirmation
+            // or a failed deletion shows the editor again.
+            do { deleteAsked = false; await dialog.ShowAsync(); }
+            while (deleteAsked && !await editor.ConfirmDeleteAccountAsync(XamlRoot));
         }
         catch (System.Exception ex)
         {

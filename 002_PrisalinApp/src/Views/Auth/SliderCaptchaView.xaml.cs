@@ -44,7 +44,7 @@ public sealed partial class SliderCaptchaView : UserControl
         _ = LoadAsync();
     }
 
-    private async Task LoadAsync()
+    private async Task LoadAsync(string hint = "")
     {
         // This clears the busy flag set by a failed check, so the new puzzle accepts drags at
         // once.
@@ -52,7 +52,7 @@ public sealed partial class SliderCaptchaView : UserControl
         LoadingRing.IsActive = true;
         LoadingRing.Visibility = Visibility.Visible;
         RetryBtn.Visibility = Visibility.Collapsed;
-        // A failed check sets this hint and then reloads, so the hint it just set is cleared here.
+        // A failed check passes its hint in; it is shown once the new puzzle has loaded.
         HintText.Text = "";
         BgImage.Source = null;
         TplImage.Source = null;
@@ -88,6 +88,7 @@ public sealed partial class SliderCaptchaView : UserControl
 
             BgImage.Source  = await DecodeDataUriAsync(vo.backgroundImage);
             TplImage.Source = await DecodeDataUriAsync(vo.templateImage);
+            HintText.Text = hint;
         }
         catch (Exception ex)
         {
@@ -178,16 +179,14 @@ public sealed partial class SliderCaptchaView : UserControl
             }
             else
             {
-                HintText.Text = Loc.T("login.captcha_failed_retry");
                 // A failed check always loads a fresh puzzle, and with it a new _captchaId.
-                await LoadAsync();
+                await LoadAsync(Loc.T("login.captcha_failed_retry"));
             }
         }
         catch (Exception ex)
         {
             Console.WriteLine($"[SliderCaptchaView] check failed: {ex}");
-            HintText.Text = Loc.T("login.captcha_failed_retry");
-            await LoadAsync();
+            await LoadAsync(Loc.T("login.captcha_failed_retry"));
         }
         finally
         {

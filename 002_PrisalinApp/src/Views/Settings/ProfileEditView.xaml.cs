@@ -45,6 +45,9 @@ namespace Prisalin.App.Views.Settings
 
         /// <summary>账号已注销成功：通知承载面板关闭。</summary>
         public event EventHandler AccountDeleted;
+
+        /// <summary>点了注销账号：承载面板先关闭自己，再调 <see cref="ConfirmDeleteAccountAsync"/>。</summary>
+        public event EventHandler DeleteAccountRequested;
         private bool _picking;
 
         /// <summary>编辑页状态 ViewModel；页面生命周期内复用同一实例。</summary>
@@ -572,12 +575,20 @@ namespace Prisalin.App.Views.Settings
             Cancelled?.Invoke(this, EventArgs.Empty);
         }
 
-        private async void OnDeleteAccountClick(object sender, RoutedEventArgs e)
+        // WinUI shows one ContentDialog at a time and this editor sits in one, so the host closes
+        // it before the confirmation below is shown.
+        private void OnDeleteAccountClick(object sender, RoutedEventArgs e)
+        {
+            DeleteAccountRequested?.Invoke(this, EventArgs.Empty);
+        }
+
+        /// <summary>二次确认后注销；返回账号是否已注销。</summary>
+        public async Task<bool> ConfirmDeleteAccountAsync(XamlRoot root)
         {
             // No confirmation dialog is shown while a deletion is already running.
             if (ViewModel.DeletingAccount)
             {
-                return;
+                return false;
             }
             try
             {
@@ -592,13 +603,13 @@ namespace Prisalin.App.Views.Settings
                 };
                 // ContentDialog in WinUI 3 needs the XamlRoot of the element it is shown over, or
                 // ShowAsync fails.
-                confirm.XamlRoot = this.XamlRoot;
+                confirm.XamlRoot = root;
                 var result = await confirm.ShowAsync();
                 // Anything other than the primary button cancels, including the Close button,
                 // which is the dialog's default, and dismissing with Escape.
                 if (result != ContentDialogResult.Primary)
                 {
-                    return;
+                    return false;
                 }
                 await ViewModel.DeleteAccountCommand.ExecuteAsync(null);
             }
@@ -606,6 +617,7 @@ namespace Prisalin.App.Views.Settings
             {
                 Console.WriteLine($"[ProfileEditView] delete account error: {ex}");
             }
+            return ViewModel.DidDeleteAccount;
         }
     }
 }
