@@ -194,7 +194,15 @@ public static class AiEndpoints
                 _ => Reply(new() { new("user", content) }, null, null) ?? "请说点什么。",
             };
         }
-        await s.SendPrivateMessageAsync(to, from, 0, answer);
+        PrivateMessage m;
+        lock (s.Gate)
+        {
+            m = s.StorePrivateMessage(to, from, 0, answer, null, null);
+            // Stamped after the message it answers, so the two never share a millisecond.
+            var asked = s.PrivateMessages.Last(x => x.sendId == from && x.recvId == to).sendTime;
+            if (m.sendTime <= asked) m.sendTime = asked + 1;
+        }
+        await s.PushPrivateMessageAsync(m, null);
     }
 
     static readonly Regex TimePattern = new(@"(?<day>今天|明天|后天|today|tomorrow)?\s*(?<h>\d{1,2})[:：](?<m>\d{2})", RegexOptions.IgnoreCase);

@@ -171,6 +171,12 @@ public class ChatJobsTests : IDisposable
         await vm.LoadMoreAsync();
         Assert.Equal(Enumerable.Range(0, 60).Select(i => $"m{i}"), Snap(vm.Messages).Select(m => m.Content));
         Assert.False(vm.HasMore);
+
+        // A new message keeps what was paged in, and the open chat reads it at once.
+        var m60 = await PeerSendsAsync(p[0], me, "m60");
+        await WaitForAsync(vm.Messages, m => m.Length == 61 && m[0].Content == "m0" && m[^1].Content == "m60");
+        await TestEnv.WaitUntilAsync(() => Task.FromResult(Locked(s => s.PrivateMessages.Single(m => m.id == m60).status == 3)));
+        Assert.Equal(0, (await Chat.LoadSessionAsync(me, p[0].Id, 0))!.unreadCount);
         vm.Stop();
 
         // A group conversation: opening it sends the read receipt.
@@ -433,6 +439,12 @@ public class ChatJobsTests : IDisposable
         Assert.False(vm.IsSelectionMode);
         Assert.Equal(new[] { "one", "two" },
             Locked(s => s.GroupMessages.Where(m => m.groupId == group.id && m.sendId == me && m.type == MessageType.Text).Select(m => m.content).ToList()));
+
+        // A friend who has removed me refuses: both forwards fail for the page to report.
+        await p[1].SendAsync(HttpMethod.Delete, $"friend/delete/{me}");
+        await Assert.ThrowsAnyAsync<Exception>(() => vm.ForwardAsync(one, p[1].Id, 0));
+        vm.EnterSelectionMode(two);
+        await Assert.ThrowsAnyAsync<Exception>(() => vm.ForwardSelectedAsync(p[1].Id, 0));
         vm.Stop();
         list.Stop();
     }
@@ -452,6 +464,10 @@ public class ChatJobsTests : IDisposable
         await WaitForAsync(vm.Messages, m => m.Select(x => x.Content).SequenceEqual(new[] { "c" }));
         Assert.Single(await Chat.LoadRecentMessagesAsync(me, p[0].Id));
         Assert.Equal(3, Locked(s => s.PrivateMessages.Count(m => m.sendId == p[0].Id && m.recvId == me)));
+
+        // Deleting the newest one takes the chat list's preview with it.
+        await vm.DeleteLocalAsync(Snap(vm.Messages).Single());
+        Assert.Equal("", (await Chat.LoadSessionAsync(me, p[0].Id, 0))!.lastContent);
         vm.Stop();
         list.Stop();
     }

@@ -616,15 +616,24 @@ public sealed class ChatRepository
 
     public async Task DeleteLocalPrivateAsync(long messageId)
     {
-        await WriteAsync(conn => Exec(conn,
-            "DELETE FROM private_message WHERE id = $id", ("$id", messageId)));
+        await WriteAsync(conn =>
+        {
+            Exec(conn, "DELETE FROM private_message WHERE id = $id", ("$id", messageId));
+            // The chat list's preview goes with the row it shows, as ClearPrivateMessagesAsync does.
+            Exec(conn, "UPDATE chat_session SET lastContent = '', lastMessageId = NULL WHERE type = 0 AND lastMessageId = $id",
+                ("$id", messageId));
+        });
         NotifyChanged();
     }
 
     public async Task DeleteLocalGroupAsync(long messageId)
     {
-        await WriteAsync(conn => Exec(conn,
-            "DELETE FROM group_message WHERE id = $id", ("$id", messageId)));
+        await WriteAsync(conn =>
+        {
+            Exec(conn, "DELETE FROM group_message WHERE id = $id", ("$id", messageId));
+            Exec(conn, "UPDATE chat_session SET lastContent = '', lastMessageId = NULL WHERE type = 1 AND lastMessageId = $id",
+                ("$id", messageId));
+        });
         NotifyChanged();
     }
 

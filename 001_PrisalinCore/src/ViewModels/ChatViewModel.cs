@@ -40,6 +40,11 @@ public partial class ChatViewModel : PrisalinViewModel
 
     private bool _started;
 
+    // The oldest row LoadMoreAsync paged in, and how many rows paging added: a reload reaches back
+    // to that row, so what has been paged in survives new messages.
+    private long _oldestPagedId;
+    private int _pagedCount;
+
     /// <summary>Multi-selection mode; the top bar switches to a count + Forward/Delete.</summary>
     [ObservableProperty] private bool _isSelectionMode;
     [ObservableProperty] private int _selectedCount;
@@ -109,9 +114,20 @@ public partial class ChatViewModel : PrisalinViewModel
             {
                 await ReloadMessagesAsync();
                 await ReloadSessionTopAsync();
+                await MarkReadIfUnreadAsync();
             }
             catch (Exception ex) { Console.WriteLine($"[ChatViewModel] OnRepositoryChanged error: {ex}"); }
         });
+    }
+
+    /// <summary>A message that arrives in the open chat is read at once, with the calls StartAsync uses.</summary>
+    private async Task MarkReadIfUnreadAsync()
+    {
+        if (!_started || SelfId == 0) return;
+        var session = await ChatRepository.Shared.LoadSessionAsync(SelfId, RouteKey.PeerId, RouteKey.Type);
+        if (session is not { unreadCount: > 0 }) return;
+        if (IsGroup) await ChatRepository.Shared.MarkGroupReadAsync(RouteKey.PeerId);
+        else await ChatRepository.Shared.MarkReadAsync(RouteKey.PeerId);
     }
 
     private async Task ReloadMessagesAsync()
@@ -125,6 +141,9 @@ public partial class ChatViewModel : PrisalinViewModel
             if (IsGroup)
             {
                 var records = await ChatRepository.Shared.LoadRecentGroupMessagesAsync(SelfId, RouteKey.PeerId, 50);
+                var from = records.Where(r => r.id > 0).Select(r => r.id).DefaultIfEmpty(0).Min();
+                if (_oldestPagedId > 0 && from > _oldestPagedId)
+                    records.InsertRange(0, (await ChatRepository.Shared.LoadOlderGroupMessagesAsync(SelfId, RouteKey.PeerId, from, _pagedCount + 50)).Where(r => r.id >= _oldestPagedId));
                 // The same presence filter is applied in LoadMoreAsync, so hidden payloads stay
                 // hidden across paging.
                 items = records.Select(UiMessage.From).Where(m => !IsPresenceNotification(m)).ToList();
@@ -132,6 +151,9 @@ public partial class ChatViewModel : PrisalinViewModel
             else
             {
                 var records = await ChatRepository.Shared.LoadRecentMessagesAsync(SelfId, RouteKey.PeerId, 50);
+                var from = records.Where(r => r.id > 0).Select(r => r.id).DefaultIfEmpty(0).Min();
+                if (_oldestPagedId > 0 && from > _oldestPagedId)
+                    records.InsertRange(0, (await ChatRepository.Shared.LoadOlderMessagesAsync(SelfId, RouteKey.PeerId, from, _pagedCount + 50)).Where(r => r.id >= _oldestPagedId));
                 items = records.Select(UiMessage.From).Where(m => !IsPresenceNotification(m)).ToList();
             }
             ReplaceMessages(items);
@@ -387,19 +409,23 @@ public partial class ChatViewModel : PrisalinViewModel
     {
         try
         {
+            // A refused send comes back as null; it fails like an error, so the page reports it.
+            object? sent;
             if (type == 1)
             {
-                await ChatRepository.Shared.ForwardGroupAsync(toPeerId, msg.Type, msg.Content);
+                sent = await ChatRepository.Shared.ForwardGroupAsync(toPeerId, msg.Type, msg.Content);
             }
             else
             {
-                await ChatRepository.Shared.ForwardPrivateAsync(toPeerId, msg.Type, msg.Content);
+                sent = await ChatRepository.Shared.ForwardPrivateAsync(toPeerId, msg.Type, msg.Content);
             }
+            if (sent is null) throw new InvalidOperationException("转发失败");
         }
         catch (Exception ex)
         {
             Console.WriteLine($"[ChatViewModel] forward error: {ex}");
             ErrorMessage = ex.Message;
+            throw;
         }
     }
 
@@ -540,22 +566,26 @@ public partial class ChatViewModel : PrisalinViewModel
             .Where(m => _selectedIds.Contains(m.Id) && CanForward(m))
             .OrderBy(m => m.SendTime)
             .ToList();
+        string? failure = null;
         foreach (var msg in ordered)
         {
             // Each item fails on its own. One error does not stop the rest, and ErrorMessage keeps
-            // the last error.
+            // the last error, which the page is then told of.
             try
             {
-                if (type == 1) await ChatRepository.Shared.ForwardGroupAsync(toPeerId, msg.Type, msg.Content);
-                else await ChatRepository.Shared.ForwardPrivateAsync(toPeerId, msg.Type, msg.Content);
+                object? sent = type == 1
+                    ? await ChatRepository.Shared.ForwardGroupAsync(toPeerId, msg.Type, msg.Content)
+                    : await ChatRepository.Shared.ForwardPrivateAsync(toPeerId, msg.Type, msg.Content);
+                if (sent is null) throw new InvalidOperationException("转发失败");
             }
             catch (Exception ex)
             {
                 Console.WriteLine($"[ChatViewModel] batch forward error: {ex}");
-                ErrorMessage = ex.Message;
+                ErrorMessage = failure = ex.Message;
             }
         }
         ExitSelectionMode();
+        if (failure is not null) throw new InvalidOperationException(failure);
     }
 
     /// <summary>Deletes all selected messages locally and exits selection mode.</summary>
@@ -733,6 +763,8 @@ public partial class ChatViewModel : PrisalinViewModel
             // A short page (under 30) marks the end. Presence rows filtered out can make this end
             // early.
             HasMore = older.Count >= 30;
+            var oldestPaged = older.Where(m => m.Id > 0).Select(m => m.Id).DefaultIfEmpty(0).Min();
+            if (oldestPaged > 0) { _oldestPagedId = oldestPaged; _pagedCount += older.Count; }
             PrependMessages(older);
         }
         catch (Exception ex) { Console.WriteLine($"[ChatViewModel] loadMore error: {ex}"); }

@@ -165,6 +165,9 @@ public sealed partial class ChatPage : Page
     private async void OnLoaded(object sender, RoutedEventArgs e)
     {
         HookScrollViewer();
+        // Back on screen after Unloaded (the shell keeps this page across tabs): bind the same
+        // conversation again, so it is live once more.
+        if (!_wired && ViewModel.RouteKey.PeerId != 0) Bind(ViewModel.RouteKey);
         // Before any Bind, or with a zero peer id, there is nothing to load. Loaded can also fire
         // after the Bind above already started the view model, so starting twice relies on
         // StartAsync being idempotent.
@@ -401,12 +404,17 @@ public sealed partial class ChatPage : Page
             // The first item has no predecessor and gets 0. The bounds check guards against the
             // index running past a collection that has just shrunk.
             bubble.PreviousSendTime = i > 0 && i - 1 < items.Count ? items[i - 1].SendTime : 0;
+            // Group bubbles show the sender's name and read count; private ones the peer's avatar.
+            bubble.IsGroup = ViewModel.IsGroup;
+            bubble.PeerName = ViewModel.PeerName;
+            bubble.PeerAvatar = ViewModel.PeerAvatar;
 
             // ★ 多选视觉同步：新出现的 bubble 根据当前 SelectionMode + Selected 集合算 IsSelectedMessage
             if (args.Item is UiMessage uiMsg)
             {
                 // Recycled bubbles may carry the selection look of their previous message, so it
                 // is computed again from the view model every time.
+                bubble.IsSelectionMode = ViewModel.IsSelectionMode;
                 bubble.IsSelectedMessage = ViewModel.IsSelectionMode && ViewModel.IsSelected(uiMsg.Id);
             }
         }
@@ -595,6 +603,7 @@ public sealed partial class ChatPage : Page
             // view.
             if (MessageList.ContainerFromItem(m) is not ListViewItem item) continue;
             if (item.ContentTemplateRoot is not ChatBubble bubble) continue;
+            bubble.IsSelectionMode = ViewModel.IsSelectionMode;
             bubble.IsSelectedMessage = ViewModel.IsSelectionMode && ViewModel.IsSelected(m.Id);
         }
     }
