@@ -34,6 +34,9 @@ public class CallJobsTests : IDisposable
         await PhaseAsync(CallPhase.Idle);
         Assert.True(engine.Saw("LeaveRoom"));
         Assert.Equal(new[] { ("outgoing", "completed", "video") }, await RecordsAsync(me, 1));
+        var (type, content) = (await CallMessagesAsync(me, peer.Id, 1))[0];
+        Assert.Equal(41, type);
+        Assert.Matches(@"^通话时长 \d\d:\d\d$", content);
     }
 
     [Fact]
@@ -61,10 +64,11 @@ public class CallJobsTests : IDisposable
         await peer.SendAsync(HttpMethod.Post, $"webrtc/private/handup?uid={me}");
         await PhaseAsync(CallPhase.Idle);
         Assert.Equal(new[] { ("incoming", "completed", "voice") }, await RecordsAsync(me, 1));
+        Assert.Equal(new[] { (41, "对方忙线") }, await CallMessagesAsync(me, other.Id, 1));
     }
 
     [Fact]
-    public async Task Reject_a_call_and_a_call_the_caller_cancels_while_ringing_is_missed()
+    public async Task Reject_a_call_and_a_call_the_caller_cancels_while_ringing_is_missed_as_is_one_that_rings_out()
     {
         var (me, peer, ws, _) = await SetUpAsync();
         await peer.SendAsync(HttpMethod.Post, $"webrtc/private/setup?uid={me}&mode=voice");
@@ -79,6 +83,19 @@ public class CallJobsTests : IDisposable
         await peer.SendAsync(HttpMethod.Post, $"webrtc/private/cancel?uid={me}");
         await PhaseAsync(CallPhase.Idle);
         Assert.Equal(new[] { ("incoming", "rejected", "voice"), ("incoming", "missed", "video") }, await RecordsAsync(me, 2));
+
+        // The stand-in's ring time (PRISALIN_SERVER_RING_SECONDS) shortened for this call.
+        var ring = TestEnv.Server.RingSeconds;
+        TestEnv.Server.RingSeconds = 1;
+        try
+        {
+            await peer.SendAsync(HttpMethod.Post, $"webrtc/private/setup?uid={me}&mode=voice");
+            await PhaseAsync(CallPhase.Incoming);
+            await ws.SignalAsync(105, me);
+            await PhaseAsync(CallPhase.Idle);
+            Assert.Equal((40, "未接听"), (await CallMessagesAsync(me, peer.Id, 3))[2]);
+        }
+        finally { TestEnv.Server.RingSeconds = ring; }
     }
 
     [Fact]
@@ -139,6 +156,40 @@ public class CallJobsTests : IDisposable
         await peer.SendAsync(HttpMethod.Post, $"webrtc/private/reject?uid={me}");
         await PhaseAsync(CallPhase.Idle);
         Assert.Equal(new[] { ("outgoing", "cancelled", "voice"), ("outgoing", "rejected", "video") }, await RecordsAsync(me, 2));
+        Assert.Equal(new[] { (40, "已取消"), (41, "已拒绝") }, await CallMessagesAsync(me, peer.Id, 2));
+    }
+
+    [Fact]
+    public async Task Hanging_up_while_connecting_ends_the_call_with_one_record_as_caller_and_as_callee()
+    {
+        var (me, peer, ws, engine) = await SetUpAsync();
+        Call.StartCall(peer.Id, peer.Name, null, "voice");
+        await ws.SignalAsync(100, me);
+        // The peer's accept (as the stand-in's accept records and signals it) lands while the stand-in holds
+        // its requests, so the call stays in Connecting until the hang-up.
+        var release = HoldStandIn(() =>
+        {
+            TestEnv.Server.CallBetween(me, peer.Id)!.accepted = true;
+            TestEnv.Server.SignalAsync(peer.Id, me, 102).Wait();
+        });
+        await PhaseAsync(CallPhase.Connecting);
+        Call.HangUp();
+        release();
+        await ws.SignalAsync(106, me);
+
+        await peer.SendAsync(HttpMethod.Post, $"webrtc/private/setup?uid={me}&mode=voice");
+        await PhaseAsync(CallPhase.Incoming);
+        release = HoldStandIn();
+        Call.AcceptCall();
+        Call.HangUp();
+        release();
+        await TestEnv.WaitUntilAsync(() => Task.FromResult(ws.Count(106, me) == 2));
+
+        // Time for the accept paths to run on after the stand-in answered them.
+        await Task.Delay(1000);
+        Assert.Equal(CallPhase.Idle, Call.Phase);
+        Assert.False(engine.Saw("EnterRoom"));
+        Assert.Equal(new[] { ("outgoing", "cancelled", "voice"), ("incoming", "cancelled", "voice") }, await RecordsAsync(me, 2));
     }
 
     public void Dispose()
@@ -147,6 +198,7 @@ public class CallJobsTests : IDisposable
         Call.RejectCall();
         Call.HangUp();
         Call.Stop();
+        ChatRepository.Shared.Stop();
         WsClient.Shared.Stop();
     }
 
@@ -160,6 +212,7 @@ public class CallJobsTests : IDisposable
         Call.SetEngine(engine);
         WsClient.Shared.Start();
         Call.Start();
+        ChatRepository.Shared.Start();
         await TestEnv.WaitUntilAsync(() => Task.FromResult(WsClient.Shared.IsAuthenticatedNow));
         return (me, peer, await PeerSocket.OpenAsync(peer), engine);
     }
@@ -182,6 +235,28 @@ public class CallJobsTests : IDisposable
             return Task.FromResult(rows.Count == n);
         });
         return rows;
+    }
+
+    /// <summary>Waits for n call-record messages (type 40 voice, 41 video) in the chat with peer and returns (type, content) in order.</summary>
+    private static async Task<List<(int, string)>> CallMessagesAsync(long me, long peer, int n)
+    {
+        var rows = new List<(int, string)>();
+        await TestEnv.WaitUntilAsync(async () =>
+        {
+            rows = (await ChatRepository.Shared.LoadRecentMessagesAsync(me, peer)).Where(m => m.type is 40 or 41).Select(m => (m.type, m.content)).ToList();
+            return rows.Count == n;
+        });
+        return rows;
+    }
+
+    /// <summary>Holds the stand-in's state lock on a thread of its own (running whileHeld first) until the returned action; requests wait meanwhile.</summary>
+    private static Action HoldStandIn(Action? whileHeld = null)
+    {
+        var held = new ManualResetEventSlim();
+        var release = new ManualResetEventSlim();
+        new Thread(() => { lock (TestEnv.Server.Gate) { whileHeld?.Invoke(); held.Set(); release.Wait(); } }).Start();
+        held.Wait();
+        return release.Set;
     }
 
     /// <summary>The peer's WebSocket to the stand-in's /im, signed in with the login frame WsClient sends.</summary>

@@ -345,6 +345,8 @@ public sealed partial class CallManager : PrisalinViewModel
         if (Phase != CallPhase.Incoming) return;
         var (callerId, callerName, callerAvatar, mode) = Snapshot();
         Phase = CallPhase.Connecting;
+        // A hang-up while connecting ends this call; the task then stops after its next await.
+        bool Gone() => Phase != CallPhase.Connecting || PeerId != callerId;
 
         _ = Task.Run(async () =>
         {
@@ -353,7 +355,9 @@ public sealed partial class CallManager : PrisalinViewModel
                 // Accept must reach the server before the room info is fetched; the info call
                 // depends on the accepted state.
                 await CallApi.AcceptPrivateCallAsync(_api, callerId);
+                if (Gone()) return;
                 var info = await CallApi.GetPrivateTrtcInfoAsync(_api, callerId);
+                if (Gone()) return;
                 EnterRoom(info, mode);
                 IsSpeakerOn = true;
                 // The start time is set before Phase becomes Active, so a hangup right after never
@@ -366,6 +370,7 @@ public sealed partial class CallManager : PrisalinViewModel
             catch (Exception e)
             {
                 Console.WriteLine($"{Tag} acceptCall failed: {e}");
+                if (Gone()) return;
                 CallError = e.Message;
                 await EndCallLocalAsync(callerId, callerName, callerAvatar, mode,
                     direction: "incoming", status: "failed");
@@ -485,6 +490,8 @@ public sealed partial class CallManager : PrisalinViewModel
         Phase = CallPhase.Connecting;
         // Mode is captured now because the background task may run after the context changes.
         var mode = Mode;  // 记录当前通话模式
+        // A hang-up while connecting ends this call; the task then stops after its await.
+        bool Gone() => Phase != CallPhase.Connecting || PeerId != peerId;
 
         _ = Task.Run(async () =>
         {
@@ -492,6 +499,7 @@ public sealed partial class CallManager : PrisalinViewModel
             {
                 // 被叫方 accept 后调 getTrtcInfo 获取 TRTC 连接信息（否则主叫卡在 Connecting）
                 var info = await CallApi.GetPrivateTrtcInfoAsync(_api, peerId);
+                if (Gone()) return;
                 EnterRoom(info, mode);
                 IsSpeakerOn = true;
                 _callStartTime = DateTime.UtcNow;
@@ -502,6 +510,7 @@ public sealed partial class CallManager : PrisalinViewModel
             {
                 // 进房失败时回到 Idle 释放 UI 并记录日志，避免永远停在「接通中…」。
                 Console.WriteLine($"{Tag} handleRemoteAccepted enterRoom failed (peerId={peerId}): {e}");
+                if (Gone()) return;
                 // The failure path returns to Idle, so the UI never stays stuck on connecting.
                 await EndCallLocalAsync(peerId, peerName, PeerAvatar, mode,
                     direction: "outgoing", status: "failed");
