@@ -113,19 +113,16 @@ public partial class ChatViewModel : PrisalinViewModel
             try
             {
                 await ReloadMessagesAsync();
-                await ReloadSessionTopAsync();
-                await MarkReadIfUnreadAsync();
+                await MarkReadIfUnreadAsync(await ReloadSessionTopAsync());
             }
             catch (Exception ex) { Console.WriteLine($"[ChatViewModel] OnRepositoryChanged error: {ex}"); }
         });
     }
 
     /// <summary>A message that arrives in the open chat is read at once, with the calls StartAsync uses.</summary>
-    private async Task MarkReadIfUnreadAsync()
+    private async Task MarkReadIfUnreadAsync(ChatSessionRecord? session)
     {
-        if (!_started || SelfId == 0) return;
-        var session = await ChatRepository.Shared.LoadSessionAsync(SelfId, RouteKey.PeerId, RouteKey.Type);
-        if (session is not { unreadCount: > 0 }) return;
+        if (!_started || session is not { unreadCount: > 0 }) return;
         if (IsGroup) await ChatRepository.Shared.MarkGroupReadAsync(RouteKey.PeerId);
         else await ChatRepository.Shared.MarkReadAsync(RouteKey.PeerId);
     }
@@ -239,15 +236,18 @@ public partial class ChatViewModel : PrisalinViewModel
         while (Messages.Count > items.Count) Messages.RemoveAt(Messages.Count - 1);
     }
 
-    private async Task ReloadSessionTopAsync()
+    /// <summary>Reads the session's pin; returns the session so a change handler need not load it again.</summary>
+    private async Task<ChatSessionRecord?> ReloadSessionTopAsync()
     {
-        if (SelfId == 0) return;
+        if (SelfId == 0) return null;
         try
         {
             var session = await ChatRepository.Shared.LoadSessionAsync(SelfId, RouteKey.PeerId, RouteKey.Type);
             IsTop = session?.isTop ?? false;
+            return session;
         }
         catch (Exception ex) { Console.WriteLine($"[ChatViewModel] ReloadSessionTop error: {ex}"); }
+        return null;
     }
 
     /// <summary>Online-status JSON payloads are hidden from the conversation.</summary>
