@@ -29,6 +29,10 @@ public class ContactsJobsTests
     public async Task Browse_friends_A_to_Z_with_the_local_filter_and_the_pending_badge()
     {
         await TestEnv.SignInNewUserAsync();
+        // The shell opens the chat list first; friends made after that show when Contacts is first opened.
+        var list = new ChatListViewModel();
+        await list.StartAsync();
+        await ChatRepository.Shared.AwaitInitialSyncAsync();
         var zoe = await FriendAsync("zoe");
         var amy = await FriendAsync("amy");
         await FriendApi.SetManualApproveAsync(ApiClient.Shared, true);
@@ -38,6 +42,7 @@ public class ContactsJobsTests
         vm.Start();
         await TestEnv.WaitUntilAsync(() => Task.FromResult(vm.Sections.Sum(s => s.Friends.Count) == 2 && vm.PendingReceivedCount == 1));
         vm.Stop();
+        list.Stop();
 
         Assert.Equal(new[] { "A", "Z" }, vm.Sections.Select(s => s.Letter));
         Assert.Equal(new[] { amy.Name, zoe.Name }, vm.Sections.SelectMany(s => s.Friends).Select(f => f.displayName));

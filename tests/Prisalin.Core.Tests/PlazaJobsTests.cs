@@ -146,9 +146,10 @@ public class PlazaJobsTests
         var author = await Peer.CreateAsync();
         var friend = await Peer.CreateAsync();
         await friend.SendAsync(HttpMethod.Post, "friend/request/apply", new { source = 1, friendId = me });
+        await friend.SendAsync(HttpMethod.Post, "message/private/send", new { recvId = me, content = "hi", type = 0 });
         var id = await PublishAsync(author, MomentVisibility.Public);
         var mine = (await PublishAsMeAsync(MomentVisibility.Public)).id;
-        // A fresh start: the shell opens the chat list first, never Contacts.
+        // A fresh start: the shell opens the chat list first, never Contacts; the friend's chat there syncs the friend table.
         var list = new ChatListViewModel();
         await list.StartAsync();
         var feed = new PlazaFeedViewModel();

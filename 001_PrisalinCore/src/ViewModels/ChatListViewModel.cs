@@ -26,6 +26,8 @@ public sealed partial class ChatListViewModel : PrisalinViewModel
     private readonly FriendRepository _friends = FriendRepository.Shared;
     private bool _started;
     private int _reloadSeq;
+    // Private-chat peers missing from the friend table that already had their sync in this start.
+    private readonly HashSet<long> _syncedUnknownPeers = new();
 
     public ObservableCollection<ChatListItem> Items { get; } = new();
 
@@ -42,10 +44,8 @@ public sealed partial class ChatListViewModel : PrisalinViewModel
             _started = true;
             _chat.Changed += OnChanged;
             _friends.Changed += OnChanged;
+            lock (_syncedUnknownPeers) _syncedUnknownPeers.Clear();
             _chat.Start();
-            // Names, mute icons and notifications read the friend table, which Contacts alone would
-            // otherwise fill; forced, so it is current for this account from the first start.
-            _ = _friends.ForceSyncAsync();
         }
         IsLoading = true;
         await ReloadAsync();
@@ -72,6 +72,13 @@ public sealed partial class ChatListViewModel : PrisalinViewModel
             var sessions = await _chat.LoadSessionsAsync(selfId);
             var friends = (await _friends.LoadFriendsAsync(selfId)).ToDictionary(f => f.friendId);
             var groups = (await _chat.LoadGroupsAsync(selfId)).ToDictionary(g => g.groupId);
+            // Names, mute icons and notifications read the friend table, which Contacts alone would
+            // otherwise fill: a private chat with a peer not in it forces a sync, once per peer and start,
+            // so a chat with a former friend does not sync on every reload.
+            bool unknownPeer;
+            lock (_syncedUnknownPeers)
+                unknownPeer = sessions.Count(s => s.type != 1 && !friends.ContainsKey(s.peerId) && _syncedUnknownPeers.Add(s.peerId)) > 0;
+            if (unknownPeer) _ = _friends.ForceSyncAsync();
             // LoadSessionsAsync already orders pinned first, then by last send time.
             var items = sessions
                 .Select(s =>
