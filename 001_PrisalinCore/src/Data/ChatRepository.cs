@@ -227,6 +227,17 @@ public sealed class ChatRepository
         finally { _dbGate.Release(); }
     }
 
+    private async Task WriteOrThrowAsync(Action<SqliteConnection> work)
+    {
+        await _dbGate.WaitAsync();
+        try
+        {
+            using var conn = AppDatabase.Shared.OpenConnection();
+            work(conn);
+        }
+        finally { _dbGate.Release(); }
+    }
+
     private static void Exec(SqliteConnection conn, string sql, params (string name, object? value)[] args)
     {
         using var cmd = conn.CreateCommand();
@@ -323,7 +334,8 @@ public sealed class ChatRepository
             using var cmd = conn.CreateCommand();
             cmd.CommandText = """
                 SELECT * FROM private_message
-                 WHERE selfId = $self AND peerId = $peer AND id < $before
+                 WHERE selfId = $self AND peerId = $peer
+                   AND (sendTime, id) < (COALESCE((SELECT b.sendTime FROM private_message b WHERE b.id = $before), sendTime), $before)
                  ORDER BY sendTime DESC, id DESC
                  LIMIT $lim
                 """;
@@ -498,7 +510,8 @@ public sealed class ChatRepository
             using var cmd = conn.CreateCommand();
             cmd.CommandText = """
                 SELECT * FROM group_message
-                 WHERE selfId = $self AND groupId = $gid AND id < $before
+                 WHERE selfId = $self AND groupId = $gid
+                   AND (sendTime, id) < (COALESCE((SELECT b.sendTime FROM group_message b WHERE b.id = $before), sendTime), $before)
                  ORDER BY sendTime DESC, id DESC
                  LIMIT $lim
                 """;
@@ -1533,6 +1546,7 @@ public sealed class ChatRepository
 
         await WriteAsync(conn =>
         {
+            var existing = FetchGroup(conn, selfId, group.id);
             SaveGroup(conn, new GroupRecord
             {
                 selfId = selfId,
@@ -1545,6 +1559,8 @@ public sealed class ChatRepository
                 dissolved = group.dissolve ?? false,
                 quit = group.quit ?? false,
                 allMuted = group.isAllMuted ?? false,
+                topMessageJson = existing?.topMessageJson,
+                isDnd = group.isDnd ?? existing?.isDnd ?? false,
             });
             // 不覆盖已有会话的 lastSendTime
             if (FetchSession(conn, selfId, group.id, 1) == null)
@@ -1631,6 +1647,7 @@ public sealed class ChatRepository
                 quit = updated.quit ?? existing?.quit ?? false,
                 allMuted = updated.isAllMuted ?? existing?.allMuted ?? false,
                 isDnd = updated.isDnd ?? existing?.isDnd ?? false,
+                topMessageJson = existing?.topMessageJson,
             };
             SaveGroup(conn, merged);
             // 群名变更同步到会话
@@ -2204,7 +2221,7 @@ public sealed class ChatRepository
             encryptedKey = vo.encryptedKey
         };
 
-        await WriteAsync(conn =>
+        await WriteOrThrowAsync(conn =>
         {
             // A pushed or returned message that carries the tmpId of a local placeholder replaces
             // it: the negative-id placeholder row is deleted first, so the chat does not show the
@@ -2466,7 +2483,7 @@ public sealed class ChatRepository
             readedCount = vo.readedCount ?? 0
         };
 
-        await WriteAsync(conn =>
+        await WriteOrThrowAsync(conn =>
         {
             // Same placeholder swap as for private messages: a negative-id row with this tmpId is
             // dropped before the server copy is saved.
