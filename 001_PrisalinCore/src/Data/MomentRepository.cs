@@ -223,6 +223,7 @@ public sealed class MomentRepository
             return -1;
         }
         var records = MapAll(list, sid.Value, inFriendsFeed: true);
+        foreach (var r in records) r.inFeed = false;
 
         try
         {
@@ -265,6 +266,7 @@ public sealed class MomentRepository
                 return -1;
             }
             var records = MapAll(list, sid.Value, inFriendsFeed: false);
+            foreach (var r in records) r.inFeed = false;
 
             try
             {
@@ -596,7 +598,7 @@ ON CONFLICT(selfId, id) DO UPDATE SET
             commentsJson  = cmtJson,
             auditStatus   = auditStatus,
             createdTimeMs = vo.createdTime ?? 0,
-            // 发现可见只由 visibility/auditStatus 决定：公开且已审核 → 发现可见；
+            // 发现可见由 visibility/auditStatus 决定（非发现来源的页由调用方清除）：公开且已审核 → 发现可见；
             // 作者是自己 → 我的朋友圈；好友朋友圈来源(inFriendsFeed)独立打标。
             inFeed        = visibility == 0 && auditStatus == 1,
             inMy          = authorUserId == selfId,
