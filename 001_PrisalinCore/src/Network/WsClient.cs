@@ -212,6 +212,7 @@ namespace Prisalin.Core.Network
                 if (_reconnectAttempt == 3) NodeDiscovery.Shared.InvalidateCache(); // 连续失败疑似节点名单陈旧：清节点缓存强制重新选节点
                 SetState(State.Connecting);
                 var uri = await NodeDiscovery.Shared.BestWssAsync();
+                if (ct.IsCancelled()) break;
                 Console.WriteLine($"[WsClient] 连接 {uri} attempt={_reconnectAttempt}");
 
                 var socket = new ClientWebSocket();
@@ -250,11 +251,11 @@ namespace Prisalin.Core.Network
                     // socket, so they cannot act on the next connection.
                     loginWatchdog?.Cancel();
                     heartbeat?.Cancel();
-                    TryCloseSocket();
-                    _socket = null;
+                    Interlocked.CompareExchange(ref _socket, null, socket);
+                    socket.Abort();
                 }
 
-                if (_stopped) break;
+                if (_stopped || ct.IsCancelled()) break;
 
                 // ForceLogout can be set while receiving; checking it here stops the loop from
                 // reconnecting on a kicked session.
@@ -277,6 +278,7 @@ namespace Prisalin.Core.Network
         {
             var buffer = new byte[16 * 1024];
             var sb = new StringBuilder();
+            var decoder = Encoding.UTF8.GetDecoder();
             // Text frames can arrive in pieces; chunks build up in sb until EndOfMessage.
             while (!ct.IsCancelled() && socket.State == WebSocketState.Open)
             {
@@ -297,7 +299,9 @@ namespace Prisalin.Core.Network
                     break;
                 }
 
-                sb.Append(Encoding.UTF8.GetString(buffer, 0, res.Count));
+                var chars = new char[decoder.GetCharCount(buffer, 0, res.Count, res.EndOfMessage)];
+                decoder.GetChars(buffer, 0, res.Count, chars, 0, res.EndOfMessage);
+                sb.Append(chars);
                 if (res.EndOfMessage)
                 {
                     var text = sb.ToString();
@@ -387,7 +391,7 @@ namespace Prisalin.Core.Network
             if (!await SendHeartbeatAsync())
             {
                 Console.WriteLine($"[WsClient] 心跳发送失败({reason}) → 重连");
-                TryCloseSocket();
+                _socket?.Abort();
                 return true;
             }
 
@@ -397,7 +401,7 @@ namespace Prisalin.Core.Network
             if (Volatile.Read(ref _lastMessageAtTicks) <= before)
             {
                 Console.WriteLine($"[WsClient] 心跳回应超时({reason}, {_pongTimeout.TotalSeconds:0}s 无回应) → 重连");
-                TryCloseSocket();
+                _socket?.Abort();
                 return true;
             }
 
