@@ -83,8 +83,11 @@ namespace Prisalin.Core.ViewModels
 
         private async Task RunSearchAsync(string name, CancellationToken token)
         {
-            IsSearching = true;
-            ErrorMessage = null;
+            PrisalinDispatcher.Post(() =>
+            {
+                IsSearching = true;
+                ErrorMessage = null;
+            });
             try
             {
                 var list = await FriendApi.SearchUsersAsync(ApiClient.Shared, name).ConfigureAwait(false);
@@ -140,24 +143,30 @@ namespace Prisalin.Core.ViewModels
                 var ok = await _requests.ApplyAsync(
                     friendId,
                     string.IsNullOrEmpty(remark) ? null : remark).ConfigureAwait(false);
-                ApplyingId = null;
-                if (ok)
+                PrisalinDispatcher.Post(() =>
                 {
-                    AppliedIds.Add(friendId);
-                    // The set is mutated in place, so the change is raised by hand for bindings.
-                    OnPropertyChanged(nameof(AppliedIds));
-                    Toast = "申请已发送";
-                }
-                else
-                {
-                    ErrorMessage = "发送申请失败";
-                }
+                    ApplyingId = null;
+                    if (ok)
+                    {
+                        AppliedIds.Add(friendId);
+                        // The set is mutated in place, so the change is raised by hand for bindings.
+                        OnPropertyChanged(nameof(AppliedIds));
+                        Toast = "申请已发送";
+                    }
+                    else
+                    {
+                        ErrorMessage = "发送申请失败";
+                    }
+                });
             }
             catch (Exception e)
             {
                 System.Console.WriteLine($"[AddFriend] apply error: {e}");
-                ApplyingId = null;
-                ErrorMessage = e.Message;
+                PrisalinDispatcher.Post(() =>
+                {
+                    ApplyingId = null;
+                    ErrorMessage = e.Message;
+                });
             }
         }
 
