@@ -23,6 +23,8 @@ public sealed partial class AppStore : PrisalinViewModel
     [ObservableProperty] private bool _isLoading;
     [ObservableProperty] private bool _loaded;
 
+    private int _generation;
+
     private AppStore()
     {
         // 启动即从本地恢复上次的应用列表（等真请求回来再覆盖）。
@@ -66,10 +68,13 @@ public sealed partial class AppStore : PrisalinViewModel
         // same thread.
         if (Loaded || IsLoading) return;
         IsLoading = true;
+        var gen = _generation;
         try
         {
             // If the fetch throws, the cached or previous list is left untouched.
-            ReplaceApps(await AppApi.ListAppsAsync(ApiClient.Shared));
+            var list = await AppApi.ListAppsAsync(ApiClient.Shared);
+            if (gen != _generation) return;
+            ReplaceApps(list);
             // 只在真拉到了之后才置 Loaded（失败不置位 → 下次还会重试）。
             Loaded = true;
             PersistCache();                // 落本地，下次冷启动 constructor 即可恢复
@@ -80,7 +85,7 @@ public sealed partial class AppStore : PrisalinViewModel
         }
         finally
         {
-            IsLoading = false;
+            if (gen == _generation) IsLoading = false;
         }
     }
 
@@ -98,6 +103,7 @@ public sealed partial class AppStore : PrisalinViewModel
     {
         // The cache is removed as well, so the next cold start does not restore the previous
         // account's apps.
+        _generation++;
         ReplaceApps(Array.Empty<AppVo>());
         Loaded = false;
         IsLoading = false;
