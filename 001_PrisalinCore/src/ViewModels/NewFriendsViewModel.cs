@@ -88,7 +88,7 @@ public partial class NewFriendsViewModel : PrisalinViewModel {
         }
         ProcessingId = id;
         try {
-            var ok = await action().ConfigureAwait(false);
+            var ok = await action().ConfigureAwait(true);
             // Cleared on both success and failure paths so a new action can start.
             ProcessingId = null;
             if (!ok) {
