@@ -128,9 +128,14 @@ public sealed partial class AvatarView : UserControl
             bmp.ImageFailed += (_, args) =>
             {
                 Console.WriteLine($"[AvatarView] image failed url={url}: {args.ErrorMessage}");
+                if (AvatarImage.Source != bmp || Url != url) return;
                 ShowFallback();
             };
-            bmp.ImageOpened += (_, _) => ShowImage();
+            bmp.ImageOpened += (_, _) =>
+            {
+                if (AvatarImage.Source != bmp || Url != url) return;
+                ShowImage();
+            };
             bmp.UriSource = uri;
             AvatarImage.Source = bmp;
         }
