@@ -661,7 +661,7 @@ public sealed partial class ChatBubble : UserControl
                     var message = e.TryGetWebMessageAsString();
                     // Messages look like "H:123.5". Math.Max keeps a zero or negative report from
                     // giving the control a height below 1.
-                    if (message != null && message.StartsWith("H:") && double.TryParse(message.Substring(2), out var height))
+                    if (message != null && message.StartsWith("H:") && double.TryParse(message.Substring(2), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var height))
                         web.Height = Math.Max(1, height);
                 }
                 catch (System.Exception)
