@@ -177,8 +177,13 @@ public sealed class ImageGalleryOverlay : UserControl
 
         // 1.01 rather than 1.0 tolerates float drift left after zooming back out. Without it, a
         // near-1× view would reset instead of closing.
-        scroller.Tapped += (_, _) =>
+        var tapTimer = DispatcherQueue.CreateTimer();
+        tapTimer.Interval = TimeSpan.FromMilliseconds(new Windows.UI.ViewManagement.UISettings().DoubleClickTime);
+        tapTimer.IsRepeating = false;
+        scroller.Tapped += (_, _) => tapTimer.Start();
+        tapTimer.Tick += (t, _) =>
         {
+            t.Stop();
             // 未缩放时单击空白处关闭；缩放后单击空白处复位到 1×
             if (scroller.ZoomFactor > 1.01f)
             {
@@ -192,6 +197,7 @@ public sealed class ImageGalleryOverlay : UserControl
 
         scroller.DoubleTapped += (_, _) =>
         {
+            tapTimer.Stop();
             // 双击在 1× / 2.5× 之间切换
             var target = scroller.ZoomFactor > 1.01f ? 1.0f : 2.5f;
             // Null offsets keep the current scroll position, so only the zoom factor changes.
