@@ -177,7 +177,8 @@ public sealed partial class MainWindow : Window
         // The theme is set on RootGrid before the first navigation so the splash page renders with
         // the persisted theme.
         RootGrid.RequestedTheme = Platform.ThemeManager.ToTheme(Platform.ThemeManager.Current);
-        Platform.ThemeManager.SyncBrushes(Application.Current.RequestedTheme == ApplicationTheme.Dark);
+        Platform.ThemeManager.SyncBrushes(RootGrid.RequestedTheme == ElementTheme.Dark
+            || (RootGrid.RequestedTheme == ElementTheme.Default && Application.Current.RequestedTheme == ApplicationTheme.Dark));
 
         // 应用持久化的字号偏好（必须先于 SplashPage 导航）。
         Platform.FontSizePreference.Apply();
