@@ -159,9 +159,10 @@ internal sealed class WinCameraCaptureManager
         // refill the pending slot after the worker exits.
         _stop = true;
         _wake.Set();
-        // The join is bounded at 2 s; if the worker is still inside ProcessOne, the buffers below
-        // are reset anyway.
-        try { _worker?.Join(2000); }
+        // The join waits, off the caller's thread, until the worker has left ProcessOne, so the
+        // buffers below are no longer in use when they are reset.
+        var worker = _worker;
+        try { if (worker != null) await Task.Run(() => worker.Join()); }
         catch (Exception ex) { Console.WriteLine("[WinCamera] worker join: " + ex.Message); }
         _worker = null;
 
