@@ -177,6 +177,7 @@ public sealed class SpeechPlayback
             if (_synth == null) _synth = new SpeechSynthesizer();
             TrySelectFallbackVoice(_synth, _ttsLanguage);
             var speech = await _synth.SynthesizeTextToStreamAsync(sentence);
+            if (_cancelled) { speech.Dispose(); return; }
             await PlayStreamAsync(
                 MediaSource.CreateFromStream(speech, speech.ContentType),
                 _ => _engine.StartViseme(null, 0, () => 0L));  // 系统 TTS 用合成口型衰减
