@@ -104,13 +104,14 @@ public sealed partial class GroupInfoPage : Page
         // 兜底 Loaded 重复触发的顺序不确定,Frame 导航总会触发这里。
         base.OnNavigatedTo(e);
         // Frame navigation always reaches this method, while Loaded may fire again or in a
-        // different order. _startedOnce makes the second call a no-op, so Start runs exactly once.
+        // different order. _startedOnce makes the second call a no-op, so Start runs once per load.
         OnLoaded(this, new RoutedEventArgs());
     }
 
     private void OnUnloaded(object sender, RoutedEventArgs e)
     {
         // 停止 ViewModel(兜底,防订阅悬挂)。
+        _startedOnce = false;
         try { ViewModel.Stop(); }
         catch (Exception ex) { Console.WriteLine($"[GroupInfoPage] stop error: {ex}"); }
     }
