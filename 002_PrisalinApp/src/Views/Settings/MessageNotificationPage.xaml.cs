@@ -84,6 +84,8 @@ public sealed partial class MessageNotificationPage : UserControl
         // controls. Skipping until all three exist avoids building a partial card.
         if (_messagesCardHost is null || _soundToggle is null || _autoTranslateToggle is null) return;
         _messagesCardHost.Children.Clear();
+        if (_soundToggle.Parent is Panel soundParent) soundParent.Children.Remove(_soundToggle);
+        if (_autoTranslateToggle.Parent is Panel translateParent) translateParent.Children.Remove(_autoTranslateToggle);
         var rows = new List<FrameworkElement>
         {
             RowWithSubtitle(Loc.T("settings.message_sound"), Loc.T("settings.message_sound_hint"), _soundToggle),
