@@ -189,6 +189,16 @@ public class ChatJobsTests : IDisposable
         Assert.True(Locked(s => s.GroupMessages.Single(m => m.id == id).readBy.Contains(me)));
         Assert.Equal(0, (await Chat.LoadSessionAsync(me, group.id, 1))!.unreadCount);
         gvm.Stop();
+
+        // A message that failed to send is not paged in again with the older ones.
+        await p[0].SendAsync(HttpMethod.Delete, $"friend/delete/{me}");
+        var again = await OpenChatAsync(p[0].Id);
+        again.InputText = "unsent";
+        await again.SendTextCommand.ExecuteAsync(null);
+        await MessageAsync(again, m => m.Content == "unsent" && m.Status == MessageStatus.Failed);
+        await again.LoadMoreAsync();
+        Assert.Single(Snap(again.Messages), m => m.Content == "unsent");
+        again.Stop();
         list.Stop();
     }
 
@@ -217,6 +227,11 @@ public class ChatJobsTests : IDisposable
         await PeerSendsAsync(p[0], me, "while you were away");
         await MessageAsync(vm, m => m.Content == "while you were away");
         Assert.True(WsClient.Shared.IsAuthenticatedNow);
+
+        // A long text arrives over the socket in several pieces and still reads whole.
+        var longText = new string('中', 20000);
+        await PeerSendsAsync(p[0], me, longText);
+        await MessageAsync(vm, m => m.Content == longText);
         vm.Stop();
         list.Stop();
     }

@@ -69,6 +69,7 @@ public class PlazaJobsTests
     public async Task Load_more_pages_the_feed_on_past_the_first_twenty()
     {
         await TestEnv.SignInNewUserAsync("plz");
+        await PublishAsMeAsync(MomentVisibility.Public);
         var author = await Peer.CreateAsync();
         var ids = new List<long>();
         for (int i = 0; i < 25; i++) ids.Add(await PublishAsync(author, MomentVisibility.Public));
@@ -76,6 +77,8 @@ public class PlazaJobsTests
         var feed = new PlazaFeedViewModel();
         await OpenFeedAtAsync(feed, ids[^1]);
         Assert.False(feed.NoMore);
+        // PlazaPage starts My as well: my older public post does not move the feed's paging cursor.
+        await new PlazaMyViewModel().StartAsync();
         await feed.LoadMoreCommand.ExecuteAsync(null);
         await UntilAsync(() => ids.All(Ids(feed.Feed).Contains));
     }
