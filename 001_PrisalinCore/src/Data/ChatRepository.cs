@@ -248,7 +248,7 @@ public sealed class ChatRepository
     }
 
     // ============================================================
-    //  对外查询(Task 46)
+    //  对外查询
     // ============================================================
 
     public async Task<List<ChatSessionRecord>> LoadSessionsAsync(long selfId)
@@ -681,7 +681,7 @@ public sealed class ChatRepository
     }
 
     // ============================================================
-    //  Batch 25:私聊文本发送
+    //  私聊文本发送
     // ============================================================
 
     public Task<PrivateMessageVo?> SendTextAsync(long peerId, string content, long? quoteMessageId = null, string? quotePreview = null)
@@ -775,7 +775,7 @@ public sealed class ChatRepository
     }
 
     // ============================================================
-    //  Batch 28:图片 / 语音 / 文件 / 视频
+    //  图片 / 语音 / 文件 / 视频
     // ============================================================
 
     public async Task<PrivateMessageVo?> SendImageAsync(
@@ -1054,7 +1054,7 @@ public sealed class ChatRepository
     }
 
     // ============================================================
-    //  Batch 26:群聊发送 + 群管理
+    //  群聊发送 + 群管理
     // ============================================================
 
     public Task<GroupMessageVo?> SendGroupTextAsync(
@@ -1077,7 +1077,7 @@ public sealed class ChatRepository
     public Task<GroupMessageVo?> ForwardGroupAsync(long groupId, int type, string content)
         => SendRawGroupAsync(groupId, type, content);
 
-    /// <summary>B148：只更新某条消息的翻译文本（私聊 or 群聊）。</summary>
+    /// <summary>只更新某条消息的翻译文本（私聊 or 群聊）。</summary>
     public async Task UpdateTranslatedContentAsync(long messageId, bool isGroup, string text)
     {
         // The table name comes from a fixed two-way choice and never from input, so it is safe to
@@ -1899,7 +1899,7 @@ public sealed class ChatRepository
     }
 
     // ============================================================
-    //  Batch 27:撤回
+    //  撤回
     // ============================================================
 
     public async Task<bool> RecallPrivateMessageAsync(long messageId)
@@ -1986,7 +1986,7 @@ public sealed class ChatRepository
     }
 
     // ============================================================
-    //  Batch 31:control 信令处理
+    //  control 信令处理
     // ============================================================
 
     private async Task ClearSessionUnreadAsync(long selfId, long peerId, int type)
@@ -2019,7 +2019,7 @@ public sealed class ChatRepository
     }
 
     // ============================================================
-    //  WS 帧分派(Task 44)
+    //  WS 帧分派
     // ============================================================
 
     private async Task FrameLoopAsync(CancellationToken ct)
@@ -2432,7 +2432,7 @@ public sealed class ChatRepository
                 return;
         }
 
-        // — 已读回执：B157 带 readedCount 则直接落库并推 —
+        // — 已读回执：带 readedCount 则直接落库并推 —
         if (vo.type == (int)MessageType.Receipt && vo.id > 0)
         {
             // A read-receipt frame updates only readedCount, and only when the count is above 0.

@@ -147,7 +147,7 @@ public sealed partial class CallManager : PrisalinViewModel
         Console.WriteLine($"{Tag} engine error code={code} msg={message}");
 
     // ============================================================
-    // §3.1 生命周期
+    // 生命周期
     // ============================================================
 
     /// <summary>应用启动时调用，订阅 WS 业务帧</summary>
@@ -257,7 +257,7 @@ public sealed partial class CallManager : PrisalinViewModel
     }
 
     // ============================================================
-    // §3.2 主邀请方
+    // 主邀请方
     // ============================================================
 
     /// <summary>发起 1v1 通话</summary>
@@ -310,7 +310,7 @@ public sealed partial class CallManager : PrisalinViewModel
     }
 
     // ============================================================
-    // §3.3 被邀请方
+    // 被邀请方
     // ============================================================
 
     /// <summary>WS 信令解析后调用，将来电置为 Incoming（含占线判定）</summary>
@@ -395,7 +395,7 @@ public sealed partial class CallManager : PrisalinViewModel
     }
 
     // ============================================================
-    // §3.4 通用操作（双方均可执行）
+    // 通用操作（双方均可执行）
     // ============================================================
 
     /// <summary>挂断（通话中）/ 取消呼叫（等待应答）</summary>
@@ -470,7 +470,7 @@ public sealed partial class CallManager : PrisalinViewModel
     public void Restore() => IsMinimized = false;
 
     // ============================================================
-    // §3.5 WS 信令处理
+    // WS 信令处理
     // ============================================================
 
     void HandleRemoteAccepted(long peerId, string peerName)
@@ -591,7 +591,7 @@ public sealed partial class CallManager : PrisalinViewModel
     }
 
     // ============================================================
-    // §3.6 可插拔挂载
+    // 可插拔挂载
     // ============================================================
 
     void EnterRoom(TrtcInfoVo info, string mode)

@@ -184,7 +184,7 @@ public sealed class TrtcEngine : ITrtcEngine
         catch (Exception ex) { Console.WriteLine($"{Tag} OnVideoFrame error: {ex}"); }
     }
 
-    // ── Xmagic 美颜（设计 §4.4）+ 自定义采集 ──
+    // ── Xmagic 美颜 + 自定义采集 ──
     private const string XmagicLicenseUrl = "YOUR_XMAGIC_LICENSE_URL";
     private const string XmagicLicenseKey = "YOUR_XMAGIC_LICENSE_KEY";
     private readonly XmagicWinProcessor _xmagic = new();
@@ -226,7 +226,7 @@ public sealed class TrtcEngine : ITrtcEngine
             _camera = new WinCameraCaptureManager(_xmagic, XmagicLicenseUrl, XmagicLicenseKey)
             {
                 OnI420Frame = SendCustomI420,
-                // 设计 §4.2：处理后的画面同时用于本地预览
+                // 处理后的画面同时用于本地预览
                 OnPreviewBgra = OnPreviewBgra
             };
             // The camera start is not awaited, so errors raised after the first await are not

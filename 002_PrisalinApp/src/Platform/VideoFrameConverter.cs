@@ -55,7 +55,7 @@ internal static class VideoFrameConverter
     }
 
     /// <summary>
-    /// 就地 BGRA 轻美颜（设计 §4.2 LiteBeautyProcessor）：whiten 亮肤 + ruddy 红润补偿。
+    /// 就地 BGRA 轻美颜：whiten 亮肤 + ruddy 红润补偿。
     /// 无 Xmagic 时作兜底；0–9 范围。
     /// </summary>
     public static void ApplyLiteBeautyInPlace(Span<byte> bgra, int width, int height, int whiten09, int ruddy09)
@@ -79,7 +79,7 @@ internal static class VideoFrameConverter
     }
 
     /// <summary>
-    /// 就地 BGRA 水平镜像（设计 §4.4：前置摄像头用 setMirror(true)，我们直接在采集侧镜像，
+    /// 就地 BGRA 水平镜像（前置摄像头用 setMirror(true)，我们直接在采集侧镜像，
     /// 使本地预览 + 编码输出与自拍镜像一致）。
     /// </summary>
     public static void MirrorHorizontalInPlace(Span<byte> bgra, int width, int height)

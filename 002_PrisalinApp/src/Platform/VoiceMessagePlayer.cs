@@ -7,7 +7,7 @@ using Windows.Storage.Streams;
 namespace Prisalin.App.Platform;
 
 /// <summary>
-/// 语音消息播放器（设计文档 §2.2 对齐 Android default_chat_voice_message_audio_player.xml +
+/// 语音消息播放器（对齐 Android default_chat_voice_message_audio_player.xml +
 /// Prisalin.Core AudioMessagesManager）：Windows.Media.Playback.MediaPlayer 播放单例。
 ///
 /// 设计：

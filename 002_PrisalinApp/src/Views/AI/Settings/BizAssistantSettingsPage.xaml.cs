@@ -87,7 +87,7 @@ public sealed partial class BizAssistantSettingsPage : Page
                     break;
             }
         }
-        catch (Exception ex)  // catch-audit-allow:审计 B #12(fire-and-forget UI binding dispatch)
+        catch (Exception ex)  // catch-audit-allow: fire-and-forget UI binding dispatch
         {
             // fire-and-forget 链路:VM 可能在后台线程触发,DispatcherQueue dispatch
             // 里若抛异常会污染 UncaughtException 弹框;统一吃掉 + log。
@@ -133,7 +133,7 @@ public sealed partial class BizAssistantSettingsPage : Page
             ViewModel.SaveError = null;
             await dlg.ShowAsync();
         }
-        catch (Exception ex)  // catch-audit-allow:审计 B #12(ContentDialog.ShowAsync UI 路径)
+        catch (Exception ex)  // catch-audit-allow: ContentDialog.ShowAsync UI 路径
         {
             Console.WriteLine($"[BizSettingsPage] show save error failed: {ex}");
         }
