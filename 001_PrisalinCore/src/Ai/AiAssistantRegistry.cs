@@ -28,8 +28,8 @@ namespace Prisalin.Core.Ai
         {
             // Copied to a local so a concurrent Clear cannot null it between the check and
             // Contains.
-            var map = _ids;
-            return map != null && map.Contains(userId);
+            var ids = _ids;
+            return ids != null && ids.Contains(userId);
         }
 
         public static string KindOf(long userId)

@@ -2530,8 +2530,8 @@ public sealed class ChatRepository
             var newAtAll = mentionsAll && !existing.atAll;
             var updateLastAtId = (mentionsMe || mentionsAll) && msg.id > 0
                 && existing.lastAtMessageId != msg.id;
-            var nameOrAtChanged = newAtMe || newAtAll || updateLastAtId;
-            if (inc > 0 || nameChanged || nameOrAtChanged)
+            var atChanged = newAtMe || newAtAll || updateLastAtId;
+            if (inc > 0 || nameChanged || atChanged)
             {
                 var atMeCol = existing.atMe || mentionsMe;
                 var atAllCol = existing.atAll || mentionsAll;

@@ -321,16 +321,16 @@ public sealed class FriendRepository
             while (reader.Read()) localIds.Add(reader.GetInt64(0));
         }
 
-        foreach (var tempFriendId in localIds)
+        foreach (var localId in localIds)
         {
-            if (!remoteIds.Contains(tempFriendId))
+            if (!remoteIds.Contains(localId))
             {
                 using var del = conn.CreateCommand();
                 del.Transaction = tx;
                 del.CommandText =
                     "DELETE FROM friend WHERE selfId = $selfId AND friendId = $friendId";
                 del.Parameters.AddWithValue("$selfId", selfId);
-                del.Parameters.AddWithValue("$friendId", tempFriendId);
+                del.Parameters.AddWithValue("$friendId", localId);
                 del.ExecuteNonQuery();
             }
         }

@@ -158,12 +158,12 @@ public sealed class AiChatStreamClient
             {
                 case "delta":
                     {
-                        var token_ = TryReadString(data, "v");
+                        var delta = TryReadString(data, "v");
                         // Deltas with no "v" string or that fail to parse are dropped and do not
                         // count as received.
-                        if (string.IsNullOrEmpty(token_)) continue;
+                        if (string.IsNullOrEmpty(delta)) continue;
                         receivedAny = true;
-                        onToken(token_);
+                        onToken(delta);
                         break;
                     }
                 case "done":

@@ -414,11 +414,11 @@ namespace Prisalin.Core.Network
             if (s is null || s.State != WebSocketState.Open) return false;
             try
             {
-                var text = JsonSerializer.SerializeToUtf8Bytes(new WsFrame { cmd = 1, data = null }, Json);
+                var bytes = JsonSerializer.SerializeToUtf8Bytes(new WsFrame { cmd = 1, data = null }, Json);
                 await _sendLock.WaitAsync();
                 try
                 {
-                    await s.SendAsync(text, WebSocketMessageType.Text, true, CancellationToken.None);
+                    await s.SendAsync(bytes, WebSocketMessageType.Text, true, CancellationToken.None);
                 }
                 finally
                 {

@@ -145,12 +145,12 @@ public partial class NewGroupViewModel : PrisalinViewModel
         {
             var map = new Dictionary<long, FriendRecord>();
             foreach (var f in Friends) map[f.friendId] = f;
-            var ids = new List<FriendRecord>();
+            var selected = new List<FriendRecord>();
             foreach (var id in SelectedIds)
             {
-                if (map.TryGetValue(id, out var f)) ids.Add(f);
+                if (map.TryGetValue(id, out var f)) selected.Add(f);
             }
-            return ids;
+            return selected;
         }
     }
 
@@ -215,8 +215,8 @@ public partial class NewGroupViewModel : PrisalinViewModel
         // default.
         string t = NameDraft.Trim();
         if (t.Length > 0) return t;
-        string slug = AutoSuggestedName().Trim();
-        return slug.Length == 0 ? "群聊" : slug;
+        string suggested = AutoSuggestedName().Trim();
+        return suggested.Length == 0 ? "群聊" : suggested;
     }
 
     private string AutoSuggestedName()

@@ -832,8 +832,8 @@ public sealed partial class ChatBubble : UserControl
         var localAsset = Prisalin.Core.Network.Models.BuiltinStickers.LocalAssetPath(st?.id);
         if (!string.IsNullOrEmpty(localAsset))
         {
-            var lottie = new LocalAnimatedWebP { Side = 80, AssetPath = localAsset };
-            return new Border { Child = lottie, HorizontalAlignment = HorizontalAlignment.Left };
+            var sticker = new LocalAnimatedWebP { Side = 80, AssetPath = localAsset };
+            return new Border { Child = sticker, HorizontalAlignment = HorizontalAlignment.Left };
         }
         // 远程贴图有 imageUrl / thumbUrl 时用原生 Image 展示；都没有则显示占位表情。
         var remoteUrl = st?.imageUrl ?? st?.thumbUrl;

@@ -208,14 +208,14 @@ public sealed class ImageGalleryOverlay : UserControl
         container.Children.Add(scroller);
         container.Children.Add(failedText);
 
-        var previously = new FlipViewItem
+        var item = new FlipViewItem
         {
             Background = new SolidColorBrush(Colors.Transparent),
             HorizontalContentAlignment = HorizontalAlignment.Stretch,
             VerticalContentAlignment = VerticalAlignment.Stretch,
             Content = container,
         };
-        return previously;
+        return item;
     }
 
     private void OnFlipSelectionChanged(object? sender, SelectionChangedEventArgs e)

@@ -67,14 +67,14 @@ internal static class VideoFrameConverter
 
         // At level 9 this adds up to 27 to every channel, plus 36 to R; B loses 18 when ruddy is
         // 9.
-        int bw = whiten09 * 3;
-        int rw = ruddy09 * 4;
-        int gw = ruddy09 * 2;
+        int whitenBoost = whiten09 * 3;
+        int ruddyRedBoost = ruddy09 * 4;
+        int ruddyBlueCut = ruddy09 * 2;
         for (int i = 0; i + 3 < needed; i += 4) // BGRA：B=0 G=1 R=2 A=3
         {
-            bgra[i] = Clamp(bgra[i] + bw - gw);          // B：亮肤 + ruddy 校正
-            bgra[i + 1] = Clamp(bgra[i + 1] + bw);       // G
-            bgra[i + 2] = Clamp(bgra[i + 2] + bw + rw);   // R：ruddy 红润提亮
+            bgra[i] = Clamp(bgra[i] + whitenBoost - ruddyBlueCut);          // B：亮肤 + ruddy 校正
+            bgra[i + 1] = Clamp(bgra[i + 1] + whitenBoost);       // G
+            bgra[i + 2] = Clamp(bgra[i + 2] + whitenBoost + ruddyRedBoost);   // R：ruddy 红润提亮
         }
     }
 

@@ -131,7 +131,7 @@ public sealed partial class MainShellPage : Page
         // is taken off.
         bool wide = ActualWidth >= ListPanelThreshold;
         bool listTab = TabUsesList(Rail.SelectedTab);
-        var circle = new GridLength(1, GridUnitType.Star);
+        var star = new GridLength(1, GridUnitType.Star);
         var none = new GridLength(0);
 
         bool listVisible;
@@ -158,8 +158,8 @@ public sealed partial class MainShellPage : Page
         // narrow mode the visible one of the two takes all the star space. For example, a 900-wide
         // page gives the list 280 and the detail what remains after the rail. A 600-wide page
         // gives the list everything right of the rail.
-        ListCol.Width = !listVisible ? none : (wide ? new GridLength(280) : circle);
-        DetailCol.Width = detailVisible ? circle : none;
+        ListCol.Width = !listVisible ? none : (wide ? new GridLength(280) : star);
+        DetailCol.Width = detailVisible ? star : none;
         ListPanel.Visibility = listVisible ? Visibility.Visible : Visibility.Collapsed;
         DetailHost.Visibility = detailVisible ? Visibility.Visible : Visibility.Collapsed;
 

@@ -32,12 +32,12 @@ internal static class GroupAvatarLayout
         float top0 = (size - totalH) / 2;
         // The first row takes the leftover; for example, n=5 gives 2 tiles on top and 3 below,
         // each row centred horizontally.
-        int lastCount = n - (rows - 1) * cols;
+        int firstRowCount = n - (rows - 1) * cols;
 
         int k = 0;
         for (int row = 0; row < rows; row++)
         {
-            int count = row == 0 ? lastCount : cols;
+            int count = row == 0 ? firstRowCount : cols;
             float rowW = count * tileSize + (count - 1) * gap;
             float left0 = (size - rowW) / 2;
             float y = top0 + row * (tileSize + gap);

@@ -173,12 +173,12 @@ public sealed partial class AppsPage : Page
     {
         try
         {
-            if (AppList.SelectedItem is not AppVo view) return;
-            var uri = view.ResolvedURL;
+            if (AppList.SelectedItem is not AppVo app) return;
+            var uri = app.ResolvedURL;
             if (uri is null)
             {
                 // 无可解析的 URL —— 回欢迎占位，避免黑 WebView
-                System.Console.WriteLine($"[AppsPage] app '{view.DisplayName}' has no resolvable url (appUrl={view.appUrl})");
+                System.Console.WriteLine($"[AppsPage] app '{app.DisplayName}' has no resolvable url (appUrl={app.appUrl})");
                 // Cleared so that the reload button has nothing to reload for an app without a
                 // URL.
                 _selectedApp = null;
@@ -186,8 +186,8 @@ public sealed partial class AppsPage : Page
                 return;
             }
 
-            _selectedApp = view;
-            DetailTitle.Text = view.DisplayName;
+            _selectedApp = app;
+            DetailTitle.Text = app.DisplayName;
             DetailHeader.Visibility = Visibility.Visible;
             WelcomeState.Visibility = Visibility.Collapsed;
             WebErrorState.Visibility = Visibility.Collapsed;

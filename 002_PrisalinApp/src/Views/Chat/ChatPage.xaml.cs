@@ -845,8 +845,8 @@ public sealed partial class ChatPage : Page
     {
         // Frame history is tried first. OnClose handles hosts where this page is not in a frame
         // with back history.
-        var src = Frame;   // 本页当前所在的 Frame
-        if (src is not null && src.CanGoBack) src.GoBack();
+        var frame = Frame;   // 本页当前所在的 Frame
+        if (frame is not null && frame.CanGoBack) frame.GoBack();
         else OnClose?.Invoke();
     }
 

@@ -82,12 +82,12 @@ public sealed partial class AddFriendPage : Page
             }
             // This runs for every view-model change, including properties not listed above. That
             // keeps the search button in step with Query and IsSearching.
-            RefreshAddButton();
+            RefreshSearchButton();
         }
         catch (Exception ex) { Console.WriteLine($"[{nameof(AddFriendPage)}] vm change error: {ex}"); }
     }
 
-    private void RefreshAddButton()
+    private void RefreshSearchButton()
     {
         var q = (ViewModel.Query ?? "").Trim();
         // The button is enabled only when the trimmed query is non-empty and no search is in

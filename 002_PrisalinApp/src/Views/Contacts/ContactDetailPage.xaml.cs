@@ -304,9 +304,9 @@ namespace Prisalin.App.Views.Contacts
             // key is missing from the application resources, the foreground is left unchanged.
             var remarkBrushKey = string.IsNullOrEmpty(remark) ? "TextSecondaryBrush" : "TextPrimaryBrush";
             RemarkValue.Text = string.IsNullOrEmpty(remark) ? Loc.T("win.contacts.remark_unset") : remark;
-            if (Application.Current.Resources.TryGetValue(remarkBrushKey, out var rb) && rb is Brush rbb)
+            if (Application.Current.Resources.TryGetValue(remarkBrushKey, out var resource) && resource is Brush brush)
             {
-                RemarkValue.Foreground = rbb;
+                RemarkValue.Foreground = brush;
             }
 
             // The switches are resynced on every row update, so outside changes to IsDnd or IsTop

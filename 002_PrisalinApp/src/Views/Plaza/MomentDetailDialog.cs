@@ -338,12 +338,12 @@ public sealed partial class MomentDetailDialog : ContentDialog
         SendButton.IsEnabled = false;
         try
         {
-            var vo = new MomentCommentRequest
+            var request = new MomentCommentRequest
             {
                 momentId = _momentId,
                 content = content
             };
-            var newComment = await MomentApi.PostMomentCommentAsync(ApiClient.Shared, vo);
+            var newComment = await MomentApi.PostMomentCommentAsync(ApiClient.Shared, request);
             _comments.Add(newComment);
             // The box is only cleared after a successful post, so a failed send keeps the typed
             // text for another try.

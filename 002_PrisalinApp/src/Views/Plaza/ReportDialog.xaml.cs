@@ -112,7 +112,7 @@ public sealed partial class ReportDialog : ContentDialog
 
     private FrameworkElement BuildAddCell()
     {
-        var addIcon = new Button
+        var addButton = new Button
         {
             Content = "＋",
             FontSize = 22,
@@ -120,8 +120,8 @@ public sealed partial class ReportDialog : ContentDialog
             HorizontalAlignment = HorizontalAlignment.Stretch,
             VerticalAlignment = VerticalAlignment.Stretch
         };
-        addIcon.Click += OnAddImageClick;
-        return addIcon;
+        addButton.Click += OnAddImageClick;
+        return addButton;
     }
 
     private static async System.Threading.Tasks.Task LoadThumbAsync(StorageFile file, Image target)
