@@ -436,7 +436,7 @@ public sealed class ChatRepository
                  ORDER BY sendTime DESC, id DESC LIMIT $lim
                 """;
             cmd.Parameters.AddWithValue("$self", selfId);
-            cmd.Parameters.AddWithValue("$text", (int)MessageType.Text);
+            cmd.Parameters.AddWithValue("$text", MessageType.Text);
             cmd.Parameters.AddWithValue("$q", "%" + SqlLike.Escape(q) + "%");
             cmd.Parameters.AddWithValue("$lim", limit);
             using var r = cmd.ExecuteReader();
@@ -463,7 +463,7 @@ public sealed class ChatRepository
                  ORDER BY sendTime DESC, id DESC LIMIT $lim
                 """;
             cmd.Parameters.AddWithValue("$self", selfId);
-            cmd.Parameters.AddWithValue("$text", (int)MessageType.Text);
+            cmd.Parameters.AddWithValue("$text", MessageType.Text);
             cmd.Parameters.AddWithValue("$q", "%" + SqlLike.Escape(q) + "%");
             cmd.Parameters.AddWithValue("$lim", limit);
             using var r = cmd.ExecuteReader();
@@ -685,22 +685,22 @@ public sealed class ChatRepository
     // ============================================================
 
     public Task<PrivateMessageVo?> SendTextAsync(long peerId, string content, long? quoteMessageId = null, string? quotePreview = null)
-        => SendPrivateInternalAsync(peerId, (int)MessageType.Text, content, quoteMessageId, quotePreview);
+        => SendPrivateInternalAsync(peerId, MessageType.Text, content, quoteMessageId, quotePreview);
 
     public Task<PrivateMessageVo?> SendRawPrivateAsync(long peerId, int type, string content)
         => SendPrivateInternalAsync(peerId, type, content, null, null);
 
     public Task<PrivateMessageVo?> SendStickerAsync(long peerId, StickerContent sticker)
-        => SendRawPrivateAsync(peerId, (int)MessageType.Sticker, ContentJson.ToJsonString(sticker));
+        => SendRawPrivateAsync(peerId, MessageType.Sticker, ContentJson.ToJsonString(sticker));
 
     public Task<PrivateMessageVo?> SendUserCardAsync(long peerId, UserCardContent card)
-        => SendRawPrivateAsync(peerId, (int)MessageType.UserCard, ContentJson.ToJsonString(card));
+        => SendRawPrivateAsync(peerId, MessageType.UserCard, ContentJson.ToJsonString(card));
 
     public Task<PrivateMessageVo?> SendAppCardAsync(long peerId, AppVo app)
-        => SendRawPrivateAsync(peerId, (int)MessageType.UserAppCard, ContentJson.ToJsonString(app));
+        => SendRawPrivateAsync(peerId, MessageType.UserAppCard, ContentJson.ToJsonString(app));
 
     public Task<PrivateMessageVo?> SendTransferCardAsync(long peerId, TransferCardContent card)
-        => SendRawPrivateAsync(peerId, (int)MessageType.UserTransferCard, ContentJson.ToJsonString(card));
+        => SendRawPrivateAsync(peerId, MessageType.UserTransferCard, ContentJson.ToJsonString(card));
 
     public Task<PrivateMessageVo?> ForwardPrivateAsync(long peerId, int type, string content)
         => SendRawPrivateAsync(peerId, type, content);
@@ -737,7 +737,7 @@ public sealed class ChatRepository
             recvId = peerId,
             content = content,
             type = type,
-            status = (int)MessageStatus.Sending,
+            status = MessageStatus.Sending,
             sendTime = nowMs,
             quoteId = quoteMessageId,
             quoteContent = quotePreview,
@@ -798,7 +798,7 @@ public sealed class ChatRepository
         };
 
         var placeholder = NewPrivatePlaceholder(selfId, peerId, tmpId, placeholderId, nowMs,
-            (int)MessageType.Image, ContentJson.ToJsonString(placeholderContent));
+            MessageType.Image, ContentJson.ToJsonString(placeholderContent));
         await WriteAsync(conn =>
         {
             SavePrivate(conn, placeholder, replace: true);
@@ -827,7 +827,7 @@ public sealed class ChatRepository
         var serverJson = ContentJson.ToJsonString(finalContent);
 
         return await FinishPrivateUploadAsync(selfId, peerId, tmpId, placeholderId,
-            (int)MessageType.Image, serverJson);
+            MessageType.Image, serverJson);
     }
 
     public async Task<PrivateMessageVo?> SendVoiceAsync(long peerId, string localFilePath, int durationSec)
@@ -841,7 +841,7 @@ public sealed class ChatRepository
         var display = $"file://{localFilePath}";
         var placeholderContent = new VoiceContent { duration = durationSec, url = display };
         var placeholder = NewPrivatePlaceholder(selfId, peerId, tmpId, placeholderId, nowMs,
-            (int)MessageType.Voice, ContentJson.ToJsonString(placeholderContent));
+            MessageType.Voice, ContentJson.ToJsonString(placeholderContent));
         await WriteAsync(conn =>
         {
             SavePrivate(conn, placeholder, replace: true);
@@ -874,7 +874,7 @@ public sealed class ChatRepository
         var serverJson = ContentJson.ToJsonString(
             new VoiceContent { duration = durationSec, url = remoteUrl });
         return await FinishPrivateUploadAsync(selfId, peerId, tmpId, placeholderId,
-            (int)MessageType.Voice, serverJson);
+            MessageType.Voice, serverJson);
     }
 
     public async Task<PrivateMessageVo?> SendFileAsync(
@@ -889,7 +889,7 @@ public sealed class ChatRepository
         var display = $"file://{localFilePath}";
         var placeholderContent = new FileContent { name = displayName, size = fileSize, url = display };
         var placeholder = NewPrivatePlaceholder(selfId, peerId, tmpId, placeholderId, nowMs,
-            (int)MessageType.File, ContentJson.ToJsonString(placeholderContent));
+            MessageType.File, ContentJson.ToJsonString(placeholderContent));
 
         await WriteAsync(conn =>
         {
@@ -922,7 +922,7 @@ public sealed class ChatRepository
         var serverJson = ContentJson.ToJsonString(
             new FileContent { name = displayName, size = fileSize, url = remoteUrl });
         return await FinishPrivateUploadAsync(selfId, peerId, tmpId, placeholderId,
-            (int)MessageType.File, serverJson);
+            MessageType.File, serverJson);
     }
 
     public async Task<PrivateMessageVo?> SendVideoAsync(
@@ -947,7 +947,7 @@ public sealed class ChatRepository
             originSize = originSize,
         };
         var placeholder = NewPrivatePlaceholder(selfId, peerId, tmpId, placeholderId, nowMs,
-            (int)MessageType.Video, ContentJson.ToJsonString(placeholderContent));
+            MessageType.Video, ContentJson.ToJsonString(placeholderContent));
 
         await WriteAsync(conn =>
         {
@@ -988,7 +988,7 @@ public sealed class ChatRepository
         }
         var serverJson = ContentJson.ToJsonString(finalContent);
         return await FinishPrivateUploadAsync(selfId, peerId, tmpId, placeholderId,
-            (int)MessageType.Video, serverJson);
+            MessageType.Video, serverJson);
     }
 
     private PrivateMessageRecord NewPrivatePlaceholder(
@@ -1004,7 +1004,7 @@ public sealed class ChatRepository
             recvId = peerId,
             content = content,
             type = type,
-            status = (int)MessageStatus.Sending,
+            status = MessageStatus.Sending,
             sendTime = nowMs,
             encrypted = false,
         };
@@ -1041,13 +1041,13 @@ public sealed class ChatRepository
             {
                 Exec(conn,
                     "UPDATE private_message SET status = $st, content = $c WHERE id = $id",
-                    ("$st", (int)MessageStatus.Failed), ("$c", newContent), ("$id", placeholderId));
+                    ("$st", MessageStatus.Failed), ("$c", newContent), ("$id", placeholderId));
             }
             else
             {
                 Exec(conn,
                     "UPDATE private_message SET status = $st WHERE id = $id",
-                    ("$st", (int)MessageStatus.Failed), ("$id", placeholderId));
+                    ("$st", MessageStatus.Failed), ("$id", placeholderId));
             }
         });
         NotifyChanged();
@@ -1060,19 +1060,19 @@ public sealed class ChatRepository
     public Task<GroupMessageVo?> SendGroupTextAsync(
         long groupId, string content, List<long>? atUserIds = null,
         long? quoteMessageId = null, string? quotePreview = null)
-        => SendGroupInternalAsync(groupId, (int)MessageType.Text, content, atUserIds, quoteMessageId, quotePreview);
+        => SendGroupInternalAsync(groupId, MessageType.Text, content, atUserIds, quoteMessageId, quotePreview);
 
     public Task<GroupMessageVo?> SendRawGroupAsync(long groupId, int type, string content)
         => SendGroupInternalAsync(groupId, type, content, null, null, null);
 
     public Task<GroupMessageVo?> SendGroupStickerAsync(long groupId, StickerContent sticker)
-        => SendRawGroupAsync(groupId, (int)MessageType.Sticker, ContentJson.ToJsonString(sticker));
+        => SendRawGroupAsync(groupId, MessageType.Sticker, ContentJson.ToJsonString(sticker));
 
     public Task<GroupMessageVo?> SendGroupUserCardAsync(long groupId, UserCardContent card)
-        => SendRawGroupAsync(groupId, (int)MessageType.UserCard, ContentJson.ToJsonString(card));
+        => SendRawGroupAsync(groupId, MessageType.UserCard, ContentJson.ToJsonString(card));
 
     public Task<GroupMessageVo?> SendGroupAppCardAsync(long groupId, AppVo app)
-        => SendRawGroupAsync(groupId, (int)MessageType.UserAppCard, ContentJson.ToJsonString(app));
+        => SendRawGroupAsync(groupId, MessageType.UserAppCard, ContentJson.ToJsonString(app));
 
     public Task<GroupMessageVo?> ForwardGroupAsync(long groupId, int type, string content)
         => SendRawGroupAsync(groupId, type, content);
@@ -1118,7 +1118,7 @@ public sealed class ChatRepository
             sendNickName = null,
             content = content,
             type = type,
-            status = (int)MessageStatus.Sending,
+            status = MessageStatus.Sending,
             sendTime = nowMs,
             quoteId = quoteMessageId,
             quoteContent = quotePreview,
@@ -1179,7 +1179,7 @@ public sealed class ChatRepository
             originSize = imageData.LongLength,
         };
         var placeholder = NewGroupPlaceholder(selfId, groupId, tmpId, placeholderId, nowMs,
-            (int)MessageType.Image, ContentJson.ToJsonString(placeholderContent));
+            MessageType.Image, ContentJson.ToJsonString(placeholderContent));
 
         await WriteAsync(conn =>
         {
@@ -1206,7 +1206,7 @@ public sealed class ChatRepository
         if (finalContent.height <= 0) finalContent.height = height;
         var serverJson = ContentJson.ToJsonString(finalContent);
         return await FinishGroupUploadAsync(selfId, groupId, tmpId, placeholderId,
-            (int)MessageType.Image, serverJson);
+            MessageType.Image, serverJson);
     }
 
     public async Task<GroupMessageVo?> SendGroupVoiceAsync(
@@ -1221,7 +1221,7 @@ public sealed class ChatRepository
         var display = $"file://{localFilePath}";
         var placeholderContent = new VoiceContent { duration = durationSec, url = display };
         var placeholder = NewGroupPlaceholder(selfId, groupId, tmpId, placeholderId, nowMs,
-            (int)MessageType.Voice, ContentJson.ToJsonString(placeholderContent));
+            MessageType.Voice, ContentJson.ToJsonString(placeholderContent));
 
         await WriteAsync(conn =>
         {
@@ -1255,7 +1255,7 @@ public sealed class ChatRepository
         var serverJson = ContentJson.ToJsonString(
             new VoiceContent { duration = durationSec, url = remoteUrl });
         return await FinishGroupUploadAsync(selfId, groupId, tmpId, placeholderId,
-            (int)MessageType.Voice, serverJson);
+            MessageType.Voice, serverJson);
     }
 
     public async Task<GroupMessageVo?> SendGroupFileAsync(
@@ -1270,7 +1270,7 @@ public sealed class ChatRepository
         var display = $"file://{localFilePath}";
         var placeholderContent = new FileContent { name = displayName, size = fileSize, url = display };
         var placeholder = NewGroupPlaceholder(selfId, groupId, tmpId, placeholderId, nowMs,
-            (int)MessageType.File, ContentJson.ToJsonString(placeholderContent));
+            MessageType.File, ContentJson.ToJsonString(placeholderContent));
 
         await WriteAsync(conn =>
         {
@@ -1303,7 +1303,7 @@ public sealed class ChatRepository
         var serverJson = ContentJson.ToJsonString(
             new FileContent { name = displayName, size = fileSize, url = remoteUrl });
         return await FinishGroupUploadAsync(selfId, groupId, tmpId, placeholderId,
-            (int)MessageType.File, serverJson);
+            MessageType.File, serverJson);
     }
 
     public async Task<GroupMessageVo?> SendGroupVideoAsync(
@@ -1328,7 +1328,7 @@ public sealed class ChatRepository
             originSize = originSize,
         };
         var placeholder = NewGroupPlaceholder(selfId, groupId, tmpId, placeholderId, nowMs,
-            (int)MessageType.Video, ContentJson.ToJsonString(placeholderContent));
+            MessageType.Video, ContentJson.ToJsonString(placeholderContent));
 
         await WriteAsync(conn =>
         {
@@ -1367,7 +1367,7 @@ public sealed class ChatRepository
         }
         var serverJson = ContentJson.ToJsonString(finalContent);
         return await FinishGroupUploadAsync(selfId, groupId, tmpId, placeholderId,
-            (int)MessageType.Video, serverJson);
+            MessageType.Video, serverJson);
     }
 
     private GroupMessageRecord NewGroupPlaceholder(
@@ -1383,7 +1383,7 @@ public sealed class ChatRepository
             sendNickName = null,
             content = content,
             type = type,
-            status = (int)MessageStatus.Sending,
+            status = MessageStatus.Sending,
             sendTime = nowMs,
             atUserIdsJson = null,
             readedCount = 0,
@@ -1421,13 +1421,13 @@ public sealed class ChatRepository
             {
                 Exec(conn,
                     "UPDATE group_message SET status = $st, content = $c WHERE id = $id",
-                    ("$st", (int)MessageStatus.Failed), ("$c", newContent), ("$id", placeholderId));
+                    ("$st", MessageStatus.Failed), ("$c", newContent), ("$id", placeholderId));
             }
             else
             {
                 Exec(conn,
                     "UPDATE group_message SET status = $st WHERE id = $id",
-                    ("$st", (int)MessageStatus.Failed), ("$id", placeholderId));
+                    ("$st", MessageStatus.Failed), ("$id", placeholderId));
             }
         });
         NotifyChanged();
@@ -1937,12 +1937,12 @@ public sealed class ChatRepository
             if (orig is null) return;
             // A message already turned into a recall notice is left alone, so a repeated recall
             // frame (the user's own recall echoed back, for instance) does not rewrite it.
-            if (orig.status == (int)MessageStatus.Recalled && orig.type == (int)MessageType.TipText) return;
+            if (orig.status == MessageStatus.Recalled && orig.type == MessageType.TipText) return;
             var hint = recallSenderId == selfId ? "你撤回了一条消息" : "对方撤回了一条消息";
             Exec(conn,
                 "UPDATE private_message SET content = $c, type = $t, status = $s WHERE id = $id",
-                ("$c", hint), ("$t", (int)MessageType.TipText),
-                ("$s", (int)MessageStatus.Recalled), ("$id", originalId));
+                ("$c", hint), ("$t", MessageType.TipText),
+                ("$s", MessageStatus.Recalled), ("$id", originalId));
 
             var session = FetchSession(conn, selfId, orig.peerId, 0);
             // The session preview changes only when the recalled message is the latest one. Older
@@ -1951,7 +1951,7 @@ public sealed class ChatRepository
             {
                 Exec(conn,
                     "UPDATE chat_session SET lastContent = $c, lastMessageType = $t WHERE selfId = $self AND peerId = $peer AND type = 0",
-                    ("$c", hint), ("$t", (int)MessageType.TipText),
+                    ("$c", hint), ("$t", MessageType.TipText),
                     ("$self", selfId), ("$peer", orig.peerId));
             }
         });
@@ -1964,21 +1964,21 @@ public sealed class ChatRepository
         {
             var orig = FetchGroupMessage(conn, originalId);
             if (orig is null) return;
-            if (orig.status == (int)MessageStatus.Recalled && orig.type == (int)MessageType.TipText) return;
+            if (orig.status == MessageStatus.Recalled && orig.type == MessageType.TipText) return;
             // A recall by someone else shows their nickname when it is known, and "对方" otherwise.
             var hint = (recallSenderId == selfId ? "你" : string.IsNullOrEmpty(orig.sendNickName) ? "对方" : orig.sendNickName)
                 + "撤回了一条消息";
             Exec(conn,
                 "UPDATE group_message SET content = $c, type = $t, status = $s WHERE id = $id",
-                ("$c", hint), ("$t", (int)MessageType.TipText),
-                ("$s", (int)MessageStatus.Recalled), ("$id", originalId));
+                ("$c", hint), ("$t", MessageType.TipText),
+                ("$s", MessageStatus.Recalled), ("$id", originalId));
 
             var session = FetchSession(conn, selfId, groupId, 1);
             if (session?.lastMessageId == originalId)
             {
                 Exec(conn,
                     "UPDATE chat_session SET lastContent = $c, lastMessageType = $t WHERE selfId = $self AND peerId = $peer AND type = 1",
-                    ("$c", hint), ("$t", (int)MessageType.TipText),
+                    ("$c", hint), ("$t", MessageType.TipText),
                     ("$self", selfId), ("$peer", groupId));
             }
         });
@@ -2006,7 +2006,7 @@ public sealed class ChatRepository
                AND sendId = $self AND recvId = $peer
                AND status >= 0 AND status < $read
             """,
-            ("$read", (int)MessageStatus.Read), ("$self", selfId), ("$peer", peerId)));
+            ("$read", MessageStatus.Read), ("$self", selfId), ("$peer", peerId)));
         NotifyChanged();
     }
 
@@ -2147,10 +2147,10 @@ public sealed class ChatRepository
     /// </summary>
     private static bool IsControlType(int type)
     {
-        return type is (int)MessageType.Recall
-            or (int)MessageType.Readed
-            or (int)MessageType.Receipt
-            or (int)MessageType.GroupTopMessage;
+        return type is MessageType.Recall
+            or MessageType.Readed
+            or MessageType.Receipt
+            or MessageType.GroupTopMessage;
     }
 
     /// <summary>
@@ -2174,7 +2174,7 @@ public sealed class ChatRepository
             return;
         }
 
-        if (vo.type == (int)MessageType.Recall)
+        if (vo.type == MessageType.Recall)
         {
             // The recall content holds the original message id as text. If it does not parse, only
             // the watermark moves.
@@ -2186,14 +2186,14 @@ public sealed class ChatRepository
 
         // READED and ALREADY_READ return before the watermark update, so these control ids never
         // raise privateMaxId.
-        if (vo.type == (int)MessageType.Readed)
+        if (vo.type == MessageType.Readed)
         {
             await ClearSessionUnreadAsync(selfId, vo.recvId, 0);
             return;
         }
 
         // 收到对端已读回执 → 批量把我的所有已发消息推进到 READ
-        if (vo.type == (int)MessageType.Receipt)
+        if (vo.type == MessageType.Receipt)
         {
             await MarkOutboundAsReadAsync(selfId, vo.sendId);
             return;
@@ -2242,14 +2242,14 @@ public sealed class ChatRepository
     }
 
     private static bool IsFriendControlType(int type) =>
-        type == (int)MessageType.FriendReqApprove
-        || type == (int)MessageType.FriendReqReject
-        || type == (int)MessageType.FriendNew
-        || type == (int)MessageType.FriendDel
-        || type == (int)MessageType.FriendReqApply
-        || type == (int)MessageType.FriendReqRejected
-        || type == (int)MessageType.FriendReqAdded
-        || type == (int)MessageType.FriendReqRecall;
+        type == MessageType.FriendReqApprove
+        || type == MessageType.FriendReqReject
+        || type == MessageType.FriendNew
+        || type == MessageType.FriendDel
+        || type == MessageType.FriendReqApply
+        || type == MessageType.FriendReqRejected
+        || type == MessageType.FriendReqAdded
+        || type == MessageType.FriendReqRecall;
 
     private static void UpsertSession(SqliteConnection conn, PrivateMessageRecord msg)
     {
@@ -2261,7 +2261,7 @@ public sealed class ChatRepository
 
         // Unread goes up only for a message from the peer that has a server id and is not already
         // READ. The user's own sends and placeholders never count.
-        var incUnread = msg.sendId != msg.selfId && msg.id > 0 && msg.status != (int)MessageStatus.Read;
+        var incUnread = msg.sendId != msg.selfId && msg.id > 0 && msg.status != MessageStatus.Read;
 
         // A message older than the session's latest one does not change the preview. It can only
         // add to unread and refresh the name, so an offline backlog applied out of order cannot
@@ -2423,17 +2423,17 @@ public sealed class ChatRepository
         switch (vo.type)
         {
             // These group event types are dropped before storage and before any watermark update.
-            case (int)MessageType.GroupSystem:
-            case (int)MessageType.GroupMemberAdd:
-            case (int)MessageType.GroupMemberQuit:
-            case (int)MessageType.GroupMemberKicked:
-            case (int)MessageType.GroupDissolve:
-            case (int)MessageType.GroupHandover:
+            case MessageType.GroupSystem:
+            case MessageType.GroupMemberAdd:
+            case MessageType.GroupMemberQuit:
+            case MessageType.GroupMemberKicked:
+            case MessageType.GroupDissolve:
+            case MessageType.GroupHandover:
                 return;
         }
 
         // — 已读回执：带 readedCount 则直接落库并推 —
-        if (vo.type == (int)MessageType.Receipt && vo.id > 0)
+        if (vo.type == MessageType.Receipt && vo.id > 0)
         {
             // A read-receipt frame updates only readedCount, and only when the count is above 0.
             // It creates no message row and does not move the watermark.
@@ -2447,7 +2447,7 @@ public sealed class ChatRepository
             return;
         }
 
-        if (vo.type == (int)MessageType.Recall)
+        if (vo.type == MessageType.Recall)
         {
             if (long.TryParse(vo.content, out var origId))
                 await ApplyGroupRecallAsync(selfId, vo.groupId, origId, vo.sendId);
@@ -2455,7 +2455,7 @@ public sealed class ChatRepository
             return;
         }
 
-        if (vo.type == (int)MessageType.GroupTopMessage)
+        if (vo.type == MessageType.GroupTopMessage)
         {
             // An empty GROUP_TOP content clears the pinned message.
             var json = string.IsNullOrEmpty(vo.content) ? null : vo.content;
@@ -2515,7 +2515,7 @@ public sealed class ChatRepository
 
         // Mentions are counted like unread, only for others' confirmed, unread messages, so the
         // user's own @ never flags their own session.
-        var isOthersNormal = msg.sendId != msg.selfId && msg.id > 0 && msg.status != (int)MessageStatus.Read;
+        var isOthersNormal = msg.sendId != msg.selfId && msg.id > 0 && msg.status != MessageStatus.Read;
         var atIds = isOthersNormal ? ParseAtUserIds(msg.atUserIdsJson) : new List<long>();
         var mentionsMe = isOthersNormal && atIds.Contains(msg.selfId);
         var mentionsAll = isOthersNormal && atIds.Contains(AT_ALL_ID);

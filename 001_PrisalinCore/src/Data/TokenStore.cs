@@ -76,8 +76,7 @@ namespace Prisalin.Core.Data
                 // it.
                 if (login.id != null)
                 {
-                    long uid = login.id.Value;
-                    PrisalinServices.Settings.SetLong(K.UserId, uid);
+                    PrisalinServices.Settings.SetLong(K.UserId, login.id.Value);
                 }
             }
         }

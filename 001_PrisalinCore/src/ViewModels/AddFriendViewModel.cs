@@ -97,10 +97,9 @@ namespace Prisalin.Core.ViewModels
                 var me = SelfId ?? TokenStore.CachedUserId();
                 // The current user is left out of their own search results.
                 var filtered = me == null ? list : list.Where(u => u.id != me.Value).ToList();
-                var finalList = filtered;
                 PrisalinDispatcher.Post(() =>
                 {
-                    Results = new ObservableCollection<UserVo>(finalList);
+                    Results = new ObservableCollection<UserVo>(filtered);
                     IsSearching = false;
                 });
             }

@@ -134,9 +134,8 @@ public partial class ContactsViewModel : PrisalinViewModel
         var meVal = SelfId ?? TokenStore.Shared.UserId();
         if (meVal is null) return;
         long me = meVal.Value;
-        var current = _requests.Current;
         // Computed before posting so only the int, not the live list, is read on the dispatcher.
-        int count = CountPendingReceived(current, me);
+        int count = CountPendingReceived(_requests.Current, me);
         PrisalinDispatcher.Post(() => PendingReceivedCount = count);
     }
 

@@ -116,9 +116,8 @@ public partial class NewFriendsViewModel : PrisalinViewModel {
             return;
         }
         _selfId = me;
-        var src = _requests.Current;
         // Newest first; requests with no apply time sort last as 0.
-        var mapped = src
+        var mapped = _requests.Current
             .OrderByDescending(r => r.applyTime ?? 0L)
             .Select(r => new NewFriendsItem(r, r.recvId == me))
             .ToList();

@@ -136,7 +136,7 @@ public sealed partial class ChatBubble : UserControl
         // The position is taken relative to BubbleHost, and BubbleHost is passed as the target, so
         // the page can place the flyout against the same element.
         MessageContextRequested?.Invoke(this, new MessageContextRequest(msg!,
-            (FrameworkElement)BubbleHost, e.GetPosition(BubbleHost)));
+            BubbleHost, e.GetPosition(BubbleHost)));
     }
 
     // 触屏 / 笔长按唤起菜单（右键菜单的触屏等价），只在长按开始时处理一次。
@@ -149,7 +149,7 @@ public sealed partial class ChatBubble : UserControl
         if (!TryMenuMessage(out var msg)) return;
         e.Handled = true;
         MessageContextRequested?.Invoke(this, new MessageContextRequest(msg!,
-            (FrameworkElement)BubbleHost, e.GetPosition(BubbleHost)));
+            BubbleHost, e.GetPosition(BubbleHost)));
     }
 
     // 双击气泡快速复制整条文字消息；仅文本消息。

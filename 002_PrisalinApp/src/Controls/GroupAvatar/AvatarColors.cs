@@ -27,7 +27,7 @@ internal static class AvatarColors
         // The sum of code points depends only on the name, so a name keeps its colour across runs;
         // for example, "AB" is 65+66=131, 131%8=3, light blue.
         foreach (var rune in name.EnumerateRunes())
-            sum += (long)rune.Value;
+            sum += rune.Value;
         int idx = (int)(Math.Abs(sum) % Palette.Length);
         return Palette[idx];
     }

@@ -1265,8 +1265,7 @@ public sealed partial class ChatPage : Page
             if (result != ContentDialogResult.Primary) return null;
             // Pressing Forward without selecting anything yields null, which callers treat the
             // same as cancel.
-            var picked = (picker.SelectedItem as ListViewItem)?.Tag as ChatSessionRecord;
-            return picked;
+            return (picker.SelectedItem as ListViewItem)?.Tag as ChatSessionRecord;
         }
         catch (Exception ex)
         {

@@ -558,7 +558,7 @@ public sealed partial class AccountSecurityPage : UserControl
 
     private static Button TransparentRowButton(FrameworkElement content)
     {
-        var b = new Button
+        return new Button
         {
             HorizontalAlignment = HorizontalAlignment.Stretch,
             HorizontalContentAlignment = HorizontalAlignment.Stretch,
@@ -567,7 +567,6 @@ public sealed partial class AccountSecurityPage : UserControl
             Padding = new Thickness(0),
             Content = content,
         };
-        return b;
     }
 
     private FontIcon ChevronTrailing() => SettingsUi.Themed(new FontIcon

@@ -87,7 +87,6 @@ public sealed class SpeechRecognizerSession
     /// <summary>停止识别，返回最终识别文本（无 final 则用最后的 partial）</summary>
     public async Task<string> StopAndGetFinalAsync()
     {
-        string result = "";
         try
         {
             // StopAsync is skipped when the session already ended itself, for example through the
@@ -101,8 +100,7 @@ public sealed class SpeechRecognizerSession
         // Falls back to the last hypothesis when no final segment arrived, so a short utterance is
         // not lost; whitespace-only counts as empty.
         var text = string.IsNullOrWhiteSpace(_final) ? _partial : _final;
-        result = (text ?? "").Trim();
-        return result;
+        return (text ?? "").Trim();
     }
 
     public async Task CancelAsync()
