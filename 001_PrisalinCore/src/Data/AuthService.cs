@@ -19,7 +19,7 @@ namespace Prisalin.Core.Data
             {
                 userName = userName,
                 password = password,
-                terminal = 4,
+                terminal = AppConfig.Terminal,
                 platform = "windows",
                 versionCode = DeviceInfo.VersionCode,
                 appVersion = DeviceInfo.AppVersion,
@@ -51,7 +51,7 @@ namespace Prisalin.Core.Data
             // session in the same state.
             var r = await ApiClient.Shared.PostAsync<OAuthLoginRequest, LoginResponse>("oauth/login", new OAuthLoginRequest
             {
-                terminal = 4,
+                terminal = AppConfig.Terminal,
                 provider = provider,
                 code = code,
                 idToken = idToken,

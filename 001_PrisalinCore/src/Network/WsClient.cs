@@ -320,7 +320,7 @@ namespace Prisalin.Core.Network
         {
             switch (frame.cmd)
             {
-                case 0: // login ack → 起 20s 应用层心跳任务，已认证态
+                case WsCmd.Login: // login ack → 起 20s 应用层心跳任务，已认证态
                     SetState(State.Authenticated);
                     // Backoff resets only after a login ack, so a connect that never authenticates
                     // keeps the delay growing.
@@ -329,9 +329,9 @@ namespace Prisalin.Core.Network
                     // down.
                     _ = HeartbeatLoopAsync(heartbeatCts.Token);
                     break;
-                case 1: // 心跳回应：只刷新活动戳
+                case WsCmd.HeartBeat: // 心跳回应：只刷新活动戳
                     break;
-                case 2: // forceLogout
+                case WsCmd.ForceLogout: // forceLogout
                     SetState(State.ForceLogout);
                     // Stop sets the state to Idle right after, so observers see ForceLogout then
                     // Idle; _stopped also ends the run loop.
@@ -414,7 +414,7 @@ namespace Prisalin.Core.Network
             if (s is null || s.State != WebSocketState.Open) return false;
             try
             {
-                var bytes = JsonSerializer.SerializeToUtf8Bytes(new WsFrame { cmd = 1, data = null }, Json);
+                var bytes = JsonSerializer.SerializeToUtf8Bytes(new WsFrame { cmd = WsCmd.HeartBeat, data = null }, Json);
                 await _sendLock.WaitAsync();
                 try
                 {
@@ -445,7 +445,7 @@ namespace Prisalin.Core.Network
                 ["devId"] = StableDevId,
             };
             var el = JsonSerializer.SerializeToElement(payload, Json);
-            return new WsFrame { cmd = 0, data = el };
+            return new WsFrame { cmd = WsCmd.Login, data = el };
         }
 
         private WsFrame? DecodeFrame(string text)

@@ -135,12 +135,12 @@ namespace Prisalin.Core.ViewModels
                 {
                     return new BeautySettings(
                         enabled: s.GetBool(KeyEnabled, true),
-                        style: (int)s.GetLong(KeyStyle, 1),
+                        style: (int)s.GetLong(KeyStyle, BeautySettings.StyleNatural),
                         beautyLevel: (int)s.GetLong(KeyBeautyLevel, 3),
                         whitenessLevel: (int)s.GetLong(KeyWhitenessLevel, 3),
                         ruddyLevel: (int)s.GetLong(KeyRuddyLevel, 1),
-                        filter: (int)s.GetLong(KeyFilter, 0),
-                        engine: (int)s.GetLong(KeyEngine, 0),
+                        filter: (int)s.GetLong(KeyFilter, BeautySettings.FilterNone),
+                        engine: (int)s.GetLong(KeyEngine, BeautySettings.EngineLite),
                         enlargeEye: (int)s.GetLong(KeyProEnlargeEye, 0),
                         thinFace: (int)s.GetLong(KeyProThinFace, 0),
                         vFace: (int)s.GetLong(KeyProVFace, 0),

@@ -315,14 +315,14 @@ public partial class ChatViewModel : PrisalinViewModel
     // ---- Message menu ----
 
     /// <summary>Copy is offered for non-empty text messages only.</summary>
-    public bool CanCopy(UiMessage msg) => msg.Type == 0 && msg.Content.Length > 0;
+    public bool CanCopy(UiMessage msg) => msg.Type == MessageType.Text && msg.Content.Length > 0;
 
     public bool CanRecall(UiMessage msg)
     {
         // A non-positive Id means the message has no server id, so there is nothing to recall.
         if (!msg.IsSelf || msg.Id <= 0) return false;
         // Types 10, 21, 40 and 41 are excluded here, the same as in CanForward.
-        if (msg.Type is 10 or 21 or 40 or 41) return false;
+        if (msg.Type is MessageType.Recall or MessageType.TipText or MessageType.ActRtVoice or MessageType.ActRtVideo) return false;
         // The recall window is 120,000 ms, or 2 minutes, from SendTime in Unix milliseconds. It is
         // judged against the local clock.
         return DateTimeOffset.UtcNow.ToUnixTimeMilliseconds() - msg.SendTime <= 120_000L;
@@ -388,12 +388,12 @@ public partial class ChatViewModel : PrisalinViewModel
     /// <summary>Pre-rendered quote preview.</summary>
     public string QuotePreviewText(UiMessage msg) => msg.Type switch
     {
-        0 => msg.Content.Length <= 60 ? msg.Content : msg.Content[..60],
-        1 => "[图片]",
-        2 => "[文件]",
-        3 => "[语音]",
-        4 => "[视频]",
-        7 => "[表情]",
+        MessageType.Text => msg.Content.Length <= 60 ? msg.Content : msg.Content[..60],
+        MessageType.Image => "[图片]",
+        MessageType.File => "[文件]",
+        MessageType.Voice => "[语音]",
+        MessageType.Video => "[视频]",
+        MessageType.Sticker => "[表情]",
         _ => "[消息]",
     };
 
@@ -401,7 +401,7 @@ public partial class ChatViewModel : PrisalinViewModel
     public bool CanForward(UiMessage msg)
     {
         if (msg.Id <= 0) return false;
-        return msg.Type is not (10 or 21 or 40 or 41);
+        return msg.Type is not (MessageType.Recall or MessageType.TipText or MessageType.ActRtVoice or MessageType.ActRtVideo);
     }
 
     /// <summary>Re-sends to another conversation.</summary>
@@ -429,9 +429,9 @@ public partial class ChatViewModel : PrisalinViewModel
         }
     }
 
-    public bool CanTranslate(UiMessage msg) => msg.Type == 0 && msg.Content.Length > 0;
+    public bool CanTranslate(UiMessage msg) => msg.Type == MessageType.Text && msg.Content.Length > 0;
 
-    public bool CanTranscribe(UiMessage msg) => msg.Type == 3 && msg.Id > 0;
+    public bool CanTranscribe(UiMessage msg) => msg.Type == MessageType.Voice && msg.Id > 0;
 
     public bool IsTranslating(long messageId)
     {

@@ -144,7 +144,7 @@ public partial class ContactsViewModel : PrisalinViewModel
     {
         int count = 0;
         foreach (var item in list)
-            if (item.recvId == me && item.status == 1)
+            if (item.recvId == me && item.status == FriendRequestStatus.Pending)
                 count++;
         return count;
     }

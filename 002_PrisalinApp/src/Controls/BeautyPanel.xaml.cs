@@ -17,7 +17,7 @@ public sealed partial class BeautyPanel : Microsoft.UI.Xaml.Controls.UserControl
     private readonly Button[] _presetChips = new Button[4];
     private readonly Button[] _styleChips = new Button[2];
     private readonly Button[] _engineChips = new Button[2];
-    private readonly Button[] _proChips = new Button[6];
+    private readonly Button[] _proChips = new Button[BeautySettings.ProParamCount];
     /// <summary>
     /// Index into ProLabels choosing which pro parameter the single slider edits; kept locally, not
     /// in the store.
@@ -153,7 +153,7 @@ public sealed partial class BeautyPanel : Microsoft.UI.Xaml.Controls.UserControl
 
             // Engine 1 is the pro engine; its face-shaping section is hidden otherwise and its
             // values are left unrendered.
-            bool pro = s.Engine == 1;
+            bool pro = s.Engine == BeautySettings.EnginePro;
             ProSection.Visibility = pro ? Visibility.Visible : Visibility.Collapsed;
             if (pro)
             {
@@ -187,7 +187,7 @@ public sealed partial class BeautyPanel : Microsoft.UI.Xaml.Controls.UserControl
     /// <summary>
     /// Maps the 0–9 slider range to a percentage, e.g. 4 → round(44.4) = 44%, 9 → 100%.
     /// </summary>
-    private static string Percent09(int v) => (int)Math.Round(v * 100.0 / 9.0) + "%";
+    private static string Percent09(int v) => (int)Math.Round(v * 100.0 / BeautySettings.MaxLevel) + "%";
 
     private void OnSmoothChanged(object sender, Microsoft.UI.Xaml.Controls.Primitives.RangeBaseValueChangedEventArgs e)
     { if (!_suppress) BeautyStore.Shared.Update(BeautyStore.Shared.Current.WithBeautyLevel((int)Math.Round(e.NewValue))); }

@@ -159,7 +159,7 @@ public sealed partial class ChatBubble : UserControl
         var msg = Message;
         // Only plain text (Type 0) with content qualifies, so double-tapping a card or image never
         // copies its raw JSON payload.
-        if (msg == null || msg.Type != 0 || string.IsNullOrEmpty(msg.Content)) return;
+        if (msg == null || msg.Type != MessageType.Text || string.IsNullOrEmpty(msg.Content)) return;
         e.Handled = true;
         MessageCopyRequested?.Invoke(this, msg);
     }
@@ -172,7 +172,7 @@ public sealed partial class ChatBubble : UserControl
     {
         msg = Message;
         if (msg is null) return false;
-        return msg.Type is not (10 or 21); // 撤回 / 系统提示不弹菜单
+        return msg.Type is not (MessageType.Recall or MessageType.TipText); // 撤回 / 系统提示不弹菜单
     }
 
     /// <summary>多选模式开关（显示 / 隐藏勾选框 + 点击整行触发选中）。</summary>
@@ -280,7 +280,7 @@ public sealed partial class ChatBubble : UserControl
         }
 
         // 间隔 >5 分钟才显示时间分隔条
-        if (PreviousSendTime > 0 && msg.SendTime - PreviousSendTime < 5 * 60 * 1000L)
+        if (PreviousSendTime > 0 && msg.SendTime - PreviousSendTime < ChatTimeFormat.SeparatorGapMillis)
         {
             TimeSeparatorText.Visibility = Visibility.Collapsed;
         }
@@ -300,10 +300,10 @@ public sealed partial class ChatBubble : UserControl
             // types from menus and selection.
             switch (msg.Type)
             {
-                case 10: // 撤回：气泡外灰字系统提示
+                case MessageType.Recall: // 撤回：气泡外灰字系统提示
                     ShowSystem(Loc.T("win.chat.msg_recalled"), null);
                     break;
-                case 21: // 推送的系统通知：气泡外灰字系统提示
+                case MessageType.TipText: // 推送的系统通知：气泡外灰字系统提示
                     ShowSystem(msg.Content, null);
                     break;
                 default:
@@ -432,11 +432,11 @@ public sealed partial class ChatBubble : UserControl
         ReadCountText.Visibility = Visibility.Collapsed;
         // Status -1 means sending and -2 means failed. These return early, so neither shows a tick
         // or a read count.
-        if (msg.Status == -1) { StatusSpinner.IsActive = true; StatusSpinner.Visibility = Visibility.Visible; return; }
-        if (msg.Status == -2) { StatusFailedIcon.Visibility = Visibility.Visible; return; }
+        if (msg.Status == MessageStatus.Sending) { StatusSpinner.IsActive = true; StatusSpinner.Visibility = Visibility.Visible; return; }
+        if (msg.Status == MessageStatus.Failed) { StatusFailedIcon.Visibility = Visibility.Visible; return; }
         // Either signal counts as read, so a group message with one reader turns blue even if
         // Status is still below 3.
-        bool read = msg.Status >= 3 || msg.ReadedCount > 0;
+        bool read = msg.Status >= MessageStatus.Read || msg.ReadedCount > 0;
         if (IsGroup && msg.ReadedCount > 0) { ReadCountText.Text = Loc.TF("win.chat.read_count", msg.ReadedCount); ReadCountText.Visibility = Visibility.Visible; }
         StatusTickIcon.Glyph = "\uE73E";
         // BlueTick is looked up as a Color resource, not a Brush, so the resource must stay a
@@ -453,19 +453,19 @@ public sealed partial class ChatBubble : UserControl
         // shows its payload rather than nothing.
         return msg.Type switch
         {
-            0 => TextBubble(msg.Content, isSelf),
-            1 => ImageBubble(msg),
-            2 => FileBubble(msg, isSelf),
-            3 => VoiceBubble(msg, isSelf),
-            4 => VideoBubble(msg),
-            5 => UserCardBubble(msg, isSelf),
-            7 => StickerBubble(msg),
-            8 => ForwardMergedBubble(msg, isSelf),
-            60 => AppCardBubble(msg, isSelf),
-            62 => TransferCardBubble(msg, isSelf),
-            66 => AppTemplateBubble(msg, isSelf),
-            40 => CallBubble(msg, isSelf, false),
-            41 => CallBubble(msg, isSelf, true),
+            MessageType.Text => TextBubble(msg.Content, isSelf),
+            MessageType.Image => ImageBubble(msg),
+            MessageType.File => FileBubble(msg, isSelf),
+            MessageType.Voice => VoiceBubble(msg, isSelf),
+            MessageType.Video => VideoBubble(msg),
+            MessageType.UserCard => UserCardBubble(msg, isSelf),
+            MessageType.Sticker => StickerBubble(msg),
+            MessageType.ForwardMerged => ForwardMergedBubble(msg, isSelf),
+            MessageType.UserAppCard => AppCardBubble(msg, isSelf),
+            MessageType.UserTransferCard => TransferCardBubble(msg, isSelf),
+            MessageType.AppTemplate => AppTemplateBubble(msg, isSelf),
+            MessageType.ActRtVoice => CallBubble(msg, isSelf, false),
+            MessageType.ActRtVideo => CallBubble(msg, isSelf, true),
             _ => TextBubble(msg.Content, isSelf)
         };
     }
@@ -917,14 +917,14 @@ public sealed partial class ChatBubble : UserControl
     private static string ForwardPreviewText(ForwardMergedContent.ForwardMessage m) =>
         m.type switch
         {
-            0 => Truncate(m.content ?? "", 20),
-            1 => Loc.T("chat.preview_image"),
-            4 => Loc.T("chat.preview_video"),
-            3 => Loc.T("chat.preview_voice"),
-            2 => Loc.T("chat.preview_file"),
-            5 => Loc.T("chat.preview_card"),
-            7 => Loc.T("chat.preview_sticker"),
-            8 => Loc.T("chat.preview_chat_record"),
+            MessageType.Text => Truncate(m.content ?? "", 20),
+            MessageType.Image => Loc.T("chat.preview_image"),
+            MessageType.Video => Loc.T("chat.preview_video"),
+            MessageType.Voice => Loc.T("chat.preview_voice"),
+            MessageType.File => Loc.T("chat.preview_file"),
+            MessageType.UserCard => Loc.T("chat.preview_card"),
+            MessageType.Sticker => Loc.T("chat.preview_sticker"),
+            MessageType.ForwardMerged => Loc.T("chat.preview_chat_record"),
             _ => Loc.T("win.chat.preview_unsupported")
         };
 

@@ -1,6 +1,7 @@
 using System;
 using Prisalin.App.Controls.GroupAvatar;
 using Prisalin.Core.Database;
+using Prisalin.Core.Network;
 using Prisalin.Core.Network.Models;
 using Prisalin.Core.ViewModels;
 using Microsoft.UI;
@@ -156,17 +157,17 @@ public sealed partial class ChatRow : UserControl
     {
         switch (s.lastMessageType)
         {
-            case 1: return "[图片]";
-            case 2: return "[文件]";
-            case 3: return "[语音]";
-            case 4: return "[视频]";
-            case 5: return "[名片]";
-            case 7: return "[表情]";
-            case 8: return "[聊天记录]";
-            case 60: return "[应用]";
-            case 62: return "[转账]";
-            case 40: return "[语音通话]";
-            case 41: return "[视频通话]";
+            case MessageType.Image: return "[图片]";
+            case MessageType.File: return "[文件]";
+            case MessageType.Voice: return "[语音]";
+            case MessageType.Video: return "[视频]";
+            case MessageType.UserCard: return "[名片]";
+            case MessageType.Sticker: return "[表情]";
+            case MessageType.ForwardMerged: return "[聊天记录]";
+            case MessageType.UserAppCard: return "[应用]";
+            case MessageType.UserTransferCard: return "[转账]";
+            case MessageType.ActRtVoice: return "[语音通话]";
+            case MessageType.ActRtVideo: return "[视频通话]";
             default:
                 var body = s.lastContent ?? "";
                 // AppMessage JSON edge-case

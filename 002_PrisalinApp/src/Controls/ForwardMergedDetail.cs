@@ -106,15 +106,15 @@ public static class ForwardMergedDetail
         // default arm, which shows the raw content, or a generic notice when content is empty.
         return m.type switch
         {
-            0 => BodyText(m.content ?? ""),
-            1 => ImageThumb(m.content),
-            4 => VideoThumb(m.content),
-            2 => FileRow(m.content),
-            3 => PlaceholderRow("[语音]"),
-            7 => StickerThumb(m.content),
-            5 =>
+            MessageType.Text => BodyText(m.content ?? ""),
+            MessageType.Image => ImageThumb(m.content),
+            MessageType.Video => VideoThumb(m.content),
+            MessageType.File => FileRow(m.content),
+            MessageType.Voice => PlaceholderRow("[语音]"),
+            MessageType.Sticker => StickerThumb(m.content),
+            MessageType.UserCard =>
                 PlaceholderRow(("[个人名片] " + ContentJson.Parse<UserCardContent>(m.content)?.nickName).TrimEnd()),
-            8 =>
+            MessageType.ForwardMerged =>
                 PlaceholderRow(("[聊天记录] " + ContentJson.Parse<ForwardMergedContent>(m.content)?.title).TrimEnd()),
             _ => BodyText(string.IsNullOrEmpty(m.content) ? "[暂不支持该消息类型]" : m.content),
         };

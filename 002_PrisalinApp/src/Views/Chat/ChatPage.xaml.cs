@@ -435,7 +435,7 @@ public sealed partial class ChatPage : Page
         {
             // Type 1 is taken as an image message here. The gallery keeps message order, and each
             // entry prefers the origin URL over the thumbnail.
-            if (m.Type != 1) continue;
+            if (m.Type != MessageType.Image) continue;
             var c = ContentJson.Parse<ImageContent>(m.Content);
             if (c is null) continue;
             var u = !string.IsNullOrEmpty(c.originUrl) ? c.originUrl : c.thumbUrl;

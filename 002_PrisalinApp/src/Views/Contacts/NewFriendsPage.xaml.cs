@@ -251,11 +251,11 @@ public sealed partial class NewFriendsPage : Page
 
         // Status 2 and 3 are final and show text instead of buttons; any other status keeps the
         // actions.
-        if (item.Request.status == 2)
+        if (item.Request.status == FriendRequestStatus.Approved)
         {
             return StatusText(Loc.T("contacts.approved"));
         }
-        if (item.Request.status == 3)
+        if (item.Request.status == FriendRequestStatus.Rejected)
         {
             return StatusText(Loc.T("contacts.rejected"));
         }
