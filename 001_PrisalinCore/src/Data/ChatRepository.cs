@@ -217,14 +217,8 @@ public sealed class ChatRepository
 
     private async Task WriteAsync(Action<SqliteConnection> work)
     {
-        await _dbGate.WaitAsync();
-        try
-        {
-            using var conn = AppDatabase.Shared.OpenConnection();
-            work(conn);
-        }
+        try { await WriteOrThrowAsync(work); }
         catch (Exception ex) { Console.WriteLine($"[ChatRepository] write error: {ex}"); }
-        finally { _dbGate.Release(); }
     }
 
     private async Task WriteOrThrowAsync(Action<SqliteConnection> work)
