@@ -8,7 +8,7 @@ using Prisalin.Core.ViewModels;
 namespace Prisalin.Core.Tests;
 
 /// <summary>The AI tab: assistants, assistant chat, biz and schedule settings, schedule list, avatar and tutor.</summary>
-public class AiJobsTests
+public class AiJobsTests : UiThreadTests
 {
     /// <summary>As AiHubRootPage does: load the hub, then switch an assistant on.</summary>
     private static async Task<AIAssistant> EnableAsync(string kind)
@@ -61,10 +61,10 @@ public class AiJobsTests
         {
             chat.InputText = "本周营业额怎么样";
             await chat.SendTextCommand.ExecuteAsync(null);
-            await TestEnv.WaitUntilAsync(() => Task.FromResult(chat.Messages.Any(m => m.SendId == biz.userId)));
-            var reply = chat.Messages.Single(m => m.SendId == biz.userId);
-            Assert.Contains("你说：本周营业额怎么样", reply.Content);
-            Assert.Contains(chat.Messages, m => m.IsSelf && m.Content == "本周营业额怎么样");
+            await TestEnv.WaitUntilAsync(() => Task.FromResult(Snap(chat.Messages).Any(m => m.SendId == biz.userId)));
+            var messages = Snap(chat.Messages);
+            Assert.Contains("你说：本周营业额怎么样", messages.Single(m => m.SendId == biz.userId).Content);
+            Assert.Contains(messages, m => m.IsSelf && m.Content == "本周营业额怎么样");
         }
         finally { chat.Stop(); }
     }

@@ -7,21 +7,9 @@ using PrisalinServer;
 namespace Prisalin.Core.Tests;
 
 /// <summary>Chat list, conversations, sending, receiving and message actions, through the view models the chat pages use.</summary>
-public class ChatJobsTests : IDisposable
+public class ChatJobsTests : UiThreadTests
 {
     private static ChatRepository Chat => ChatRepository.Shared;
-
-    /// <summary>Stands in for the app's one UI thread: view-model collections change only while holding it.</summary>
-    private static readonly object Ui = new();
-
-    public ChatJobsTests() => PrisalinDispatcher.Configure(() => Monitor.IsEntered(Ui), a => { lock (Ui) a(); });
-
-    public void Dispose() => PrisalinDispatcher.Configure(() => true, a => a());
-
-    private static T[] Snap<T>(IEnumerable<T> items)
-    {
-        lock (Ui) return items.ToArray();
-    }
 
     /// <summary>Signs the core in and makes each new peer its friend (the peer applies; manual approval is off).</summary>
     private static async Task<(long me, Peer[] peers)> SignInWithFriendsAsync(int count = 1, bool syncFriends = true)

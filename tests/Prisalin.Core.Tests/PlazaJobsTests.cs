@@ -8,7 +8,7 @@ using PrisalinServer;
 namespace Prisalin.Core.Tests;
 
 /// <summary>The plaza tab: feeds, publish, detail, like, comment, add author, report, block, as PlazaPage joins them.</summary>
-public class PlazaJobsTests
+public class PlazaJobsTests : UiThreadTests
 {
     static async Task<long> PublishAsync(Peer p, int visibility, string text = "post") =>
         (await p.SendAsync(HttpMethod.Post, "moment/publish", new { contentType = 0, textContent = text, visibility })).GetProperty("id").GetInt64();
@@ -19,20 +19,16 @@ public class PlazaJobsTests
             contentType = mediaUrls is null ? 0 : 1, textContent = text, mediaUrls = mediaUrls, visibility = visibility,
         });
 
-    static List<long> Ids(IEnumerable<MomentRecord> list) => list.Select(m => m.id).ToList();
+    static List<long> Ids(IEnumerable<MomentRecord> list) => Snap(list).Select(m => m.id).ToList();
 
     /// <summary>Waits for the lists the view models rebuild from the repository's Changed event.</summary>
-    static Task UntilAsync(Func<bool> condition) => TestEnv.WaitUntilAsync(() =>
-    {
-        try { return Task.FromResult(condition()); }
-        catch (InvalidOperationException) { return Task.FromResult(false); }
-    });
+    static Task UntilAsync(Func<bool> condition) => TestEnv.WaitUntilAsync(() => Task.FromResult(condition()));
 
     static async Task<MomentRecord> OpenFeedAtAsync(PlazaFeedViewModel feed, long id)
     {
         await feed.StartAsync();
-        await UntilAsync(() => feed.Feed.Any(m => m.id == id));
-        return feed.Feed.First(m => m.id == id);
+        await UntilAsync(() => Snap(feed.Feed).Any(m => m.id == id));
+        return Snap(feed.Feed).First(m => m.id == id);
     }
 
     [Fact]
@@ -107,7 +103,7 @@ public class PlazaJobsTests
         await UntilAsync(() => Ids(feed.Feed).Contains(open.id) && !Ids(feed.Feed).Intersect([forFriends.id, hidden.id]).Any()
             && Ids(my.Items).SequenceEqual([hidden.id, forFriends.id, open.id]));
 
-        var card = feed.Feed.First(m => m.id == open.id);
+        var card = Snap(feed.Feed).First(m => m.id == open.id);
         Assert.Equal("hello", card.textContent);
         Assert.Equal([up.originUrl!], JsonSerializer.Deserialize<List<string>>(card.mediaUrlsJson));
         using var http = new HttpClient();
@@ -138,7 +134,7 @@ public class PlazaJobsTests
 
         // Closing the dialog refreshes the tab.
         await feed.RefreshCommand.ExecuteAsync(null);
-        await UntilAsync(() => feed.Feed.Any(m => m.id == id && m.liked && m.likeCount == 1 && m.commentCount == 1));
+        await UntilAsync(() => Snap(feed.Feed).Any(m => m.id == id && m.liked && m.likeCount == 1 && m.commentCount == 1));
         Assert.False(await MomentApi.ToggleMomentLikeAsync(ApiClient.Shared, post.id));
     }
 
@@ -160,7 +156,7 @@ public class PlazaJobsTests
         await UntilAsync(() => Ids(feed.Feed).Contains(mine) && !feed.CanAddFriend(friend.Id));
         list.Stop();
 
-        Assert.False(feed.CanAddFriend(feed.Feed.First(m => m.id == mine).userId));
+        Assert.False(feed.CanAddFriend(Snap(feed.Feed).First(m => m.id == mine).userId));
         Assert.True(feed.CanAddFriend(post.userId));
         await feed.ApplyAddFriendCommand.ExecuteAsync(post.userId);
         Assert.True(feed.HasApplied(post.userId));
