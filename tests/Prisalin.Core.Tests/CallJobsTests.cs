@@ -160,6 +160,22 @@ public class CallJobsTests : IDisposable
     }
 
     [Fact]
+    public async Task A_call_cancelled_while_its_setup_is_in_flight_leaves_only_the_cancelled_row()
+    {
+        var (me, peer, _, _) = await SetUpAsync();
+        // The peer has blocked me, so the setup that the held stand-in answers after the cancel fails.
+        await peer.SendAsync(HttpMethod.Post, $"blacklist/add?userId={me}");
+        var release = HoldStandIn();
+        Call.StartCall(peer.Id, peer.Name, null, "voice");
+        Call.CancelCall();
+        release();
+
+        // Time for the setup path to run on after the stand-in answered it.
+        await Task.Delay(1000);
+        Assert.Equal(new[] { ("outgoing", "cancelled", "voice") }, await RecordsAsync(me, 1));
+    }
+
+    [Fact]
     public async Task Hanging_up_while_connecting_ends_the_call_with_one_record_as_caller_and_as_callee()
     {
         var (me, peer, ws, engine) = await SetUpAsync();

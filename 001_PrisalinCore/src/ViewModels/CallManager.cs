@@ -271,17 +271,21 @@ public sealed partial class CallManager : PrisalinViewModel
 
         // The network runs off the caller's thread. Heartbeat and ring polling start only after
         // setup succeeds; a failure goes through the shared exit and is stored as "failed".
+        // A cancel while setup is in flight ends this call; the task then stops after its await.
+        bool Gone() => Phase == CallPhase.Idle || PeerId != peerId;
         _ = Task.Run(async () =>
         {
             try
             {
                 await CallApi.SetupPrivateCallAsync(_api, peerId, mode);
+                if (Gone()) return;
                 StartHeartbeat(peerId);
                 StartRingStatusPoll(peerId);
             }
             catch (Exception e)
             {
                 Console.WriteLine($"{Tag} setupPrivateCall failed: {e}");
+                if (Gone()) return;
                 CallError = e.Message;
                 await EndCallLocalAsync(peerId, peerName, peerAvatar, mode,
                     direction: "outgoing", status: "failed");

@@ -77,8 +77,8 @@ public sealed partial class AccountSecurityPage : UserControl
     /// <summary>
     /// Fills the page fields from the server. The combined endpoint sets everything in one call and
     /// returns. If it throws, the fallbacks below run one by one. A failed fallback is only logged,
-    /// so a field it should fill keeps its earlier value. On a first load that means no email, not
-    /// locked and no Google link, and LoadAsync still shows the content.
+    /// so a field it should fill keeps its earlier value. When both fallbacks fail as well, the last
+    /// error is rethrown, so LoadAsync shows the error state with Retry.
     /// </summary>
     private async System.Threading.Tasks.Task FetchStateAsync()
     {
@@ -100,6 +100,7 @@ public sealed partial class AccountSecurityPage : UserControl
         }
 
         // The fallback has no provider list, so _googleLinked is not updated on this path.
+        Exception? selfError = null;
         try
         {
             UserVo self = await FriendApi.FetchSelfAsync(ApiClient.Shared);
@@ -108,6 +109,7 @@ public sealed partial class AccountSecurityPage : UserControl
         catch (Exception ex)
         {
             System.Console.WriteLine($"[AccountSecurityPage] self fallback error: {ex}");
+            selfError = ex;
         }
 
         try
@@ -119,6 +121,7 @@ public sealed partial class AccountSecurityPage : UserControl
         catch (Exception ex)
         {
             System.Console.WriteLine($"[AccountSecurityPage] lock status fallback error: {ex}");
+            if (selfError is not null) throw;
         }
     }
 
